@@ -1,0 +1,40 @@
+using Avalonia.Media.Imaging;
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace Scribe.Avalonia.Desktop.Extensions;
+
+public static class BitmapExtensions
+{
+    public static Bitmap? ConvertFromBytes(byte[] buffer)
+    {
+        if (buffer == null)
+        {
+            return null;
+        }
+        // The stream is disposed on return, so Bitmap must read it fully while it is constructed.
+        using var stream = new MemoryStream(buffer);
+        return new Bitmap(stream);
+    }
+
+    public static Bitmap? LoadFromEmbeddedResource(string filename)
+    {
+        try
+        {
+            // The leading dot stops "logo.png" from matching a resource named "...biglogo.png".
+            var name = Assembly.GetExecutingAssembly().GetManifestResourceNames().FirstOrDefault(i => i.EndsWith($".{filename}"));
+            if (name == null)
+            {
+                return null;
+            }
+            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name)!;
+            return new Bitmap(stream);
+        }
+        catch (Exception _)
+        {
+            return null;
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using Avalonia;
+using Avalonia.Controls;
+
+namespace Scribe.Avalonia.Desktop.Extensions;
+
+public static class ResourceExtensions
+{
+    /// <summary>
+    /// The search order is application resources, then shell resources, then the shell theme
+    /// dictionary, then the application theme dictionary, then a full application lookup. A value
+    /// of another type is skipped rather than returned.
+    /// </summary>
+    public static T? FindResource<T>(string key) where T : class
+    {
+        // This requires a running application and throws if there is none.
+        var value = Application.Current!.Resources[key];
+        if (value != null)
+            if (value is T item)
+                return item;
+
+        var shell = (Application.Current as App)?.Shell;
+        if (shell != null)
+        {
+            value = shell.Resources[key];
+            if (value != null)
+                if (value is T item1)
+                    return item1;
+            if (shell.Resources.ThemeDictionaries.TryGetValue(shell.ActualThemeVariant, out var dictionary))
+                if (dictionary.TryGetResource(key, shell.ActualThemeVariant, out value) && value != null)
+                    if (value is T item2)
+                        return item2;
+        }
+
+        if (Application.Current.Resources.ThemeDictionaries.TryGetValue(Application.Current.ActualThemeVariant, out var dictionary1))
+            if (dictionary1.TryGetResource(key, Application.Current.ActualThemeVariant, out value) && value != null)
+                if (value is T item)
+                    return item;
+
+        if (Application.Current.Resources.TryGetResource(key, Application.Current.ActualThemeVariant, out value) && value != null)
+            if (value is T item5)
+                return item5;
+        return null;
+    }
+}

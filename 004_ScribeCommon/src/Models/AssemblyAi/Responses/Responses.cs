@@ -1,0 +1,1 @@
+namespace Scribe.Common.Models.AssemblyAi.Responses;
