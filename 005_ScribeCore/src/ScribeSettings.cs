@@ -48,7 +48,7 @@ public sealed class ScribeSettings
     public string WhisperModel { get; set; } = "large-v3-turbo-q5_0";
     public string Language { get; set; } = "en";
 
-    public LlmProviderKind LlmProvider { get; set; } = LlmProviderKind.Local;
+    public LlmProviderKind LlmProvider { get; set; } = LlmProviderKind.LmStudio;
     public string LlmModel { get; set; } = "google/gemma-4-31b-qat";
     public string LmStudioUrl { get; set; } = "http://localhost:1234";
     public string OllamaUrl { get; set; } = "http://localhost:11434";

@@ -59,9 +59,8 @@ public sealed class AudioCaptureSource : IDisposable
         DeviceName = device.FriendlyName;
         // Overflow drops audio instead of throwing. Because ReadFully is false, Read returns only
         // buffered data, which lets the drain loop in OnDataAvailable end.
-        _buffer = new BufferedWaveProvider(_capture.WaveFormat)
+        _buffer = new BufferedWaveProvider(_capture.WaveFormat, TimeSpan.FromSeconds(10))
         {
-            BufferDuration = TimeSpan.FromSeconds(10),
             DiscardOnBufferOverflow = true,
             ReadFully = false,
         };

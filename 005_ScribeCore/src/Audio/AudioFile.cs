@@ -20,6 +20,29 @@ public static class AudioFile
     private static Serilog.ILogger Log => ScribeLog.For(typeof(AudioFile));
 
     /// <summary>
+    /// Any supported file as 16 kHz mono samples: Ogg/Opus in-process, everything else through
+    /// Media Foundation, and through ffmpeg where Media Foundation can't read it.
+    /// </summary>
+    public static float[] Read16kMono(string path)
+    {
+        if (Path.GetExtension(path).ToLowerInvariant() is ".ogg" or ".opus" or ".oga")
+        {
+            return ReadOggOpus(path).Samples;
+        }
+
+        try
+        {
+            return ReadWithMediaFoundation(path);
+        }
+        catch (Exception e) when (e is System.Runtime.InteropServices.COMException or DllNotFoundException or NotSupportedException)
+        {
+            // No Media Foundation on this machine, or no codec in it for this file.
+            Log.Information("Media Foundation can't read {File} ({Error}); trying ffmpeg", path, e.Message);
+            return ReadWithFfmpeg(path);
+        }
+    }
+
+    /// <summary>
     /// Ogg/Opus, read stream-level (RFC 3533) then packet-level (RFC 7845), decoded with
     /// Concentus.
     /// </summary>
@@ -194,7 +217,7 @@ public static class AudioFile
         var result = Path.ChangeExtension(wavPath, ".ogg");
         try
         {
-            samples = ReadWithMediaFoundation(wavPath);
+            samples = Read16kMono(wavPath);
 
             WriteOggOpus(result, samples);
             // Empty output counts as failure, and the WAV is kept.

@@ -33,7 +33,7 @@ public sealed class LlmBench
             await provider.PrepareAsync(spec.Model, options, ct);
             double prepareSeconds = clock.Elapsed.TotalSeconds;
             // The model was already prepared above, so the timed summary excludes the load.
-            LlmResult result = await summariser.SummariseAsync(request, prepared: null, progress, ct);
+            LlmResult result = await summariser.SummariseAsync(request, null, progress, ct, prepared: true);
             await File.WriteAllTextAsync(Path.Combine(outDir, spec.FileSafe + ".md"), result.Text, ct);
             if (result.Reasoning.Length > 0)
             {
@@ -41,7 +41,7 @@ public sealed class LlmBench
             }
             LlmMetrics metrics = result.Metrics;
             // For Ollama the load time is taken from the wall clock around the prepare call.
-            double? loadSeconds = spec.Provider == LlmProvider.Ollama ? prepareSeconds : metrics.LoadSeconds;
+            double? loadSeconds = spec.Provider == LlmProviderKind.Ollama ? prepareSeconds : metrics.LoadSeconds;
             return new LlmBenchRow(spec.ToString(), metrics.TotalSeconds, metrics.TimeToFirstTokenSeconds, loadSeconds,
                 metrics.PromptTokens, metrics.CompletionTokens, metrics.GenerationTokensPerSecond, result.Reasoning.Length,
                 result.Text.Length, null, null);

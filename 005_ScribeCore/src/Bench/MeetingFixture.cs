@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.RegularExpressions;
+using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using Scribe.Core.Audio;
 using Windows.Media.SpeechSynthesis;

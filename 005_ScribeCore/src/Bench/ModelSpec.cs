@@ -1,5 +1,4 @@
 using System.Linq;
-using Scribe.Core.Llm;
 
 namespace Scribe.Core.Bench;
 

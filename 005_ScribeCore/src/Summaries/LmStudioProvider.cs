@@ -153,13 +153,13 @@ public sealed class LmStudioProvider : ILlmProvider
         // generation is 0 and no rate is reported.
         var generation = total - (firstToken ?? total);
         var metrics = new LlmMetrics(
-            Total: total,
-            TimeToFirstToken: firstToken,
-            GenerationTime: firstOutput is null ? null : total - firstOutput.Value,
+            TotalSeconds: total,
+            TimeToFirstTokenSeconds: firstToken,
+            LoadSeconds: null,
             PromptTokens: promptTokens,
             CompletionTokens: completionTokens,
             PromptTokensPerSecond: promptTokens > 0 && firstToken is > 0 ? promptTokens / firstToken : null,
-            CompletionTokensPerSecond: completionTokens > 0 && generation > 0 ? completionTokens / generation : null);
+            GenerationTokensPerSecond: completionTokens > 0 && generation > 0 ? completionTokens / generation : null);
         // Only the visible answer is trimmed.
         return new LlmResult(output.ToString().Trim(), reasoning.ToString(), metrics);
     }

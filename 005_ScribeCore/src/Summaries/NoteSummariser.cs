@@ -67,20 +67,25 @@ public sealed class NoteSummariser
         </transcript>
         """;
 
-    /// <summary>Produce the notes. Transcripts too long for the context are condensed in parts first.</summary>
+    /// <summary>Produce the notes. Transcripts too long for the context are condensed in parts first.
+    /// <paramref name="prepared"/> says the caller has already prepared the model.</summary>
     public async Task<LlmResult> SummariseAsync(SummaryRequest request,
                                                 Action<string>? onToken = null,
                                                 IProgress<string>? progress = null,
-                                                CancellationToken ct = default)
+                                                CancellationToken ct = default,
+                                                bool prepared = false)
     {
         var log = Log.ForContext<NoteSummariser>();
         log.Information("Summarising {Title} with {Provider} {Model} ({Template} template, {TranscriptChars} transcript chars, {ContextTokens} context)",
                         request.Title, _provider.Name, _model, request.Template.Name, request.Transcript.Length, _options.ContextTokens);
 
         var overall = Stopwatch.StartNew();
-        progress?.Report($"Loading {_model}...");
-        await _provider.PrepareAsync(_model, _options, ct);
-        log.Information("{Model} prepared in {Seconds:F1}s", _model, overall.Elapsed.TotalSeconds);
+        if (!prepared)
+        {
+            progress?.Report($"Loading {_model}...");
+            await _provider.PrepareAsync(_model, _options, ct);
+            log.Information("{Model} prepared in {Seconds:F1}s", _model, overall.Elapsed.TotalSeconds);
+        }
 
         var transcript = request.Transcript;
         // Leaves 6,000 tokens of the context for the prompts and the notes themselves. Example:

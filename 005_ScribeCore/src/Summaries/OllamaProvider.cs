@@ -119,15 +119,15 @@ public sealed class OllamaProvider : ILlmProvider
         var outTok = Num("eval_count", final);
         var total = sw.Elapsed.TotalSeconds;
         var metrics = new LlmMetrics(
-            Total: total,
-            TimeToFirstToken: firstTokenSeconds,
-            Load: final is not null ? Ns("load_duration", final) : null,
-            InputTokens: inTok,
-            OutputTokens: outTok,
-            ReadTokensPerSecond: inTok is > 0 && Ns("prompt_eval_duration", final) > 0
+            TotalSeconds: total,
+            TimeToFirstTokenSeconds: firstTokenSeconds,
+            LoadSeconds: final is not null ? Ns("load_duration", final) : null,
+            PromptTokens: inTok,
+            CompletionTokens: outTok,
+            PromptTokensPerSecond: inTok is > 0 && Ns("prompt_eval_duration", final) > 0
                 ? inTok / Ns("prompt_eval_duration", final)
                 : null,
-            WriteTokensPerSecond: outTok is > 0 && Ns("eval_duration", final) > 0
+            GenerationTokensPerSecond: outTok is > 0 && Ns("eval_duration", final) > 0
                 ? outTok / Ns("eval_duration", final)
                 : null);
         // Content is trimmed but reasoning is returned as accumulated.

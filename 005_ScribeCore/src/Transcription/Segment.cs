@@ -22,7 +22,7 @@ public sealed record TranscriptSegment(long Id, AudioChannel Channel, double Sta
     /// <summary>
     /// The user's configured name for the microphone; everything else is labelled "Them".
     /// </summary>
-    public string Speaker(string userName) => Channel == AudioChannel.Mic ? userName : "Them";
+    public string Speaker(string userName) => Channel == AudioChannel.Microphone ? userName : "Them";
 
     public string Stamp
     {

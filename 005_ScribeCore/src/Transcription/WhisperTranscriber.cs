@@ -21,8 +21,8 @@ public sealed class WhisperTranscriber(string modelPath, string language = "en")
         progress?.Report("Loading Whisper...");
         return Task.Run(() =>
         {
-            // Prefer the Vulkan build, then CUDA.
-            RuntimeOptions.RuntimeLibraryOrder = [RuntimeLibrary.Vulkan, RuntimeLibrary.Cuda];
+            // Prefer the Vulkan build, then CUDA, then the CPU build.
+            RuntimeOptions.RuntimeLibraryOrder = [RuntimeLibrary.Vulkan, RuntimeLibrary.Cuda, RuntimeLibrary.Cpu];
             _factory = WhisperFactory.FromPath(modelPath);
             _processor = _factory.CreateBuilder()
                 .WithLanguage(language)
