@@ -1,8 +1,6 @@
 using System.Drawing;
 using Scribe.Info;
-using Scribe.ScribeNetwork;
 using Microsoft.Ink;
-using Scribe.PaintClasses;
 
 namespace Scribe
 {
@@ -108,13 +106,13 @@ namespace Scribe
             : base()
         {
             InitializeComponent();
-            Group.chatHappened += new chatRecieved(Group_chatHappened);
-            Group.NameChanged += new NameHasChanged(Group_NameChanged);
+            ScribeNetwork.Group.chatHappened += new chatRecieved(Group_chatHappened);
+            ScribeNetwork.Group.NameChanged += new NameHasChanged(Group_NameChanged);
         }
         ~ChatForm()
         {
-            Group.chatHappened -= new chatRecieved(Group_chatHappened);
-            Group.NameChanged -= new NameHasChanged(Group_NameChanged);
+            ScribeNetwork.Group.chatHappened -= new chatRecieved(Group_chatHappened);
+            ScribeNetwork.Group.NameChanged -= new NameHasChanged(Group_NameChanged);
         }
         private void Group_NameChanged(string newname, GroupEventArgs oldinfo)
         {

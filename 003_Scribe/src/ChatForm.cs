@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Scribe.ScribeNetwork;
 
 namespace Scribe
 {		
@@ -25,7 +24,7 @@ namespace Scribe
                 return;
             }
 
-            Group.sendChat(ChatInputBox.Text.ToString());
+            ScribeNetwork.Group.sendChat(ChatInputBox.Text.ToString());
 
             ChatInputBox.Clear();
 

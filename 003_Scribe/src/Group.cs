@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Net.PeerToPeer.Collaboration;
 using Scribe.Info;
+using NetPeerTcpBinding = PeerChannel.NetPeerTcpBinding;
 
 namespace Scribe
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Scribe.Info;
-using Scribe.ScribeNetwork;
 
 using Scribe.Properties;
 namespace Scribe
@@ -20,12 +19,12 @@ namespace Scribe
             // These handlers attach to static Group events, which keep this control reachable.
             // Dispose must detach the same six. A new delegate with the same target and method
             // removes the original.
-            Group.joinHappened += new joinGroupHappened(Group_joinHappened);
-            Group.MemberReturned += new groupMemberReturned(Group_MemberReturned);
-            Group.quitHappened += new quitGroupHappened(Group_quitHappened);
-            Group.Online += new isOnline(Group_Online);
-            Group.Offline += new isOffline(Group_Offline);
-            Group.NameChanged += new NameHasChanged(Group_NameChanged);
+            ScribeNetwork.Group.joinHappened += new joinGroupHappened(Group_joinHappened);
+            ScribeNetwork.Group.MemberReturned += new groupMemberReturned(Group_MemberReturned);
+            ScribeNetwork.Group.quitHappened += new quitGroupHappened(Group_quitHappened);
+            ScribeNetwork.Group.Online += new isOnline(Group_Online);
+            ScribeNetwork.Group.Offline += new isOffline(Group_Offline);
+            ScribeNetwork.Group.NameChanged += new NameHasChanged(Group_NameChanged);
             // The image order is fixed: 0 and 1 are the group images, and 2 and 3 are the peer
             // images used by CreatePeerNode.
             ImageList peerOrGroupImg = new ImageList();
@@ -42,12 +41,12 @@ namespace Scribe
         public void Dispose()
         {
             
-            Group.joinHappened -= new joinGroupHappened(Group_joinHappened);
-            Group.MemberReturned -= new groupMemberReturned(Group_MemberReturned);
-            Group.quitHappened -= new quitGroupHappened(Group_quitHappened);
-            Group.Online -= new isOnline(Group_Online);
-            Group.Offline -= new isOffline(Group_Offline);
-            Group.NameChanged -= new NameHasChanged(Group_NameChanged);
+            ScribeNetwork.Group.joinHappened -= new joinGroupHappened(Group_joinHappened);
+            ScribeNetwork.Group.MemberReturned -= new groupMemberReturned(Group_MemberReturned);
+            ScribeNetwork.Group.quitHappened -= new quitGroupHappened(Group_quitHappened);
+            ScribeNetwork.Group.Online -= new isOnline(Group_Online);
+            ScribeNetwork.Group.Offline -= new isOffline(Group_Offline);
+            ScribeNetwork.Group.NameChanged -= new NameHasChanged(Group_NameChanged);
             base.Dispose();
 
         }

@@ -610,7 +610,7 @@ namespace Scribe
         {
             ToolStripMenuItem item = (ToolStripMenuItem)sender;
             item.Checked = true;
-            ((ToolStripMenuItem)item.Owner.GetNextItem(item, ArrowDirection.Down)).Checked = false;
+            textMenuItem.Checked = false;
             SelectedWorkSpace.Document.Mode = Scribe.Data.DocumentMode.Pen;
             UpdateToolBar();
         }
@@ -619,7 +619,7 @@ namespace Scribe
         {
             ToolStripMenuItem item = (ToolStripMenuItem)sender;
             item.Checked = true;
-            ((ToolStripMenuItem)item.Owner.GetNextItem(item, ArrowDirection.Up)).Checked = false;
+            inkingMenuItem.Checked = false;
             SelectedWorkSpace.Document.Mode = Scribe.Data.DocumentMode.Text;
             UpdateToolBar();
         }
@@ -690,8 +690,8 @@ namespace Scribe
             else 
             {
                 Bitmap customImage = new Bitmap(width, height);
-                for( int i = 0; i < 16; ++i )
-                    for (int j = 0; j < 18; ++j)
+                for( int i = 0; i < width; ++i )
+                    for (int j = 0; j < height; ++j)
                     {
                         if ((i % 2 == 0) && (j % 2 == 1))
                             customImage.SetPixel(i, j, Color.White);
@@ -854,7 +854,7 @@ namespace Scribe
             {
                 if (hasChangedDoc != null && SelectedWorkSpace != null)
                 {
-                    if (CloseDocument(hasChangedDoc) != DialogResult.No)
+                    if (CloseDocument(hasChangedDoc) == DialogResult.Cancel)
                         e.Cancel = true;
                 }
             }
@@ -990,7 +990,7 @@ namespace Scribe
             }
             else
             {
-                WorkSpace ws = new WorkSpace(fd.FileName.Substring(fd.FileName.LastIndexOf("\\") + 1), this);
+                WorkSpace ws = new WorkSpace(Path.GetFileName(fd.FileName), this);
                 ws.FormClosing += new FormClosingEventHandler(ws_FormClosing);
                 ws.FormClosed += new FormClosedEventHandler(ws_FormClosed);
                 ws.Document.AddPages(pages);
@@ -1545,6 +1545,7 @@ namespace Scribe
             this.saveToolStripMenuItem.Name = "saveToolStripMenuItem";
             this.saveToolStripMenuItem.Size = new System.Drawing.Size(160, 22);
             this.saveToolStripMenuItem.Text = "&Save";
+            this.saveToolStripMenuItem.Click += new System.EventHandler(this.saveAsToolStripMenuItem_Click);
             // 
             // saveAsToolStripMenuItem
             // 

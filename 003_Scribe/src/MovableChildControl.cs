@@ -86,9 +86,9 @@ namespace Scribe
 		}
 
 		/// <summary>
-		/// used in the constructor to hook mouse events
+		/// used in the constructor, and after deserialization, to hook mouse events
 		/// </summary>
-		private void HookMouseEvents()
+		protected void HookMouseEvents()
 		{
 			_ParentCtrl.MouseDown +=new MouseEventHandler(_ParentCtrl_MouseDown);
 			_ParentCtrl.MouseMove += new MouseEventHandler(_ParentCtrl_MouseMove);

@@ -85,7 +85,7 @@ namespace Scribe
                         obj = new Microsoft.Office.Interop.PowerPoint.Application();
 
                         a = Actions.LoadFile;
-                        TriggerStatusChanged(filename.Substring(filename.LastIndexOf("\\") + 1), a);
+                        TriggerStatusChanged(System.IO.Path.GetFileName(filename), a);
                         pres = obj.Presentations.Open(filename,
                                                         Microsoft.Office.Core.MsoTriState.msoTrue,
                                                         Microsoft.Office.Core.MsoTriState.msoFalse,
@@ -99,7 +99,7 @@ namespace Scribe
                         // starting at 1, which is why the loop reads them by that pattern from 1.
                         pres.Export(loc, "jpg", 1024, 768);
                         for (int i = 1; i <= pres.Slides.Count; i++)
-                            storage.Add(Image.FromFile(loc + "\\Slide" + i + ".jpg"));
+                            storage.Add(Image.FromFile(System.IO.Path.Combine(loc, "Slide" + i + ".jpg")));
                     }
                     catch (Exception ex)
                     {

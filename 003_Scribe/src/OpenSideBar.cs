@@ -3,7 +3,6 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using System.ComponentModel;
-using Scribe.ScribeNetwork;
 using Microsoft.Ink;
 
 namespace Scribe

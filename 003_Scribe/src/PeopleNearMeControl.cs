@@ -450,7 +450,7 @@ namespace Scribe
 
         private void RunningScribe_PM_Click(object sender, EventArgs e)
         {
-            Scribe.Mediator.PrivateChatWith(((PeerTreeNode)PNMTree.SelectedNode).Text, ((PeerTreeNode)PNMTree.SelectedNode).Guid ,"Subnet");
+            Mediator.PrivateChatWith(((PeerTreeNode)PNMTree.SelectedNode).Text, ((PeerTreeNode)PNMTree.SelectedNode).Guid ,"Subnet");
         }
 
         private void RunningScribe_Contacts_Click(object sender, EventArgs e)
@@ -478,7 +478,7 @@ namespace Scribe
             // Our own node is excluded so no chat is opened with ourselves.
             if (PNMTree.SelectedNode != null && PNMTree.SelectedNode != _NotInGroup && PNMTree.SelectedNode != _NotUsingScribe && !(GroupNametoNode.Contains(PNMTree.SelectedNode.Text)) && !((PeerTreeNode)PNMTree.SelectedNode).isMe)
             {
-                Scribe.Mediator.PrivateChatWith(((PeerTreeNode)PNMTree.SelectedNode).Text, ((PeerTreeNode)PNMTree.SelectedNode).Guid, "Subnet");
+                Mediator.PrivateChatWith(((PeerTreeNode)PNMTree.SelectedNode).Text, ((PeerTreeNode)PNMTree.SelectedNode).Guid, "Subnet");
             }
         }
 

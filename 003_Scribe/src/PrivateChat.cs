@@ -4,8 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Scribe.Controls;
 using Scribe.Info;
-using Scribe.Info.Class;
-using ScribeNetwork;
 
 namespace Scribe
 {

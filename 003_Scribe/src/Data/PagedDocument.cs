@@ -276,6 +276,11 @@ namespace Scribe.Data
     _InkOverlay.Ink.DeleteStroke(sw.Stroke);
    }
    _Pages.RemoveAt(_SelectedPageIndex);
+   // The later pages move up one, so their strokes are tagged with their new page index.
+   for (int i = _SelectedPageIndex; i < _Pages.Count; i++)
+    foreach (Layer l in ((Page)_Pages[i]).Layers)
+     foreach (StrokeWrapper sw in l.Strokes)
+      new StrokeWrapper(sw.Stroke, i, l.Guid);
    // Deleting the last page moves the selection back one; deleting the only page leaves -1.
    if (_SelectedPageIndex >= _Pages.Count)
    {
@@ -401,7 +406,8 @@ namespace Scribe.Data
    if (i.Strokes.Count == 1)
    {
     InkOverlay.Ink.AddStrokesAtRectangle(i.Strokes, i.Strokes.GetBoundingBox());
-    return i.Strokes[0];
+    // The copy in the overlay's Ink is the page's stroke; the one in the temporary Ink is dropped.
+    return InkOverlay.Ink.Strokes[InkOverlay.Ink.Strokes.Count - 1];
    }
    return null;
   }

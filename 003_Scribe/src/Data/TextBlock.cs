@@ -127,6 +127,7 @@ namespace Scribe.Data
 		/// </summary>
 		public void SerializedConstructor()
 		{
+			HookMouseEvents();
 			GenericSetup();
 		}
 
@@ -904,7 +905,7 @@ namespace Scribe.Data
 			get
 			{ 
 				if (Document != null)
-					if ((Document.Mode == Page.PageType.Editable) || (IsMargin))
+					if ((Document.Mode == DocumentMode.Text) || (IsMargin))
 						if (Parent.Rendered)
 							return _Enabled;
 
