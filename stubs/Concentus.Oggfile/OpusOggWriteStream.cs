@@ -22,7 +22,8 @@ public sealed class OpusOggWriteStream
     private readonly byte[] _packet = new byte[1275]; // the largest Opus packet
     private readonly int _preSkip;
     private uint _pageSequence;
-    private long _samplesWritten;
+    private long _samplesIn;
+    private long _framesOut;
     private bool _finished;
 
     public OpusOggWriteStream(IOpusEncoder encoder, Stream outputStream, OpusTags? fileTags = null, int inputSampleRate = 0)
@@ -46,6 +47,7 @@ public sealed class OpusOggWriteStream
     public void WriteSamples(float[] data, int offset, int count)
     {
         var frameLength = _frameSize * _encoder.NumChannels;
+        _samplesIn += count / _encoder.NumChannels;
         for (var i = offset; i < offset + count; i++)
         {
             _frame.Add(data[i]);
@@ -56,7 +58,10 @@ public sealed class OpusOggWriteStream
         }
     }
 
-    /// <summary>Encodes the last partial frame padded with silence and writes the final page.</summary>
+    /// <summary>
+    /// Pads with silence until the encoder has given out every real sample past its look-ahead,
+    /// and writes the final page, whose granule position marks where the real samples end.
+    /// </summary>
     public void Finish()
     {
         if (_finished)
@@ -64,16 +69,13 @@ public sealed class OpusOggWriteStream
             return;
         }
 
-        var real = _frame.Count / _encoder.NumChannels;
-        if (_frame.Count > 0)
+        while (_frame.Count > 0 || _framesOut * _frameSize < _samplesIn + _encoder.Lookahead)
         {
             _frame.AddRange(new float[_frameSize * _encoder.NumChannels - _frame.Count]);
             EncodeFrame();
-            // The padding is not audio: the last granule position ends at the real samples.
-            _samplesWritten -= _frameSize - real;
         }
 
-        WritePage(_pagePackets, Granule(), 0x04);
+        WritePage(_pagePackets, _preSkip + _samplesIn * _granulePerSample, 0x04);
         _pagePackets.Clear();
         _output.Flush();
         _finished = true;
@@ -84,17 +86,16 @@ public sealed class OpusOggWriteStream
         var length = _encoder.Encode(_frame.ToArray(), _frameSize, _packet, _packet.Length);
         _frame.Clear();
         _pagePackets.Add(_packet[..length]);
-        _samplesWritten += _frameSize;
+        _framesOut++;
         // Each packet takes length / 255 + 1 lacing values; the next could take up to six.
         var segments = _pagePackets.Sum(p => p.Length / 255 + 1);
         if (_pagePackets.Count == PacketsPerPage || segments + 6 > MaxSegments)
         {
-            WritePage(_pagePackets, Granule(), 0);
+            // Granule positions count every decoded sample, the encoder's look-ahead included.
+            WritePage(_pagePackets, _framesOut * _frameSize * _granulePerSample, 0);
             _pagePackets.Clear();
         }
     }
-
-    private long Granule() => _preSkip + _samplesWritten * _granulePerSample;
 
     private static byte[] Head(int channels, int preSkip, int inputRate)
     {

@@ -27,26 +27,28 @@ internal static class Native
     [DllImport(Lib)] public static extern IntPtr SherpaOnnxGetOfflineStreamResult(IntPtr stream);
     [DllImport(Lib)] public static extern void SherpaOnnxDestroyOfflineRecognizerResult(IntPtr result);
 
-    /// <summary>The C struct SherpaOnnxVadModelConfig: Silero settings, then the shared ones, then Ten VAD (left zero).</summary>
+    /// <summary>The C struct SherpaOnnxVadModelConfig: Silero settings, the shared ones, then Ten VAD (left zero).</summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct VadConfig
     {
-        public IntPtr SileroModel;
+        public SileroConfig Silero;
+        public int SampleRate;
+        public int NumThreads;
+        public IntPtr Provider;
+        public int Debug;
+        public SileroConfig TenVad;
+    }
+
+    /// <summary>The C structs SherpaOnnxSileroVadModelConfig and SherpaOnnxTenVadModelConfig, alike.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct SileroConfig
+    {
+        public IntPtr Model;
         public float Threshold;
         public float MinSilenceDuration;
         public float MinSpeechDuration;
         public int WindowSize;
         public float MaxSpeechDuration;
-        public int SampleRate;
-        public int NumThreads;
-        public IntPtr Provider;
-        public int Debug;
-        public IntPtr TenModel;
-        public float TenThreshold;
-        public float TenMinSilenceDuration;
-        public float TenMinSpeechDuration;
-        public int TenWindowSize;
-        public float TenMaxSpeechDuration;
     }
 
     /// <summary>The C struct SherpaOnnxSpeechSegment.</summary>

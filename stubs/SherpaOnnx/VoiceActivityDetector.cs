@@ -35,12 +35,15 @@ public sealed class VoiceActivityDetector : IDisposable
         using var strings = new Native.Strings();
         var native = new Native.VadConfig
         {
-            SileroModel = strings[config.SileroVad.Model],
-            Threshold = config.SileroVad.Threshold,
-            MinSilenceDuration = config.SileroVad.MinSilenceDuration,
-            MinSpeechDuration = config.SileroVad.MinSpeechDuration,
-            WindowSize = config.SileroVad.WindowSize,
-            MaxSpeechDuration = config.SileroVad.MaxSpeechDuration,
+            Silero = new Native.SileroConfig
+            {
+                Model = strings[config.SileroVad.Model],
+                Threshold = config.SileroVad.Threshold,
+                MinSilenceDuration = config.SileroVad.MinSilenceDuration,
+                MinSpeechDuration = config.SileroVad.MinSpeechDuration,
+                WindowSize = config.SileroVad.WindowSize,
+                MaxSpeechDuration = config.SileroVad.MaxSpeechDuration,
+            },
             SampleRate = config.SampleRate,
             NumThreads = config.NumThreads,
             Provider = strings[config.Provider],
