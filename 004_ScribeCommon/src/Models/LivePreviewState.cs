@@ -7,10 +7,10 @@ namespace Scribe.Common.Models;
 /// </summary>
 public enum LivePreviewState
 {
-    [JsonPropertyName("one_step")]
+    [JsonStringEnumMemberName("one_step")]
     OneStep,
-    [JsonPropertyName("all_steps")]
+    [JsonStringEnumMemberName("all_steps")]
     AllSteps,
-    [JsonPropertyName("hidden")]
+    [JsonStringEnumMemberName("hidden")]
     Hidden
 }

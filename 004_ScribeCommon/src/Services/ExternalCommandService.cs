@@ -154,7 +154,7 @@ public class ExternalCommandService : IExternalCommandService
     /// </summary>
     public IReadOnlyList<ExternalCommandHistoryEntry> GetHistory()
     {
-        return history.GetEntries();
+        return history.GetEntries().OrderByDescending(i => i.StartedAt).ToList();
     }
 
     /// <summary>

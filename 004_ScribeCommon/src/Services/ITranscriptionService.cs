@@ -37,7 +37,8 @@ public enum TranscriptionAPIState
 public interface ITranscriptionService : IDisposable
 {
   /// <summary>
-  /// Null if there is a connection, false if there is a connection error.
+  /// True if there is a connection error, false if there is none, null while unknown after a
+  /// restart.
   /// </summary>
   bool? ConnectionErrored { get; }
   

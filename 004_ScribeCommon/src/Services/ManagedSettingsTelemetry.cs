@@ -73,7 +73,7 @@ internal static class ManagedSettingsTelemetry
     internal static bool IsManaged(IEnterpriseSettingsService service)
     {
         // A policy file that exists but is disabled or unreadable still counts as managed.
-        return service is not null && (service.Settings.IsEnabled || service.FileStatus != EnterpriseSettingsFileStatus.NotFound);
+        return service is not null && (service.Settings.IsEnabled || service.FileStatus != EnterpriseSettingsFileStatus.Missing);
     }
 
     /// <summary>

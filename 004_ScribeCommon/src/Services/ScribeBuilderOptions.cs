@@ -1,15 +1,9 @@
 using System;
 using System.Net.Http;
 using Scribe.Common.Events;
-using Scribe.Common.Exceptions;
 using Scribe.Common.Models;
-using Scribe.Common.Models.Configuration;
-using Scribe.Common.Models.Configuration.Masking;
-using Scribe.Common.Models.Plugins;
-using Scribe.Common.Models.WebAPI.API.Audio;
 using Scribe.Common.Models.WebAPI.Scribe;
 using Scribe.Common.Models.WebAPI.Scribe.Actions;
-using Scribe.Common.Services.Network;
 
 namespace Scribe.Common.Services;
 

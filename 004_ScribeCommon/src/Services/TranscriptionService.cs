@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Scribe.Common.Events;
 using Scribe.Common.Extensions;
+using Scribe.Common.Models.AssemblyAi;
 using Scribe.Common.Models.AssemblyAi.Requests;
 using Scribe.Common.Models.AssemblyAi.Responses;
 using Scribe.Common.Models.WebAPI;
@@ -38,6 +39,10 @@ public class TranscriptionService : ITranscriptionService, IDisposable
         public bool IsSending { get; set; }
         public long? StartTimestamp { get; set; }
         public IWebSocketClient? WebSocket { get; set; }
+        /// <summary>
+        /// Completed when the server's Termination arrives, after which nothing more is sent.
+        /// </summary>
+        public TaskCompletionSource TerminationReceived { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 
     private TranscriptionSession? ActiveSession;
@@ -78,7 +83,7 @@ public class TranscriptionService : ITranscriptionService, IDisposable
     }
     private string TranscriptionUrl => $"wss://streaming.assemblyai.com/v3/ws?" +
         $"{(IsMultilingualEnabled ? "speech_model=universal-streaming-multilingual&language_detection=true&" : "")}" +
-        $"sample_rate={SampleRate}&format_turns={FormatTurns}&" +
+        $"sample_rate={SampleRate}&format_turns={(FormatTurns ? "true" : "false")}&" +
         $"token={ApiKey}";
     public TranscriptionAPIState State {
         get {
@@ -225,7 +230,7 @@ public class TranscriptionService : ITranscriptionService, IDisposable
             // socket.
             if (priorState != TranscriptionAPIState.Errored) {
                 await CompleteWithinDiscardCleanupWindow(
-                    webSocket.SendAsync(EncodeJSON(new TranscriptionCompleted().Serialize()), WebSocketMessageType.Text, true),
+                    webSocket.SendAsync(EncodeJSON(new TranscriptionCompleted().Serialize(false)), WebSocketMessageType.Text, true),
                     deadline);
             }
         }
@@ -342,22 +347,24 @@ public class TranscriptionService : ITranscriptionService, IDisposable
                 // arriving after Cancel or a restart are dropped.
                 if (!string.IsNullOrEmpty(data) && session.StartTimestamp.HasValue) {
                     response = data.Deserialize<TranscriptionResponse?>();
+                    if (response?.MessageType == MessageType.Termination) { session.TerminationReceived.TrySetResult(); }
                     bool isActive;
                     lock (SyncObject) {
                         isActive = IsActiveSession(session);
                     }
                     // The start timestamp and audio session ID travel with each transcript so
-                    // listeners can match it to its recording.
-                    if(isActive) { EventAggregator.Instance.Publish(new TranscriptionReceivedEvent(response!, session.StartTimestamp!.Value, session.AudioSessionID)); };
+                    // listeners can match it to its recording. Only turns carry words.
+                    if(isActive && response?.MessageType == MessageType.Turn) { EventAggregator.Instance.Publish(new TranscriptionReceivedEvent(response!, session.StartTimestamp!.Value, session.AudioSessionID)); };
                 }
 
                 CheckForConnectionError(session);
 
                 lock (SyncObject) {
                     hasMoreMessages = IsActiveSession(session) && IsLive && session.WebSocket?.State == WebSocketState.Open;
-                    // Once stopping and no audio is queued, the receiver exits and moves the state
-                    // to Finalizing, which lets Cancel abort instead of cleaning up gracefully.
-                    if (IsActiveSession(session) && session.AudioEvents.Count == 0 && State == TranscriptionAPIState.Stopping) {
+                    // Once stopping, with no audio queued and the server's Termination received, the
+                    // receiver exits and moves the state to Finalizing, which lets Cancel abort
+                    // instead of cleaning up gracefully.
+                    if (IsActiveSession(session) && session.AudioEvents.Count == 0 && State == TranscriptionAPIState.Stopping && session.TerminationReceived.Task.IsCompleted) {
                         hasMoreMessages = false;
                         State = TranscriptionAPIState.Finalizing;
                     }
@@ -611,9 +618,11 @@ public class TranscriptionService : ITranscriptionService, IDisposable
             if (webSocket?.State != WebSocketState.Open) { return; }
 
             // Closure
-            await webSocket.SendAsync(EncodeJSON(new TranscriptionCompleted().Serialize()), WebSocketMessageType.Text, true);
-            // The completion message goes first, so the server is told the stream has ended before
-            // the socket is closed.
+            await webSocket.SendAsync(EncodeJSON(new TranscriptionCompleted().Serialize(false)), WebSocketMessageType.Text, true);
+            // The completion message goes first, so the server is told the stream has ended; its
+            // last turns and Termination are awaited, within the cleanup window, before the
+            // socket is closed.
+            await Task.WhenAny(session.TerminationReceived.Task, Task.Delay(discardCleanupTimeout));
             await webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "");
             logMessage = "Closed Web socket for Transcription.";
             LoggingService.Instance.Debug(logMessage);

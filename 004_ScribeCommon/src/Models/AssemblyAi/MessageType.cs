@@ -6,10 +6,15 @@ namespace Scribe.Common.Models.AssemblyAi;
 /// </summary>
 public enum MessageType
 {
-    [JsonPropertyName("Begin")]
+    [JsonStringEnumMemberName("Begin")]
     Begin,
-    [JsonPropertyName("Terminate")]
+    [JsonStringEnumMemberName("Terminate")]
     Terminate,
-    [JsonPropertyName("Turn")]
+    /// <summary>
+    /// The server's last message, after the client's Terminate.
+    /// </summary>
+    [JsonStringEnumMemberName("Termination")]
+    Termination,
+    [JsonStringEnumMemberName("Turn")]
     Turn,
 }

@@ -7,10 +7,10 @@ namespace Scribe.Common.Models.Capture;
 /// </summary>
 public enum MouseButton
 {
-    [JsonPropertyName("left")]
+    [JsonStringEnumMemberName("left")]
     Left,
-    [JsonPropertyName("right")]
+    [JsonStringEnumMemberName("right")]
     Right,
-    [JsonPropertyName("middle")]
+    [JsonStringEnumMemberName("middle")]
     Middle
 }

@@ -9,8 +9,14 @@ namespace Scribe.Common.Models.AgenticCaptureWebAPI.Actions;
 
 /// <summary>
 /// Wire form of one recorded action. Client name, version and OS are read from SystemService each
-/// time the action is serialized.
+/// time the action is serialized. Declared as this type, an action is still written with its
+/// subclass's fields.
 /// </summary>
+[JsonDerivedType(typeof(AgenticCaptureKeyboardCombinationAction))]
+[JsonDerivedType(typeof(AgenticCaptureKeyboardSequenceAction))]
+[JsonDerivedType(typeof(AgenticCaptureMouseAction))]
+[JsonDerivedType(typeof(AgenticCaptureMouseMoveAction))]
+[JsonDerivedType(typeof(AgenticCaptureScrollAction))]
 public abstract class AgenticCaptureAction
 {
     [JsonPropertyName("schema")]

@@ -8,10 +8,10 @@ namespace Scribe.Common.Models.MediaWebAPI.Responses;
 /// </summary>
 public enum MessageType
 {
-    [JsonPropertyName("dataPaths")]
+    [JsonStringEnumMemberName("dataPaths")]
     DataPaths,
-    [JsonPropertyName("error")]
+    [JsonStringEnumMemberName("error")]
     Error,
-    [JsonPropertyName("transcript")]
+    [JsonStringEnumMemberName("transcript")]
     Transcript,
 }
