@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         _loading = true;
         UserNameBox.Text = settings.UserName;
         FillDevices(MicBox, AudioChannel.Microphone, settings.MicrophoneId);
-        FillDevices(OutputBox, AudioChannel.SystemOutput, settings.OutputId);
+        FillDevices(OutputBox, AudioChannel.System, settings.OutputId);
         ServerUrlBox.Text = settings.ServerUrl;
         ServerState.Text = settings.ServerKeyProtected is null ? "No key saved." : "Key saved.";
         EngineBox.ItemsSource = Enum.GetValues<TranscriptionEngine>()
@@ -75,8 +75,8 @@ public partial class MainWindow : Window
 
         Loaded += async (_, _) =>
         {
-            if (_settings.ServerKeyProtected is null && (settings.Engine == TranscriptionEngine.ScribeServer
-                || settings.LlmProvider == LlmProviderKind.Scribe))
+            if (_settings.ServerKeyProtected is null && (settings.Engine == TranscriptionEngine.Server
+                || settings.LlmProvider == LlmProviderKind.Server))
             {
                 SettingsExpander.IsExpanded = true;
                 Status("First run: paste the Scribe server key under Settings > Scribe server, then press Test.");
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
             }
             // Only the WhisperNet engine is released here; other engines stay cached for the next
             // recording.
-            if (_transcriberEngine == TranscriptionEngine.WhisperNet)
+            if (_transcriberEngine == TranscriptionEngine.Whisper)
                 await ReleaseTranscriberAsync();        // free the model while we summarise
             Status($"Stopped. {segments.Count} utterances saved to {_meeting?.Folder}");
         }
@@ -268,7 +268,7 @@ public partial class MainWindow : Window
         if (_session is null) return;
         // sqrt lifts quiet speech so the bar is visibly alive.
         MeLevel.Value = Math.Min(1, Math.Sqrt(_session.Level(AudioChannel.Microphone)));
-        ThemLevel.Value = Math.Min(1, Math.Sqrt(_session.Level(AudioChannel.SystemOutput)));
+        ThemLevel.Value = Math.Min(1, Math.Sqrt(_session.Level(AudioChannel.System)));
         var e = _session.Elapsed;
         // Under an hour shows mm:ss, e.g. 05:07; from an hour on shows h:mm:ss, e.g. 1:05:07.
         ElapsedText.Text = e.TotalHours >= 1 ? e.ToString(@"h\:mm\:ss") : e.ToString(@"mm\:ss");
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
         var spec = ModelSpec.Parse((string)ModelBox.SelectedItem);
         var template = NoteTemplate.Find((string?)TemplateBox.SelectedItem);
         // When idle, drop Whisper's model now.
-        if (_session is null && _transcriberEngine == TranscriptionEngine.WhisperNet)
+        if (_session is null && _transcriberEngine == TranscriptionEngine.Whisper)
             await ReleaseTranscriberAsync();
 
         _summaryCts = new CancellationTokenSource();
@@ -388,7 +388,7 @@ public partial class MainWindow : Window
     Meeting EnsureMeeting()
     {
         if (_meeting is not null) return _meeting;
-        _meeting = Meeting.Create(_settings.MeetingsRoot, TitleBox.Text is { Length: > 0 } t ? t : "Notes");
+        _meeting = Meeting.Create(_settings.MeetingsRoot, TitleBox.Text is { Length: > 0 } t ? t : "Notes", app: null);
         RefreshMeetingList();
         return _meeting;
     }
@@ -490,7 +490,7 @@ public partial class MainWindow : Window
                 last = await AudioImport.ImportAsync(file, transcriber, _settings,
                     new Progress<string>(Status));
 
-            if (_transcriberEngine == TranscriptionEngine.WhisperNet)
+            if (_transcriberEngine == TranscriptionEngine.Whisper)
                 await ReleaseTranscriberAsync();    // free the model while the user writes notes
             RefreshMeetingList();
             if (last is not null)
@@ -579,7 +579,7 @@ public partial class MainWindow : Window
             Log.Information("Server test OK: {Server}, {RoundTripMs} ms round trip", remote.Name, sw.ElapsedMilliseconds);
             // A cached server transcriber is dropped so the next use picks up the new address and
             // key; it is kept while recording.
-            if (_transcriberEngine == TranscriptionEngine.ScribeServer && !IsRecording)
+            if (_transcriberEngine == TranscriptionEngine.Server && !IsRecording)
                 await ReleaseTranscriberAsync();
             await LoadModelsAsync();
         }
