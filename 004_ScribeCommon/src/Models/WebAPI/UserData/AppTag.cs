@@ -16,7 +16,7 @@ public class AppTag
     public string? IconUrl { get; set; }
 
     [JsonPropertyName("id")]
-    public string ID { get; set; }
+    public Guid ID { get; set; }
 
     [JsonPropertyName("multi_root_domain_urls")]
     public string[]? MultiRootDomainUrls { get; set; }
