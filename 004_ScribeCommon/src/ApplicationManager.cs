@@ -158,6 +158,7 @@ public static class ApplicationManager
         ScribeAgenticCaptureWebAPIService ??= new ScribeAgenticCaptureWebAPIService();
         ScribeAuthenticationService ??= new ScribeAuthenticationService();
         ExternalCommandService ??= new ExternalCommandService();
+        AgenticCaptureUploadService ??= new AgenticCaptureUploadService();
         TranscriptionService ??= new TranscriptionService(() => new WebSocketClient(Configuration.TranscriptionUrl));
         ApplicationState.Initialize();
         DiagnosticsLoggingService.Instance.FollowClientControl();

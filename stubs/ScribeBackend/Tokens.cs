@@ -21,6 +21,7 @@ public sealed class Tokens
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var payload = new JsonObject
         {
+            ["jti"] = Guid.NewGuid().ToString("N"),
             ["sub"] = user.ID,
             ["email"] = user.Email,
             ["iat"] = now,

@@ -1,0 +1,339 @@
+using System.Text.Json;
+using Scribe.Common.Extensions;
+using Scribe.Common.Models;
+using Scribe.Common.Models.AgenticCaptureWebAPI;
+using Scribe.Common.Models.AgenticCaptureWebAPI.Actions;
+using Scribe.Common.Models.WebAPI.Scribe.Actions;
+
+namespace Scribe.Common.Services;
+
+/// <summary>
+/// Queues workflow-mapping actions and uploads them: as bundles through presign and PUT when
+/// bundling is on, on-premise (SPS) bundles when the organization asks for it, else as action
+/// payloads. Actions that could not be sent wait in the disk queue, and failed uploads back off.
+/// Refresh syncs the user's Discover Workflows preferences.
+/// </summary>
+public class AgenticCaptureUploadService : IAgenticCaptureUploadService
+{
+    private static readonly TimeSpan FlushInterval = TimeSpan.FromSeconds(30);
+
+    private readonly object syncObject = new();
+    private readonly List<AgenticCaptureAction> queue = [];
+    private readonly Timer timer;
+    private TimeSpan backoff = TimeSpan.Zero;
+    private int discardedSinceHeartbeat;
+    private bool isFlushing;
+    private DateTime nextAttempt = DateTime.MinValue;
+    private int readySinceHeartbeat;
+
+    public AgenticCaptureUploadService() : this(FlushInterval) { }
+
+    internal AgenticCaptureUploadService(TimeSpan flushInterval)
+    {
+        queue.AddRange(ReadDiskQueue());
+        PendingUploadDiskActionCount = queue.Count;
+        timer = new Timer(_ => OnTimer(), null, flushInterval, flushInterval);
+    }
+
+    public int DiscardedActions { get; private set; }
+
+    public bool IsActive => Settings.Instance.User != null && ApplicationState.BackgroundCapture.IsVisible;
+
+    public bool IsCapturingActions => IsCapturing && ApplicationState.BackgroundCapture.UserPreferences?.IsActionCaptureEnabled == true;
+
+    public bool IsCapturingProcesses => IsCapturing && ApplicationState.BackgroundCapture.UserPreferences?.IsProcessCaptureEnabled == true;
+
+    public bool IsSPSEnabled => ApplicationState.BackgroundCapture.UserPreferences?.IsSPSEnabledForAgenticCapture == true;
+
+    public DateTime LastUserPreferencesSync { get; set; }
+
+    public int PendingUploadActionCount
+    {
+        get
+        {
+            lock (syncObject)
+            {
+                return queue.Count;
+            }
+        }
+    }
+
+    public int PendingUploadDiskActionCount { get; private set; }
+
+    public bool SuppressPreferencesSync { get; set; }
+
+    public int TotalDiscardedActions { get; private set; }
+
+    public TimeSpan UserPreferenceFrequencyCheck => ApplicationState.ClientControl.AgenticCaptureUploadUserPreferencesFrequency;
+
+    internal static string DiskQueuePath => Path.Combine(SystemService.Instance.LocalApplicationDataPath, IAgenticCaptureUploadService.AgenticCaptureFolder, "disk-queue", "actions.json");
+
+    private bool IsCapturing => IsActive && !ApplicationState.BackgroundCapture.IsPausedOrDisabled;
+
+    /// <summary>
+    /// Queues the action while actions are captured; otherwise, or when the queue is full, an
+    /// action is discarded (the oldest, for a full queue). A full bundle is sent at once.
+    /// </summary>
+    public void Add(ScribeAction action)
+    {
+        var converted = IsCapturingActions ? AgenticCaptureAction.From(action) : null;
+        int count;
+
+        lock (syncObject)
+        {
+            if (converted == null)
+            {
+                Discard(1);
+                return;
+            }
+
+            converted.AppTagID = Settings.Instance.AgenticCaptureSettings.AppTags
+                .FirstOrDefault(tag => tag.DesktopPatterns.Contains(action.ApplicationBundle?.ToLowerInvariant()))?.ID.ToString();
+            queue.Add(converted);
+            readySinceHeartbeat++;
+
+            var overflow = queue.Count - ApplicationState.ClientControl.AgenticCaptureUploadMaxQueueSize;
+
+            if (overflow > 0)
+            {
+                queue.RemoveRange(0, overflow);
+                Discard(overflow);
+            }
+
+            count = queue.Count;
+        }
+
+        if (count >= Math.Max(1, ApplicationState.ClientControl.AgenticCaptureUploadMaxActionsPerBundle))
+        {
+            _ = FlushAsync();
+        }
+    }
+
+    public void Dispose() => timer.Dispose();
+
+    /// <summary>
+    /// Sends what is queued, unless a failed upload is still backing off. True when nothing is
+    /// left to send.
+    /// </summary>
+    public async Task<bool> FlushAsync()
+    {
+        List<AgenticCaptureAction> actions;
+
+        lock (syncObject)
+        {
+            if (isFlushing || DateTime.UtcNow < nextAttempt)
+            {
+                return queue.Count == 0;
+            }
+
+            // Actions older than the queue's age limit are no longer worth sending.
+            Discard(queue.RemoveAll(action => DateTime.UtcNow - action.Timestamp > ApplicationState.ClientControl.AgenticCaptureUploadMaxQueueAge));
+            actions = [.. queue];
+            isFlushing = actions.Count > 0;
+        }
+
+        if (actions.Count == 0)
+        {
+            WriteDiskQueue([]);
+
+            return true;
+        }
+
+        var sent = 0;
+
+        try
+        {
+            sent = await SendAsync(actions);
+        }
+        finally
+        {
+            lock (syncObject)
+            {
+                queue.RemoveRange(0, sent);
+                isFlushing = false;
+
+                // Each failure waits longer, from the initial delay up to the maximum.
+                backoff = sent == actions.Count
+                    ? TimeSpan.Zero
+                    : TimeSpan.FromTicks(Math.Clamp(backoff.Ticks * 2, ApplicationState.ClientControl.AgenticCaptureUploadBackoffInitialDelay.Ticks, ApplicationState.ClientControl.AgenticCaptureUploadBackoffMaxDelay.Ticks));
+                nextAttempt = DateTime.UtcNow + backoff;
+                WriteDiskQueue(queue);
+            }
+        }
+
+        return sent == actions.Count;
+    }
+
+    public (int SinceHeartbeatDiscarded, int SinceReady) GetAndResetHeartbeatCounters()
+    {
+        lock (syncObject)
+        {
+            var counters = (discardedSinceHeartbeat, readySinceHeartbeat);
+            discardedSinceHeartbeat = 0;
+            readySinceHeartbeat = 0;
+
+            return counters;
+        }
+    }
+
+    /// <summary>
+    /// Fetches the user's Discover Workflows preferences, takes their approved applications, and
+    /// lets ApplicationState resolve again.
+    /// </summary>
+    public void Refresh() => _ = RefreshAsync();
+
+    public void Reset()
+    {
+        lock (syncObject)
+        {
+            queue.Clear();
+            DiscardedActions = 0;
+            TotalDiscardedActions = 0;
+            discardedSinceHeartbeat = 0;
+            readySinceHeartbeat = 0;
+            WriteDiskQueue(queue);
+        }
+    }
+
+    internal async Task RefreshAsync()
+    {
+        if (ApplicationManager.ScribeWebAPIService is not { } service || Settings.Instance.User == null)
+        {
+            return;
+        }
+
+        var result = await service.FetchDiscoverWorkflowsPreferences();
+
+        if (!result.IsSuccessful)
+        {
+            return;
+        }
+
+        LastUserPreferencesSync = DateTime.UtcNow;
+        ApplicationState.BackgroundCapture.UserPreferences = result.Value;
+        Settings.Instance.AgenticCaptureSettings.AppTags = result.Value.AppTags?.Where(tag => tag != null).ToList() ?? [];
+        ApplicationState.Refresh();
+    }
+
+    private static List<AgenticCaptureAction> ReadDiskQueue()
+    {
+        try
+        {
+            var texts = SystemService.Instance.ReadFile(DiskQueuePath)?.Deserialize<List<string>>() ?? [];
+
+            return texts.Select(ReadAction).OfType<AgenticCaptureAction>().ToList();
+        }
+        catch (Exception exception)
+        {
+            LoggingService.Instance.Warning("Could not read the agentic capture disk queue.", exception);
+
+            return [];
+        }
+    }
+
+    /// <summary>
+    /// An action of the disk queue, read as the type its kind names.
+    /// </summary>
+    private static AgenticCaptureAction? ReadAction(string json)
+    {
+        using var document = JsonDocument.Parse(json);
+        var type = document.RootElement.GetProperty("kind").GetString() switch
+        {
+            nameof(ActionKind.MouseClickAction) => typeof(AgenticCaptureMouseAction),
+            nameof(ActionKind.KeyboardSequenceAction) => typeof(AgenticCaptureKeyboardSequenceAction),
+            nameof(ActionKind.KeyboardCombinationAction) => typeof(AgenticCaptureKeyboardCombinationAction),
+            nameof(ActionKind.ScrollAction) => typeof(AgenticCaptureScrollAction),
+            nameof(ActionKind.MouseMoveAction) => typeof(AgenticCaptureMouseMoveAction),
+            _ => null
+        };
+
+        return type == null ? null : (AgenticCaptureAction?)JsonSerializer.Deserialize(json, type, JsonExtensions.Options);
+    }
+
+    private void Discard(int count)
+    {
+        DiscardedActions += count;
+        TotalDiscardedActions += count;
+        discardedSinceHeartbeat += count;
+    }
+
+    private async void OnTimer()
+    {
+        try
+        {
+            await FlushAsync();
+
+            if (!SuppressPreferencesSync && ApplicationState.ClientControl.IsUserPreferenceFrequencyCheckEnabled && DateTime.UtcNow - LastUserPreferencesSync >= UserPreferenceFrequencyCheck)
+            {
+                await RefreshAsync();
+            }
+        }
+        catch (Exception exception)
+        {
+            LoggingService.Instance.Warning("The agentic capture upload failed.", exception);
+        }
+    }
+
+    /// <summary>
+    /// Sends the actions in order and returns how many from the start were accepted.
+    /// </summary>
+    private async Task<int> SendAsync(List<AgenticCaptureAction> actions)
+    {
+        var api = ApplicationManager.ScribeAgenticCaptureWebAPIService;
+
+        if (api == null)
+        {
+            return 0;
+        }
+
+        if (!ApplicationState.ClientControl.IsAgenticCaptureUploadBundlingEnabled)
+        {
+            if (IsSPSEnabled)
+            {
+                return (await api.PostSPSActions(actions)).TakeWhile(result => result.IsSuccessful).Count();
+            }
+
+            // One result per payload of the client-control size.
+            return Math.Min(actions.Count, (await api.PostActions(actions)).TakeWhile(result => result.IsSuccessful).Count() * Math.Max(1, ApplicationState.ClientControl.AgenticCaptureUploadMaxActionsPerPayload));
+        }
+
+        var sent = 0;
+
+        foreach (var bundle in ActionBundle.CreateAll(actions, ApplicationState.ClientControl.AgenticCaptureUploadMaxActionsPerBundle, DateTime.UtcNow))
+        {
+            var isSent = IsSPSEnabled
+                ? (await api.PostSPSBundle(bundle)).IsSuccessful
+                : await api.FetchBundleUploadUrl(bundle) is { IsSuccessful: true } presign && (await api.PutBundle(bundle, presign.Value)).IsSuccessful;
+
+            if (!isSent)
+            {
+                break;
+            }
+
+            sent += bundle.Actions.Count;
+        }
+
+        return sent;
+    }
+
+    private void WriteDiskQueue(IReadOnlyCollection<AgenticCaptureAction> actions)
+    {
+        try
+        {
+            PendingUploadDiskActionCount = actions.Count;
+
+            if (actions.Count == 0)
+            {
+                SystemService.Instance.DeleteFile(DiskQueuePath);
+
+                return;
+            }
+
+            SystemService.Instance.SaveFile(DiskQueuePath, actions.Select(action => action.Serialize(false)).ToList().Serialize(false));
+        }
+        catch (Exception exception)
+        {
+            LoggingService.Instance.Warning("Could not write the agentic capture disk queue.", exception);
+        }
+    }
+}
