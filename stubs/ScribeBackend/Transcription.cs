@@ -41,6 +41,7 @@ public sealed partial class Backend
         var pending = new List<byte>();
         var words = new JsonArray();
         long position = 0;
+        long bytesReceived = 0;
         long? voiceStart = null;
         long lastVoice = 0;
         var turnOrder = 0;
@@ -102,7 +103,8 @@ public sealed partial class Backend
                 break;
             }
 
-            session["bytes_received"] = (long)session["bytes_received"]! + message.Length;
+            bytesReceived += message.Length;
+            session["bytes_received"] = bytesReceived;
             pending.AddRange(message.ToArray());
 
             // Each 50 ms frame is voiced or silent; a silent frame closes a word, a long pause a turn.
