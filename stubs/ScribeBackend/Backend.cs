@@ -191,7 +191,11 @@ public sealed partial class Backend : IAsyncDisposable
 
             return Task.FromResult(Json(new JsonObject { ["token"] = token }));
         }));
-        app.MapPost("/api/session-logs/", Signed(async (context, user) => Store("session_logs", await BodyAsync(context), user, 201)));
+        // An organization whose stored policies forbid log uploads gets 403; logs then go by e-mail.
+        app.MapPost("/api/session-logs/", Signed(async (context, user) =>
+            State.OrganizationPolicies.GetValueOrDefault((string)user.Profile["active_organization"]!["id"]!)?["session_log_upload_allowed"]?.GetValue<bool>() == false
+                ? Json(new JsonObject { ["detail"] = "Log uploads are not allowed for this organization." }, 403)
+                : Store("session_logs", await BodyAsync(context), user, 201)));
         app.MapPost("/api/session-logs/email/", Open(async context => Store("emailed_session_logs", await BodyAsync(context), null)));
         app.MapPost("/api/screenshots/", Signed((_, _) =>
         {
