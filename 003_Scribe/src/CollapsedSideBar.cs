@@ -43,7 +43,7 @@ namespace Scribe
             foreach (GradButton btn in new GradButton[] { MyGroupBtn, MyContactBtn, PnmBtn })
             {
                 btn.IsVertical = true;
-                btn.Size = new Size(42, 110);
+                btn.Size = new Size(42, 140);
                 btn.Text = btn.Text.Trim();
             }
             this.Controls.Add(this.ExpandBtn);

@@ -15,6 +15,7 @@ namespace Scribe
     public class DocumentEditView : BufferedSurface
     {
         private PagedDocument _Document;
+        private bool _PressOnNote;
 
         public DocumentEditView()
         {
@@ -69,9 +70,22 @@ namespace Scribe
             return true;
         }
 
+        protected override bool IsInputChar(char charCode)
+        {
+            // Every character goes to the notes, none to the menu's mnemonics.
+            return true;
+        }
+
         protected override void OnMouseDown(MouseEventArgs e)
         {
             Focus();
+            // A press on a note, or one that ends editing a note, starts no new note.
+            _PressOnNote = false;
+            if (_Document != null && _Document.SelectedPage != null)
+                foreach (Layer l in _Document.SelectedPage.Layers)
+                    foreach (TextBlock tb in l.TextBlocks)
+                        if (tb.IsMargin == IsMargin && (tb.IsEditMode || tb.ClientRegion.Contains(e.Location)))
+                            _PressOnNote = true;
             base.OnMouseDown(e);
         }
 
@@ -83,12 +97,8 @@ namespace Scribe
             if (e.Button != MouseButtons.Left || _Document == null || _Document.Mode != DocumentMode.Text)
                 return;
             Page page = _Document.SelectedPage;
-            if (page == null || page.LocalLayer == null || !page.LocalLayer.Enabled)
+            if (_PressOnNote || page == null || page.LocalLayer == null || !page.LocalLayer.Enabled)
                 return;
-            foreach (Layer l in page.Layers)
-                foreach (TextBlock tb in l.TextBlocks)
-                    if (tb.IsMargin == IsMargin && tb.ClientRegion.Contains(e.Location))
-                        return;
             TextBlock block = new TextBlock(page.LocalLayer, this, true, _Document.DocPen.Font, e.Location, _Document.DocPen.Color);
             block.IsMargin = IsMargin;
             page.LocalLayer.TextBlocks.Add(block);

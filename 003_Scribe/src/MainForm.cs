@@ -1418,6 +1418,7 @@ namespace Scribe
             // 
             this.penWidthBox.Name = "penWidthBox";
             this.penWidthBox.Size = new System.Drawing.Size(35, 25);
+            this.penWidthBox.Text = "50";
             this.penWidthBox.TextBoxTextAlign = System.Windows.Forms.HorizontalAlignment.Center;
             this.penWidthBox.Leave += new System.EventHandler(this.WidthChange);
             this.penWidthBox.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.KeyPressWidthChange);
