@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Xaml.Interactivity;
 using Scribe.Avalonia.Desktop.Behaviors;
 using Scribe.Avalonia.Desktop.MarkupExtensions;
 
@@ -482,8 +481,8 @@ public partial class App : Application
             MacOSProperties.SetIsTemplateIcon(trayIcon, true);
 
             var behavior = new TrayIconBehavior();
-            behavior.Bind(TrayIconBehavior.CommandProperty, new ReflectionBinding("SystemTray.RestoreCommand"));
-            behavior.Bind(TrayIconBehavior.ExitCommandProperty, new ReflectionBinding("SystemTray.ExitCommand"));
+            behavior.Bind(TrayIconBehavior.CommandProperty, ApplicationBinding("SystemTray.RestoreCommand"));
+            behavior.Bind(TrayIconBehavior.ExitCommandProperty, ApplicationBinding("SystemTray.ExitCommand"));
             BindPauseSection(behavior);
             Interaction.GetBehaviors(trayIcon).Add(behavior);
 
@@ -523,7 +522,7 @@ public partial class App : Application
             };
 
             var behavior = new TrayIconBehavior();
-            behavior.Bind(TrayIconBehavior.CommandProperty, new ReflectionBinding("SystemTray.RestoreCommand"));
+            behavior.Bind(TrayIconBehavior.CommandProperty, ApplicationBinding("SystemTray.RestoreCommand"));
             BindPauseSection(behavior);
             Interaction.GetBehaviors(trayIcon).Add(behavior);
 
@@ -543,8 +542,8 @@ public partial class App : Application
     private static TrayIcon CreateTrayIcon()
     {
         var trayIcon = new TrayIcon();
-        trayIcon.Bind(TrayIcon.IconProperty, new ReflectionBinding("SystemTray.ApplicationIcon"));
-        trayIcon.Bind(TrayIcon.IsVisibleProperty, new ReflectionBinding("SystemTray.IsTrayVisible"));
+        trayIcon.Bind(TrayIcon.IconProperty, ApplicationBinding("SystemTray.ApplicationIcon"));
+        trayIcon.Bind(TrayIcon.IsVisibleProperty, ApplicationBinding("SystemTray.IsTrayVisible"));
         return trayIcon;
     }
 
@@ -555,15 +554,15 @@ public partial class App : Application
     private static void BindPauseSection(TrayIconBehavior behavior)
     {
         behavior.Bind(TrayIconBehavior.IsPauseSectionVisibleProperty,
-            new ReflectionBinding("SystemTray.IsTrayPauseSectionVisible"));
+            ApplicationBinding("SystemTray.IsTrayPauseSectionVisible"));
         behavior.Bind(TrayIconBehavior.IsPauseVisibleProperty,
-            new ReflectionBinding("SystemTray.IsTrayPauseVisible"));
+            ApplicationBinding("SystemTray.IsTrayPauseVisible"));
         behavior.Bind(TrayIconBehavior.IsResumeVisibleProperty,
-            new ReflectionBinding("SystemTray.IsTrayResumeVisible"));
+            ApplicationBinding("SystemTray.IsTrayResumeVisible"));
         behavior.Bind(TrayIconBehavior.PauseCommandProperty,
-            new ReflectionBinding("SystemTray.PauseAgenticCaptureCommand"));
+            ApplicationBinding("SystemTray.PauseAgenticCaptureCommand"));
         behavior.Bind(TrayIconBehavior.ResumeCommandProperty,
-            new ReflectionBinding("SystemTray.ResumeAgenticCaptureCommand"));
+            ApplicationBinding("SystemTray.ResumeAgenticCaptureCommand"));
     }
 
     /// <summary>
@@ -573,15 +572,21 @@ public partial class App : Application
     private static NativeMenuItem CreateMenuItem(string commandPath, string header, string? isVisiblePath = null)
     {
         var item = new NativeMenuItem();
-        item.Bind(NativeMenuItem.CommandProperty, new ReflectionBinding(commandPath));
+        item.Bind(NativeMenuItem.CommandProperty, ApplicationBinding(commandPath));
         SetTranslated(item, NativeMenuItem.HeaderProperty, header);
         if (isVisiblePath != null)
         {
-            item.Bind(NativeMenuItem.IsVisibleProperty, new ReflectionBinding(isVisiblePath));
+            item.Bind(NativeMenuItem.IsVisibleProperty, ApplicationBinding(isVisiblePath));
         }
 
         return item;
     }
+
+    /// <summary>
+    /// The tray icon, its menu and its behavior have no data context of their own: they bind to
+    /// the application's.
+    /// </summary>
+    private static ReflectionBinding ApplicationBinding(string path) => new("DataContext." + path) { Source = Current };
 
     private static void SetTranslated(AvaloniaObject target, AvaloniaProperty property, string text)
     {

@@ -8,7 +8,7 @@ namespace Scribe.Avalonia.Desktop.Extensions;
 
 public static class BitmapExtensions
 {
-    public static Bitmap? ConvertFromBytes(byte[] buffer)
+    public static Bitmap? ConvertFromBytes(this byte[] buffer)
     {
         if (buffer == null)
         {
@@ -19,7 +19,7 @@ public static class BitmapExtensions
         return new Bitmap(stream);
     }
 
-    public static Bitmap? LoadFromEmbeddedResource(string filename)
+    public static Bitmap? LoadFromEmbeddedResource(this string filename)
     {
         try
         {

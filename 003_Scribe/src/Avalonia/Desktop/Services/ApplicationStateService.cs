@@ -59,9 +59,9 @@ namespace Scribe.Avalonia.Desktop.Services
 
             switch (mode)
             {
-                case VisibilityMode.Show:
+                case VisibilityMode.Normal:
                     {
-                        SystemService.Instance.SetActivationPolicy(VisibilityMode.Show);
+                        SystemService.Instance.SetActivationPolicy(VisibilityMode.Normal);
 
                         if (ApplicationState.IsShownInTaskbar)
                         {
@@ -76,9 +76,9 @@ namespace Scribe.Avalonia.Desktop.Services
 
                         break;
                     }
-                case VisibilityMode.Hide:
+                case VisibilityMode.Minimal:
                     {
-                        SystemService.Instance.SetActivationPolicy(VisibilityMode.Hide);
+                        SystemService.Instance.SetActivationPolicy(VisibilityMode.Minimal);
 
                         if (ShouldPromptSignIn(mode))
                         {
@@ -93,12 +93,12 @@ namespace Scribe.Avalonia.Desktop.Services
 
                         break;
                     }
-                case VisibilityMode.Disable:
+                case VisibilityMode.Headless:
                     {
                         shellViewModel?.HideWindow();
                         SetTrayVisible(false);
 
-                        SystemService.Instance.SetActivationPolicy(VisibilityMode.Disable);
+                        SystemService.Instance.SetActivationPolicy(VisibilityMode.Headless);
 
                         break;
                     }
@@ -178,7 +178,7 @@ namespace Scribe.Avalonia.Desktop.Services
             ApplicationManager.FlagManagerService?.Refresh();
 
             var isRecording = ApplicationManager.ManualScribeCaptureService?.State ==
-                              ScribeCaptureState.Capturing;
+                              ScribeCaptureState.Recording;
 
             if (isRecording)
             {
@@ -230,7 +230,9 @@ namespace Scribe.Avalonia.Desktop.Services
 
                             if (await viewModel.Show(false, true))
                             {
+#if RECORDING_CONTROLS
                                 ShellViewModel?.RecordingControls?.StartCapturing(default, default, scribe);
+#endif
                             }
                         });
                     }
@@ -336,17 +338,17 @@ namespace Scribe.Avalonia.Desktop.Services
         internal static bool ShouldPromptSignIn(VisibilityMode mode, bool hasUser,
             bool isSilentAuthenticationConfigured)
         {
-            return mode == VisibilityMode.Hide && !hasUser && !isSilentAuthenticationConfigured;
+            return mode == VisibilityMode.Minimal && !hasUser && !isSilentAuthenticationConfigured;
         }
 
         internal static bool ShouldShowMainWindow(VisibilityMode mode)
         {
-            return mode == VisibilityMode.Show;
+            return mode == VisibilityMode.Normal;
         }
 
         internal static bool ShouldShowWindowOnUserLaunch(VisibilityMode mode, bool canRecord, bool isWindows)
         {
-            var isTrayOnlyOnWindows = isWindows && mode == VisibilityMode.Hide;
+            var isTrayOnlyOnWindows = isWindows && mode == VisibilityMode.Minimal;
 
             return isTrayOnlyOnWindows && canRecord;
         }
@@ -435,11 +437,13 @@ namespace Scribe.Avalonia.Desktop.Services
 
                 if (await continueCaptureViewModel.Show(false, false))
                 {
+#if RECORDING_CONTROLS
                     ShellViewModel?.RecordingControls?.StartCapturing(
                         scribeID,
                         recordBeforeActionID != Guid.Empty ? recordBeforeActionID : default,
                         null
                     );
+#endif
                 }
 
                 continueCaptureViewModel = null;

@@ -36,7 +36,7 @@ public class HomeViewModel : ParentViewModel, IDisposable
     public UserActionsViewModel UserActions { get; }
     public WarningsViewModel Warnings { get; }
 
-    private ToastViewModel EmailVerificationRequiredToast = new ToastViewModel(UserInterfaceType.Settings, true)
+    private ToastViewModel EmailVerificationRequiredToast = new ToastViewModel(UserInterfaceType.Info, true)
     {
         IsDismissable = true,
         Title = TranslationService.Instance.GetTranslatedValue(
@@ -89,7 +89,7 @@ public class HomeViewModel : ParentViewModel, IDisposable
 
     private ToastViewModel GenerateNewVersionToast(ApplicationUpdateManifest manifest)
     {
-        var toast = new ToastViewModel(UserInterfaceType.Settings, true)
+        var toast = new ToastViewModel(UserInterfaceType.Info, true)
         {
             IsDismissable = true,
             Title = TranslationService.Instance.GetTranslatedValue("Update available"),

@@ -1,4 +1,3 @@
-using Scribe.Common.Interfaces;
 using Scribe.Common.Models.WebAPI.UserData;
 using System.Collections.ObjectModel;
 using System.Reactive;

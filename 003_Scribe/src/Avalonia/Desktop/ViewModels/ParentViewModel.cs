@@ -1,9 +1,5 @@
 using ReactiveUI;
-using Scribe.Avalonia.Desktop.Settings;
-using Scribe.Common.Data;
 using Scribe.Common.Models;
-using Scribe.Common.Models.Api;
-using Scribe.Common.Models.Configuration;
 using Scribe.Common.Services;
 using Scribe.Common.Events;
 using Scribe.Common.Extensions;

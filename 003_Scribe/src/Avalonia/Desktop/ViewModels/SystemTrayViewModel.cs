@@ -40,10 +40,10 @@ public class SystemTrayViewModel : ViewModelBase
     private bool isTrayPauseVisible;
     private bool isTrayResumeVisible;
     /// <summary>
-    /// Starts hidden only when the app begins in Trayed visibility mode. Every other mode starts
+    /// Starts hidden only when the app begins in Headless visibility mode. Every other mode starts
     /// with the tray visible.
     /// </summary>
-    private bool isTrayVisible = !(ApplicationState.VisibilityMode == Common.Models.VisibilityMode.Trayed);
+    private bool isTrayVisible = !(ApplicationState.VisibilityMode == Common.Models.VisibilityMode.Headless);
     private bool isUnmutedCapture;
     private ScribeCaptureState PreviousStatus;
     private WindowIcon recordingIcon;
@@ -255,19 +255,25 @@ public class SystemTrayViewModel : ViewModelBase
         {
             EventAggregator.Instance.Publish(new TelemetryLogInteractionEvent(
                 "clicked_tray_menu_stop_recording_button"));
+#if RECORDING_CONTROLS
             this.ShellViewModel?.RecordingControls?.MiniCaptureControls?.StopCapturing();
+#endif
         });
         this.DiscardCaptureCommand = ReactiveCommand.Create(() =>
         {
             EventAggregator.Instance.Publish(new TelemetryLogInteractionEvent(
                 "clicked_tray_menu_delete_recording_button"));
+#if RECORDING_CONTROLS
             this.ShellViewModel?.RecordingControls?.MiniCaptureControls?.DiscardCapture();
+#endif
         });
         this.HideLivePreviewCommand = ReactiveCommand.Create(() =>
         {
             EventAggregator.Instance.Publish(new TelemetryLogInteractionEvent(
                 "clicked_tray_menu_hide_live_preview_button"));
+#if RECORDING_CONTROLS
             this.ShellViewModel?.RecordingControls?.MiniCaptureControls?.HideLivePreview();
+#endif
         });
         this.MuteCaptureCommand = ReactiveCommand.Create(() =>
         {
@@ -291,7 +297,9 @@ public class SystemTrayViewModel : ViewModelBase
         {
             EventAggregator.Instance.Publish(new TelemetryLogInteractionEvent(
                 "clicked_tray_menu_show_live_preview_button"));
+#if RECORDING_CONTROLS
             this.ShellViewModel?.RecordingControls?.MiniCaptureControls?.ShowLivePreview(false);
+#endif
         });
         this.UnmuteCaptureCommand = ReactiveCommand.Create(() =>
         {
@@ -352,7 +360,7 @@ public class SystemTrayViewModel : ViewModelBase
         {
             this.ApplicationIcon = this.Status switch
             {
-                ScribeCaptureState.Started => this.RecordingSwitch
+                ScribeCaptureState.Recording => this.RecordingSwitch
                     ? this.RecordingIcon
                     : this.RecordingFlashIcon,
                 ScribeCaptureState.Paused => this.RecordingPausedIcon,
@@ -367,21 +375,21 @@ public class SystemTrayViewModel : ViewModelBase
 
     private void OnApplicationTimerTick(object sender, EventArgs e)
     {
-        // A missing capture service counts as Ready, which gives the idle icon and hides every
+        // A missing capture service counts as Idle, which gives the idle icon and hides every
         // capture menu item.
-        ScribeCaptureState status = (ApplicationManager.ManualScribeCaptureService as IScribeCaptureService)?.State ?? ScribeCaptureState.Ready;
+        ScribeCaptureState status = (ApplicationManager.ManualScribeCaptureService as IScribeCaptureService)?.State ?? ScribeCaptureState.Idle;
         
-        // Started always re-enters this block, even when unchanged, so the icon toggles each tick.
+        // Recording always re-enters this block, even when unchanged, so the icon toggles each tick.
         // Other states only re-enter when the state actually changes.
-        if (status != this.Status || status == ScribeCaptureState.Started)
+        if (status != this.Status || status == ScribeCaptureState.Recording)
         {
             this.PreviousStatus = this.Status;
             this.Status = status;
 
-            // Show a one-time hint when capture first transitions to Started.
+            // Show a one-time hint when capture first transitions to Recording.
             // This surfaces the tray-based controls that are otherwise hidden when the window is open.
-            if (this.Status == ScribeCaptureState.Started &&
-                this.PreviousStatus != ScribeCaptureState.Started &&
+            if (this.Status == ScribeCaptureState.Recording &&
+                this.PreviousStatus != ScribeCaptureState.Recording &&
                 !this.HasShownTrayHint)
             {
                 // This flag is per instance and never reset. The hint shows at most once for each
@@ -393,9 +401,9 @@ public class SystemTrayViewModel : ViewModelBase
             }
 
             // Flash icon between Recording.png and Recording-Flash.png
-            if (this.Status == ScribeCaptureState.Started)
+            if (this.Status == ScribeCaptureState.Recording)
             {
-                // Toggling before assigning means the first Started tick shows RecordingIcon when
+                // Toggling before assigning means the first Recording tick shows RecordingIcon when
                 // RecordingSwitch began as false.
                 this.RecordingSwitch = !this.RecordingSwitch;
 
@@ -420,21 +428,29 @@ public class SystemTrayViewModel : ViewModelBase
 
         // A paused capture still counts as active, so stop, discard and preview items stay
         // available while paused.
-        bool isActive = this.Status == ScribeCaptureState.Started ||
+        bool isActive = this.Status == ScribeCaptureState.Recording ||
                         this.Status == ScribeCaptureState.Paused;
 
         // Mute and unmute are only offered when audio is being transcribed. When neither applies,
         // both flags stay false.
+#if RECORDING_CONTROLS
         bool isTranscribingAudio = this.ShellViewModel?.RecordingControls?.MiniCaptureControls?.IsTranscribingAudio == true;
+#else
+        bool isTranscribingAudio = false;
+#endif
 
         bool isMuted = ApplicationManager.AudioCaptureService?.IsMuted == true;
 
+#if RECORDING_CONTROLS
         bool isShowingLivePreview = this.ShellViewModel?.RecordingControls?.MiniCaptureControls?.IsShowingLivePreview == true;
+#else
+        bool isShowingLivePreview = false;
+#endif
 
         this.IsActiveCapture = isActive;
         this.IsActiveCaptureNotShowingLivePreview = isActive && !isShowingLivePreview;
         this.IsActiveCaptureShowingLivePreview = isActive && isShowingLivePreview;
-        this.IsCapturingNotPaused = this.Status == ScribeCaptureState.Started;
+        this.IsCapturingNotPaused = this.Status == ScribeCaptureState.Recording;
         // IsMutedCapture and IsUnmutedCapture are exclusive. At most one of them is true at a
         // time.
         this.IsMutedCapture = isActive && isTranscribingAudio && isMuted;

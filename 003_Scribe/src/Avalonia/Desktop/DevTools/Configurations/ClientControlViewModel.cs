@@ -5,7 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using ReactiveUI;
 using Scribe.Common;
-using Scribe.Common.ApplicationState;
+using static Scribe.Common.ApplicationState;
 using Scribe.Common.Models.ClientConfig;
 using Scribe.Common.Services;
 

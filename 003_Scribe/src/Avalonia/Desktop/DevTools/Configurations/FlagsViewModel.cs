@@ -3,7 +3,6 @@ using ReactiveUI;
 using Scribe.Common;
 using Scribe.Common.Events;
 using Scribe.Common.Providers;
-using Scribe.Common.Reactive;
 using Scribe.Common.Services;
 using System.Collections.ObjectModel;
 using System.Reactive;

@@ -9,7 +9,6 @@ using Scribe.Common.Extensions;
 using Scribe.Common.Models;
 using Scribe.Common.Models.WebAPI.Responses;
 using Scribe.Common.Models.WebAPI.UserData;
-using Scribe.Common.Reactive;
 using Scribe.Common.Services;
 using Scribe.Common.Utilities;
 using System.Collections.ObjectModel;

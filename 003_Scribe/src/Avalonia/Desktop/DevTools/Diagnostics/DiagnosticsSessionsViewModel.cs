@@ -30,7 +30,7 @@ public class DiagnosticsSessionsViewModel : ReactiveObject
 
     public DiagnosticsSessionsViewModel()
     {
-        ClearComparisonCommand = ReactiveCommand.Create(() => SelectedSessionB = null);
+        ClearComparisonCommand = ReactiveCommand.Create(() => { SelectedSessionB = null; });
         RefreshCommand = ReactiveCommand.CreateFromTask(RefreshAsync);
     }
 

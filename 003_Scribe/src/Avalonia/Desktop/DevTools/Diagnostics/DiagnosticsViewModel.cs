@@ -12,6 +12,7 @@ using Scribe.Common.Extensions;
 using Scribe.Common.Models;
 using Scribe.Common.Services;
 using Scribe.Common.Utilities;
+using Point = Avalonia.Point;
 
 namespace Scribe.Avalonia.Desktop.DevTools.Diagnostics;
 
@@ -87,7 +88,7 @@ public class DiagnosticsViewModel : ReactiveObject, IDisposable
                 if (DiagnosticsLogCapture)
                     options |= DiagnosticsLoggingOptions.Capture;
                 if (DiagnosticsLogSystem)
-                    options |= DiagnosticsLoggingOptions.SystemUsage;
+                    options |= DiagnosticsLoggingOptions.System;
 
                 DiagnosticsLoggingService.Instance.Start(options, SelectedDiagnosticsCadenceSeconds);
             }

@@ -16,7 +16,7 @@ public class ExternalCommandHistoryViewModel : ReactiveObject, IDisposable
     private const int MaxCommands = 200;
     
     public ObservableCollection<ExternalCommandHistoryItem> Commands { get; } = new();
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ClearCommandsCommand { get; }
+    public ReactiveCommand<Unit, Unit> ClearCommandsCommand { get; }
 
     public ExternalCommandHistoryViewModel()
     {

@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Scribe.Avalonia.Desktop.DevTools.Views
 {
-    public class ExternalCommandSenderView : UserControl
+    public partial class ExternalCommandSenderView : UserControl
     {
         public ExternalCommandSenderView()
         {

@@ -6,7 +6,7 @@ namespace Scribe.Avalonia.Desktop.DevTools.Views;
 /// <summary>
 /// Code-behind only loads the markup; columns, filters and rows are bound there.
 /// </summary>
-public class ExternalCommandsView : UserControl
+public partial class ExternalCommandsView : UserControl
 {
   /// <summary>
   /// Load must run in the constructor, before any binding applies.

@@ -40,7 +40,7 @@ public class AboutViewModel : ModalViewModel<AboutView>
         // Reset before the awaits so taps made while a prompt is open start a fresh count.
         numberOfClicks = 0;
 
-        var enableAdvancedLogs = Settings.Instance.LogLevel == LogLevel.Advanced;
+        var enableAdvancedLogs = Settings.Instance.LogLevel == LogLevel.Information;
         if (enableAdvancedLogs)
         {
             enableAdvancedLogs = await YesNoCancelViewModel.YesNo(Parent, TranslationService.Instance.GetTranslatedValue("Enable Advanced Logs"), TranslationService.Instance.GetTranslatedValue("Would you like to enable advanced logs?")).Show(showScribeHeader: false, showNotificationHeader: false);
@@ -54,7 +54,7 @@ public class AboutViewModel : ModalViewModel<AboutView>
             return;
         }
 
-        var disableAdvancedLogs = Settings.Instance.LogLevel != LogLevel.Advanced;
+        var disableAdvancedLogs = Settings.Instance.LogLevel != LogLevel.Information;
         if (disableAdvancedLogs)
         {
             disableAdvancedLogs = await YesNoCancelViewModel.YesNo(Parent, TranslationService.Instance.GetTranslatedValue("Disable Advanced Logs"), TranslationService.Instance.GetTranslatedValue("Would you like to disable advanced logs?")).Show(showScribeHeader: false, showNotificationHeader: false);
@@ -62,7 +62,7 @@ public class AboutViewModel : ModalViewModel<AboutView>
 
         if (disableAdvancedLogs)
         {
-            Settings.Instance.LogLevel = LogLevel.Advanced;
+            Settings.Instance.LogLevel = LogLevel.Information;
             Settings.Instance.Save();
         }
     }

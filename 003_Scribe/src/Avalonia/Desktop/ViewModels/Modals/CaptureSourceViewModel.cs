@@ -2,6 +2,7 @@ using System;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using ReactiveUI;
+using Scribe.Common;
 using Scribe.Common.Services;
 
 namespace Scribe.Avalonia.Desktop.ViewModels.Modals;

@@ -2,7 +2,6 @@
 
 using Avalonia.Controls;
 using ReactiveUI;
-using Scribe.Avalonia.Desktop.Services.AppInitialization;
 using Scribe.Avalonia.Desktop.Windows;
 using Scribe.Common;
 using Scribe.Common.Models;

@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Scribe.Avalonia.Desktop.Views.Modals;
 
-public class PauseAgenticCaptureView : UserControl
+public partial class PauseAgenticCaptureView : UserControl
 {
 	public PauseAgenticCaptureView()
 	{

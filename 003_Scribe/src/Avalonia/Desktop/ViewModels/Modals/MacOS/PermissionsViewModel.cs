@@ -11,7 +11,7 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Modals.MacOS
         private static readonly object SyncObject = new object();
         private static PermissionsViewModel Instance;
 
-        public override Rectangle? DesiredSize { get { return new Rectangle(0, 0, 324, 416); } }
+        public override Rectangle DesiredSize { get { return new Rectangle(0, 0, 324, 416); } }
 
         public Action OpenAccessibilityPermissionsCallback { get; set; }
         public ICommand OpenAccessibilityPermissionsCommand { get; }

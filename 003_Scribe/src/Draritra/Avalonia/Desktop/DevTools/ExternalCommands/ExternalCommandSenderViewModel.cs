@@ -4,16 +4,16 @@ using System.Globalization;
 using System.Linq;
 using System.Reactive;
 using System.Text.Json;
-using Draritra.Common;
-using Draritra.Common.Events;
-using Draritra.Common.Models;
-using Draritra.Common.Models.ExternalCommands;
-using Draritra.Common.Models.WebAPI;
-using Draritra.Common.Services;
-using Draritra.Common.Utilities;
+using Scribe.Common;
+using Scribe.Common.Events;
+using Scribe.Common.Models;
+using Scribe.Common.Models.ExternalCommands;
+using Scribe.Common.Models.WebAPI;
+using Scribe.Common.Services;
+using Scribe.Common.Utilities;
 using ReactiveUI;
 
-namespace Draritra.Avalonia.Desktop.DevTools.ExternalCommands;
+namespace Scribe.Avalonia.Desktop.DevTools.ExternalCommands;
 
 /// <summary>
 /// Builds either a deep link or a flag-style JSON payload for the selected command and delivers it
@@ -24,7 +24,7 @@ public class ExternalCommandSenderViewModel : ReactiveObject
   private const string LinkHost = "deeplink.example";
   private static readonly Dictionary<string, string> Descriptions = new()
   {
-    ["continue-recording"] = "Sent by the web app to continue recording a draritra. Brings the app forward and offers to continue it, recording new steps before the step recordBeforeActionId names, when given. Both are GUIDs. Shows nothing without a valid draritraId, while recording, or when the visibility mode hides launch UI.",
+    ["continue-recording"] = "Sent by the web app to continue recording a Scribe. Brings the app forward and offers to continue it, recording new steps before the step recordBeforeActionId names, when given. Both are GUIDs. Shows nothing without a valid scribeId, while recording, or when the visibility mode hides launch UI.",
     ["refresh-entitlements"] = "Sent by the web app after onboarding or a plan change. Refreshes the token and account data, then sends the heartbeat so the backend sees the new plan. Signed out, it waits and runs once someone signs in.",
     ["start"] = "Sent by the browser after sign-in, and run for any link path the app does not recognise. Refreshes the token and account data. A real link carries the refresh token (t) that signs the app in; this one does not, so it only refreshes an existing session.",
     ["terminate"] = "Sent as a bare launch argument rather than a link, by another process that needs the app closed. Shuts the app down, Dev Tools included."
@@ -38,7 +38,7 @@ public class ExternalCommandSenderViewModel : ReactiveObject
   private bool isFlagCommand;
   private string parameters;
   private string recordBeforeActionId;
-  private string draritraId;
+  private string scribeId;
   private string selectedCommand = "start";
   private string sendResult;
   private static readonly JsonSerializerOptions FlagValueOptions = new() { WriteIndented = true };
@@ -85,7 +85,7 @@ public class ExternalCommandSenderViewModel : ReactiveObject
   /// a moment later.
   /// </summary>
   public string Message => !IsFlagCommand
-          ? BuildMessage(SelectedCommand, DraritraId, RecordBeforeActionId, Settings.Instance.SingleTenantUrls)
+          ? BuildMessage(SelectedCommand, ScribeId, RecordBeforeActionId, Settings.Instance.SingleTenantUrls)
           : BuildFlagValue(SelectedCommand, CommandId, GetExpiresAt(DateTime.UtcNow), GetParameters());
   public string Parameters
   {
@@ -105,12 +105,12 @@ public class ExternalCommandSenderViewModel : ReactiveObject
       this.RaisePropertyChanged(nameof(Message));
     }
   }
-  public string DraritraId
+  public string ScribeId
   {
-    get => draritraId;
+    get => scribeId;
     set
     {
-      this.RaiseAndSetIfChanged(ref draritraId, value);
+      this.RaiseAndSetIfChanged(ref scribeId, value);
       this.RaisePropertyChanged(nameof(Message));
     }
   }
@@ -142,7 +142,7 @@ public class ExternalCommandSenderViewModel : ReactiveObject
 
   /// <summary>
   /// Blank parameter values are dropped and later duplicates overwrite earlier ones, so a
-  /// Parameters line "draritraId=x" replaces the field value. A blank id becomes JSON null, and a
+  /// Parameters line "scribeId=x" replaces the field value. A blank id becomes JSON null, and a
   /// null expiry is written as null rather than left out.
   /// </summary>
   internal static string BuildFlagValue(
@@ -170,7 +170,7 @@ public class ExternalCommandSenderViewModel : ReactiveObject
 
   internal static string BuildMessage(
     string command,
-    string draritraId,
+    string scribeId,
     string recordBeforeActionId,
     SingleTenantUrls singleTenantUrls
   )
@@ -181,7 +181,7 @@ public class ExternalCommandSenderViewModel : ReactiveObject
     List<(string param, string value)> parameters = [];
     if (command == "continue-recording")
     {
-      parameters.Add(("draritraId", draritraId));
+      parameters.Add(("scribeId", scribeId));
       parameters.Add(("recordBeforeActionId", recordBeforeActionId));
     }
 
@@ -226,7 +226,7 @@ public class ExternalCommandSenderViewModel : ReactiveObject
     IEnumerable<(string param, string value)> commandParameters = !IsContinueRecording
       ? []
       : [
-        ("draritraId", DraritraId),
+        ("scribeId", ScribeId),
         ("recordBeforeActionId", RecordBeforeActionId)
       ];
 

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Threading;
-using Draritra.Common;
-using Draritra.Common.Events;
-using Draritra.Common.Models.ExternalCommands;
-using Draritra.Common.Services;
+using Scribe.Common;
+using Scribe.Common.Events;
+using Scribe.Common.Models.ExternalCommands;
+using Scribe.Common.Services;
 using ReactiveUI;
 
-namespace Draritra.Avalonia.Desktop.DevTools.ExternalCommands;
+namespace Scribe.Avalonia.Desktop.DevTools.ExternalCommands;
 
 /// <summary>
 /// Lists pending and past external commands and keeps the list current through event-aggregator

@@ -1,0 +1,83 @@
+using System.Collections;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using Avalonia.Media;
+using ReactiveUI;
+using Scribe.Avalonia.Desktop.Extensions;
+using Scribe.Common.Models;
+
+namespace Scribe.Avalonia.Desktop.ViewModels;
+
+/// <summary>
+/// Base of the view models: change notification, one validation error per property for the views,
+/// and the toasts shown by the window whose view model this is.
+/// </summary>
+public class ViewModelBase : ReactiveObject, INotifyDataErrorInfo
+{
+    private readonly Dictionary<string, string> errors = [];
+
+    public event EventHandler<DataErrorsChangedEventArgs>? ErrorsChanged;
+
+    public bool HasErrors => errors.Count > 0;
+
+    /// <summary>
+    /// True when the window of this view model shows its toasts.
+    /// </summary>
+    public virtual bool IsToastable => false;
+
+    public ObservableCollection<ToastViewModel> Toasts { get; } = [];
+
+    public IEnumerable GetErrors(string? propertyName) =>
+        propertyName != null && errors.TryGetValue(propertyName, out var error) ? new[] { error } : Array.Empty<string>();
+
+    /// <summary>
+    /// Shows the toast here; its dismiss command removes it again. Brushes and icon the toast
+    /// leaves unset follow its user interface type.
+    /// </summary>
+    public void AddToast(ToastViewModel toast)
+    {
+        if (Toasts.Contains(toast))
+        {
+            return;
+        }
+
+        var kind = toast.UserInterfaceType == UserInterfaceType.Default ? null : toast.UserInterfaceType.ToString();
+
+        toast.Container = this;
+        toast.BackgroundBrush ??= FindBrush($"BackgroundSurface{kind ?? "Neutral"}Brush");
+        toast.BorderBrush ??= FindBrush(kind == null ? "BorderDefaultBrush" : $"Border{kind}Brush");
+        toast.TitleBrush ??= FindBrush(kind == null ? "TextDefaultBrush" : $"Text{kind}StrongBrush");
+        toast.ForegroundBrush ??= FindBrush("TextDefaultBrush");
+        toast.IconBrush ??= toast.TitleBrush;
+        toast.IconData ??= StreamGeometryExtensions.GetIcon(toast.UserInterfaceType == UserInterfaceType.Success ? "CheckMarkIcon" : "ExclamationMarkIcon");
+        Toasts.Add(toast);
+    }
+
+    public void RemoveToast(ToastViewModel toast) => Toasts.Remove(toast);
+
+    /// <summary>
+    /// Replaces the property's error.
+    /// </summary>
+    protected void AddError(string propertyName, string error)
+    {
+        errors[propertyName] = error;
+        OnErrorsChanged(propertyName);
+    }
+
+    protected void RemoveError(string propertyName)
+    {
+        if (errors.Remove(propertyName))
+        {
+            OnErrorsChanged(propertyName);
+        }
+    }
+
+    private static IBrush? FindBrush(string key) =>
+        global::Avalonia.Application.Current == null ? null : ResourceExtensions.FindResource<IBrush>(key);
+
+    private void OnErrorsChanged(string propertyName)
+    {
+        ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(propertyName));
+        this.RaisePropertyChanged(nameof(HasErrors));
+    }
+}
