@@ -257,7 +257,7 @@ public class EntraAuthenticationProvider : AuthenticationProvider
     {
         return PublicClientApplicationBuilder
             .Create(DesktopClientId)
-            .WithAuthority(ResolveAuthority(tenantId), isAuthorityKnownToBeCorrect: true)
+            .WithAuthority(ResolveAuthority(tenantId), validateAuthority: false)
             .WithBroker(new BrokerOptions(BrokerOptions.OperatingSystems.Windows) { ListOperatingSystemAccounts = true })
             .Build();
     }

@@ -330,7 +330,7 @@ namespace Scribe.Common.Windows.Utilities
         {
             // DwmGetWindowAttribute can be refused for a window that has no frame attribute. For those,
             // the rectangle itself is the answer.
-            if (DwmGetWindowAttribute(window, DWMWA_EXTENDED_FRAME_BOUNDS, out var rectangle, Marshal.SizeOf<RECT>()) != 0)
+            if (DwmGetWindowAttribute(window, DWMWA_EXTENDED_FRAME_BOUNDS, out RECT rectangle, Marshal.SizeOf<RECT>()) != 0)
             {
                 // A nonzero result is a failed HRESULT, and the rectangle isn't filled in.
                 return GetOuterBounds(window);
@@ -617,7 +617,7 @@ namespace Scribe.Common.Windows.Utilities
         /// <summary>
         /// Whether DWM has cloaked the window, so it isn't shown even though it counts as visible.
         /// </summary>
-        private static bool IsCloaked(nint window) => DwmGetWindowAttribute(window, DWMWA_CLOAKED, out var cloaked, sizeof(int)) == 0 && cloaked != 0;
+        private static bool IsCloaked(nint window) => DwmGetWindowAttribute(window, DWMWA_CLOAKED, out int cloaked, sizeof(int)) == 0 && cloaked != 0;
 
         /// <summary>
         /// The bitmap scaled from the given ratio to the window's bounds, disposing it.

@@ -52,6 +52,31 @@ internal sealed class DxgiCaptureDevice : IDisposable
 	private readonly ID3D11VertexShader vertexShader;
 
 	/// <summary>
+	/// Creates the device on the adapter that owns the outputs to capture, with the shader's three
+	/// entry points, its 16-byte constant buffer and a linear sampler.
+	/// </summary>
+	public DxgiCaptureDevice(IDXGIAdapter adapter)
+	{
+		// A device on a given adapter takes the unknown driver type; BGRA support lets GDI-compatible
+		// formats be bound.
+		D3D11.D3D11CreateDevice(adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport, null, out device, out context).CheckError();
+
+		try
+		{
+			vertexShader = device.CreateVertexShader(Compile("VS", "vs_5_0").Span);
+			pixelShader = device.CreatePixelShader(Compile("PS", "ps_5_0").Span);
+			hdrPixelShader = device.CreatePixelShader(Compile("PSHdr", "ps_5_0").Span);
+			constants = device.CreateBuffer(16, BindFlags.ConstantBuffer);
+			sampler = device.CreateSamplerState(SamplerDescription.LinearClamp);
+		}
+		catch
+		{
+			Dispose();
+			throw;
+		}
+	}
+
+	/// <summary>
 	/// A removed device fails every later call, so it shows when the device must be recreated.
 	/// </summary>
 	public bool IsLost => device.DeviceRemovedReason.Failure;
@@ -107,8 +132,8 @@ internal sealed class DxgiCaptureDevice : IDisposable
 		hdrPixelShader?.Dispose();
 		pixelShader?.Dispose();
 		vertexShader?.Dispose();
-		context.Dispose();
-		device.Dispose();
+		context?.Dispose();
+		device?.Dispose();
 	}
 
 	/// <summary>
@@ -141,7 +166,7 @@ internal sealed class DxgiCaptureDevice : IDisposable
 		{
 			Result acquisition = duplication.AcquireNextFrame(100, out OutduplFrameInfo frameInfo, out IDXGIResource frame);
 
-			if (acquisition.Code == ResultCode.WaitTimeout.Code)
+			if (acquisition.Code == Vortice.DXGI.ResultCode.WaitTimeout.Code)
 				continue;
 
 			// Any failure other than a timeout throws here, before a frame is held, so
@@ -210,6 +235,20 @@ internal sealed class DxgiCaptureDevice : IDisposable
 		context.PSSetShaderResource(0, null!);
 	}
 
+	private static ReadOnlyMemory<byte> Compile(string entryPoint, string profile) =>
+		Vortice.D3DCompiler.Compiler.Compile(ScalerShader, entryPoint, nameof(ScalerShader), profile);
+
+	/// <summary>
+	/// Duplicates an HDR output in its own 16-bit float format, so nothing brighter than SDR white
+	/// is clipped before the shader tone maps it.
+	/// </summary>
+	private IDXGIOutputDuplication DuplicateInFloat(IDXGIOutput output)
+	{
+		using IDXGIOutput5 output5 = output.QueryInterface<IDXGIOutput5>();
+
+		return output5.DuplicateOutput1(device, [Format.R16G16B16A16_Float]);
+	}
+
 	private IDXGIOutputDuplication Duplicate(IDXGIOutput output)
 	{
 		using IDXGIOutput1 output1 = output.QueryInterface<IDXGIOutput1>();
@@ -236,11 +275,11 @@ internal sealed class DxgiCaptureDevice : IDisposable
 		try
 		{
 			// Zero mip levels asks for a full chain, which GenerateMips fills. Render target
-			// binding is required for both GenerateMipMaps and the clear.
+			// binding is required for both GenerateMips and the clear.
 			var description = new Texture2DDescription(format, (uint)size.Width, (uint)size.Height, 1,
 				(uint)(isScaled ? 0 : 1), BindFlags.RenderTarget | BindFlags.ShaderResource,
 				ResourceUsage.Default, CpuAccessFlags.None, 1, 0,
-				isScaled ? ResourceOptionFlags.GenerateMipMaps : ResourceOptionFlags.None);
+				isScaled ? ResourceOptionFlags.GenerateMips : ResourceOptionFlags.None);
 
 			canvas = device.CreateTexture2D(ref description);
 			canvasTarget = device.CreateRenderTargetView(canvas);
@@ -293,7 +332,7 @@ internal sealed class DxgiCaptureDevice : IDisposable
 
 	private unsafe Bitmap ReadStaging(Dimension size)
 	{
-		MappedSubresource mapping = context.Map(staging, 0, MapMode.Read, MapFlags.None);
+		MappedSubresource mapping = context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
 
 		try
 		{

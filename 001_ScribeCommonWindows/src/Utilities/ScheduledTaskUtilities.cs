@@ -18,12 +18,15 @@ internal static class ScheduledTaskUtilities
         string executablePath,
         string user,
         DateTime dailyTriggerStartBoundary,
-        DateTime? temporaryTriggerStartBoundary = null)
+        DateTime? temporaryTriggerStartBoundary = null,
+        string? arguments = null)
     {
         // Path and user go inside XML text, so markup characters must be escaped.
         string escapedExecutablePath = SecurityElement.Escape(executablePath);
         string temporaryTrigger = BuildTemporaryTriggerUntilQuietWindow( temporaryTriggerStartBoundary);
         string escapedUser = SecurityElement.Escape(user);
+        // The launcher marks its launches itself; the app started directly needs the argument.
+        string argumentsElement = arguments == null ? string.Empty : $"\n      <Arguments>{SecurityElement.Escape(arguments)}</Arguments>";
 
         return $$"""
             <?xml version="1.0" encoding="UTF-16"?>
@@ -74,7 +77,7 @@ internal static class ScheduledTaskUtilities
               </Settings>
               <Actions Context="Author">
                 <Exec>
-                  <Command>{{escapedExecutablePath}}</Command>
+                  <Command>{{escapedExecutablePath}}</Command>{{argumentsElement}}
                 </Exec>
               </Actions>
             </Task>
