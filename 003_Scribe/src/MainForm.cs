@@ -151,6 +151,12 @@ namespace Scribe
 
        private void SubNetGroup_ReceivedInvite(string name, string password, GroupEventArgs from, GroupEventArgs to)
         {
+            if (InvokeRequired)
+            {
+                SubNetInvite inviteCallback = new SubNetInvite(SubNetGroup_ReceivedInvite);
+                Invoke(inviteCallback, new object[] { name, password, from, to });
+                return;
+            }
 
             System.Windows.Forms.DialogResult d = System.Windows.Forms.MessageBox.Show("You have received a group invite from " + from.Name
                 + " to join the group: " + name + ".\nDo you want to join his group?\n" 

@@ -122,6 +122,12 @@ namespace Scribe
         // Changes the treeview when someone leaves the subnet
         void SubNetGroup_Quit(GroupEventArgs e)
         {
+            if (this.InvokeRequired)
+            {
+                Scribe.SubNetQuit d = new Scribe.SubNetQuit(this.SubNetGroup_Quit);
+                this.Invoke(d, new object[] { e });
+                return;
+            }
             if (PNMTree.IsDisposed) { return; }
             // If we get a Quit message about ourselves, we are quitting a subnet, not being quit by one, issue commands accordingly
             if (e.Guid == Scribe.Info.GlobalInfo.Guid)
@@ -280,6 +286,12 @@ namespace Scribe
         }
         void SubNetGroup_NameUpdate(string newname, GroupEventArgs oldinfo)
         {
+            if (this.InvokeRequired)
+            {
+                Scribe.NameHasChanged d = new Scribe.NameHasChanged(this.SubNetGroup_NameUpdate);
+                this.Invoke(d, new object[] { newname, oldinfo });
+                return;
+            }
             if (GuidtoNode.ContainsKey(new Guid(oldinfo.Guid)))
             {
                 ((PeerTreeNode)GuidtoNode[new Guid(oldinfo.Guid)]).Text = ((PeerTreeNode)GuidtoNode[new Guid(oldinfo.Guid)]).Name = newname;

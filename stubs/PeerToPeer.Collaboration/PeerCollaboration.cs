@@ -1,7 +1,7 @@
 // Stand-in for System.Net.PeerToPeer.Collaboration ("People Near Me", a Windows service that Mono lacks).
 // "Near me" is this machine: each signed-in program publishes its presence as a file in a shared folder
-// (PNM_DIR, default <temp>/PeopleNearMe): its process id, nickname and published objects. Every
-// half second each program reads the folder and raises PeerNearMeChanged (Added, Deleted, Updated)
+// (PNM_DIR, default <temp>/PeopleNearMe): its process id, nickname and published objects. Ten times a
+// second each program reads the folder and raises PeerNearMeChanged (Added, Deleted, Updated)
 // for what changed; a file whose process has ended is removed. The local nickname, contacts and
 // registered applications are kept per user in <ApplicationData>/PeopleNearMe; the nickname starts
 // from PNM_NICKNAME (or the user name), and writing that "nickname" file renames the user, as the
@@ -72,14 +72,18 @@ namespace System.Net.PeerToPeer.Collaboration
 
         public string Nickname { get; internal set; }
 
+        /// <summary>What the person publishes now.</summary>
         public PeerObjectCollection GetObjects()
         {
             PeerObjectCollection c = new PeerObjectCollection();
-            lock (Objects)
-                foreach (PeerObject o in Objects)
+            List<PeerObject> objects = CurrentObjects();
+            lock (objects)
+                foreach (PeerObject o in objects)
                     c.Add(new PeerObject(o.Id, o.Data, o.PeerScope));
             return c;
         }
+
+        internal virtual List<PeerObject> CurrentObjects() { return Objects; }
 
         public PeerObjectCollection GetObjects(Guid objectId)
         {
@@ -93,6 +97,13 @@ namespace System.Net.PeerToPeer.Collaboration
 
     public class PeerNearMe : Peer
     {
+        /// <summary>Asks the person: reads their presence as it is now.</summary>
+        internal override List<PeerObject> CurrentObjects()
+        {
+            try { return Parse(Key, File.ReadAllText(Path.Combine(PeerCollaboration.Folder, Key + ".peer"))).Objects; }
+            catch (Exception) { return Objects; } // gone, or being written
+        }
+
 
         /// <summary>Raised on a timer thread; a null PeerNearMe means the local user changed.</summary>
         public static event EventHandler<PeerNearMeChangedEventArgs> PeerNearMeChanged;
@@ -183,6 +194,7 @@ namespace System.Net.PeerToPeer.Collaboration
         private static Dictionary<string, PeerNearMe> _Seen = new Dictionary<string, PeerNearMe>();
         private static Timer _Timer;
         private static PeerScope _Scope = PeerScope.None;
+        private const int PollMilliseconds = 100;
 
         static PeerCollaboration()
         {
@@ -230,8 +242,11 @@ namespace System.Net.PeerToPeer.Collaboration
                 _Scope = peerScope;
                 Publish();
                 if (_Timer == null)
-                    _Timer = new Timer(delegate { Poll(); }, null, 0, 500);
+                    _Timer = new Timer(delegate { Poll(); }, null, 0, PollMilliseconds);
             }
+            // Signing in takes a moment to reach the others: they see this user before anything else
+            // the program does after sign-in can reach them.
+            Thread.Sleep(3 * PollMilliseconds);
         }
 
         public static void SignOut(PeerScope peerScope)
