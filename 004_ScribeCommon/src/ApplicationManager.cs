@@ -37,6 +37,12 @@ public static class ApplicationManager
     public static IEnterpriseSettingsService? EnterpriseSettingsService { get; set; }
     public static IExternalCommandService? ExternalCommandService { get; set; }
     public static IFlagManagerService? FlagManagerService { get; set; }
+
+    /// <summary>
+    /// The platform's global mouse and keyboard hook, which the capture services share.
+    /// </summary>
+    public static IInputHookService? InputHookService { get; set; }
+
     public static IKeepAliveService? KeepAliveService { get; set; }
 
     /// <summary>
@@ -159,6 +165,9 @@ public static class ApplicationManager
         ScribeAuthenticationService ??= new ScribeAuthenticationService();
         ExternalCommandService ??= new ExternalCommandService();
         AgenticCaptureUploadService ??= new AgenticCaptureUploadService();
+        ManualScribeCaptureService ??= new ManualScribeCaptureService();
+        InputHookService ??= CreatePlatformService<IInputHookService>();
+        BackgroundScribeCaptureService ??= new BackgroundScribeCaptureService(InputHookService);
         TranscriptionService ??= new TranscriptionService(() => new WebSocketClient(Configuration.TranscriptionUrl));
         ApplicationState.Initialize();
         DiagnosticsLoggingService.Instance.FollowClientControl();
@@ -166,12 +175,37 @@ public static class ApplicationManager
         SessionLogReportService.Instance.InitializeAsync();
     }
 
+    /// <summary>
+    /// A service the platform start does not set: the implementation in the loaded Scribe
+    /// assemblies (the platform's own, such as Scribe.Common.Windows), found as the authentication
+    /// providers are; null when there is none.
+    /// </summary>
+    internal static T? CreatePlatformService<T>() where T : class
+    {
+        foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(i => i.GetName().Name?.StartsWith("Scribe.Common.", StringComparison.Ordinal) == true))
+        {
+            try
+            {
+                if (assembly.GetTypes().FirstOrDefault(i => !i.IsAbstract && typeof(T).IsAssignableFrom(i) && i.GetConstructor(Type.EmptyTypes) != null) is { } type)
+                {
+                    return (T?)Activator.CreateInstance(type);
+                }
+            }
+            catch (Exception exception)
+            {
+                LoggingService.Instance.Warning($"Could not create the {typeof(T).Name} of {assembly.GetName().Name}.", exception);
+            }
+        }
+
+        return null;
+    }
+
     private static void DisposeServices()
     {
         EventAggregator.Instance.Unsubscribe<SettingChangedEvent>(OnSettingChanged);
         DiagnosticsLoggingService.Instance.Stop();
 
-        foreach (var service in new object?[] { TranscriptionService, ExternalCommandService, ScribeAuthenticationService, ScribeAgenticCaptureWebAPIService, ScribeWebAPIService, EnterpriseSettingsService, TelemetryService, ProcessCommunicationService, AgenticCaptureUploadService, ManualScribeCaptureService, BackgroundScribeCaptureService })
+        foreach (var service in new object?[] { TranscriptionService, ExternalCommandService, ScribeAuthenticationService, ScribeAgenticCaptureWebAPIService, ScribeWebAPIService, EnterpriseSettingsService, TelemetryService, ProcessCommunicationService, AgenticCaptureUploadService, ManualScribeCaptureService, BackgroundScribeCaptureService, InputHookService })
         {
             try
             {

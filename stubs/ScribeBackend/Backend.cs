@@ -33,6 +33,19 @@ public sealed partial class Backend : IAsyncDisposable
 
         var backend = new Backend(builder.Build());
         backend.app.UseWebSockets();
+
+        // While a script has the agentic-capture API refuse, its calls and bundle uploads get 503.
+        backend.app.Use(async (context, next) =>
+        {
+            if (backend.State.IsAgenticCaptureRefused && (context.Request.Path.StartsWithSegments("/agents") || context.Request.Path.StartsWithSegments("/storage/bundles")))
+            {
+                backend.State.Add("refused_agentic_calls", new JsonObject { ["path"] = context.Request.Path.Value });
+                context.Response.StatusCode = 503;
+                return;
+            }
+
+            await next(context);
+        });
         backend.MapAuthentication();
         backend.MapWebApi();
         backend.MapAgenticCapture();
@@ -235,9 +248,21 @@ public sealed partial class Backend : IAsyncDisposable
             });
         }));
         app.MapPost("/api/process-analyser/actions/", Signed(async (context, user) => Store("process_actions", await BodyAsync(context), user)));
-        app.MapGet("/api/process-analyser/discover-workflows/preferences/", Signed((_, user) => Task.FromResult(Json(user.Preferences))));
+        app.MapGet("/api/process-analyser/discover-workflows/preferences/", Signed((_, user) =>
+        {
+            // A timed pause ends by itself.
+            if (DateTimeOffset.TryParse((string?)user.Preferences["paused_until"], out var until) && until < DateTimeOffset.UtcNow)
+            {
+                Merge(user.Preferences, new JsonObject { ["is_paused"] = false, ["paused_until"] = null });
+            }
+
+            return Task.FromResult(Json(user.Preferences));
+        }));
+        // Accepting turns workflow mapping back on, which lifts a pause without end.
         app.MapPost("/api/process-analyser/discover-workflows/consent/", Signed(async (context, user) =>
-            Merge(user.Preferences, new JsonObject { ["consent_status"] = (string?)(await BodyAsync(context))["action"] == "accept" ? 10 : 0 })));
+            (string?)(await BodyAsync(context))["action"] == "accept"
+                ? Merge(user.Preferences, new JsonObject { ["consent_status"] = 10, ["is_paused"] = false, ["paused_until"] = null })
+                : Merge(user.Preferences, new JsonObject { ["consent_status"] = 0 })));
         app.MapPost("/api/process-analyser/discover-workflows/pause/", Signed(async (context, user) =>
         {
             var minutes = (int?)(await BodyAsync(context))["duration_minutes"] ?? -1;
@@ -387,6 +412,8 @@ public sealed partial class Backend : IAsyncDisposable
         });
         app.MapPut("/stand-in/users/{id}/preferences", async (HttpContext context, string id) =>
             State.Users.TryGetValue(id, out var user) ? Merge(user.Preferences, await BodyAsync(context)) : Results.NotFound());
+        app.MapPut("/stand-in/agents/refuse", async (HttpContext context) =>
+            Json(new JsonObject { ["refuse"] = State.IsAgenticCaptureRefused = (bool?)(await BodyAsync(context))["refuse"] ?? true }));
         app.MapPut("/stand-in/flags/{environment}", async (HttpContext context, string environment) => Json(State.Flags[environment] = await BodyAsync(context)));
         app.MapPut("/stand-in/organizations/{id}/policies", async (HttpContext context, string id) => Json(State.OrganizationPolicies[id] = await BodyAsync(context)));
         app.MapPut("/stand-in/super-organizations/{id}/administrators", async (HttpContext context, string id) =>

@@ -71,6 +71,11 @@ public sealed class BackendState
 
     public ConcurrentDictionary<string, JsonObject> Flags { get; } = new();
 
+    /// <summary>
+    /// Set by a script: the agentic-capture API and bundle storage answer 503 until cleared.
+    /// </summary>
+    public bool IsAgenticCaptureRefused { get; set; }
+
     public ConcurrentDictionary<string, JsonObject> OrganizationPolicies { get; } = new();
 
     public ConcurrentDictionary<string, JsonArray> SuperOrganizationAdministrators { get; } = new();

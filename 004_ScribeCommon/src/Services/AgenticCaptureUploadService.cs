@@ -87,8 +87,7 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
                 return;
             }
 
-            converted.AppTagID = Settings.Instance.AgenticCaptureSettings.AppTags
-                .FirstOrDefault(tag => tag.DesktopPatterns.Contains(action.ApplicationBundle?.ToLowerInvariant()))?.ID.ToString();
+            converted.AppTagID = BackgroundScribeCaptureService.FindAppTag(action.ApplicationBundle)?.ID.ToString();
             queue.Add(converted);
             readySinceHeartbeat++;
 
@@ -293,6 +292,11 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
                 return (await api.PostSPSActions(actions)).TakeWhile(result => result.IsSuccessful).Count();
             }
 
+            if (!await UploadScreenshotsAsync(api, actions))
+            {
+                return 0;
+            }
+
             // One result per payload of the client-control size.
             return Math.Min(actions.Count, (await api.PostActions(actions)).TakeWhile(result => result.IsSuccessful).Count() * Math.Max(1, ApplicationState.ClientControl.AgenticCaptureUploadMaxActionsPerPayload));
         }
@@ -314,6 +318,41 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
         }
 
         return sent;
+    }
+
+    /// <summary>
+    /// Puts each screenshot to storage through the signed URL presigned for its action; the posted
+    /// actions then carry none. False when a screenshot could not be stored.
+    /// </summary>
+    private static async Task<bool> UploadScreenshotsAsync(IScribeAgenticCaptureWebAPIService api, List<AgenticCaptureAction> actions)
+    {
+        var pending = actions.Where(action => action.Base64Screenshot != null).ToList();
+
+        if (pending.Count == 0)
+        {
+            return true;
+        }
+
+        var presign = await api.FetchPresignedUrls(pending);
+
+        if (!presign.IsSuccessful || ApplicationManager.ScribeWebAPIService is not { } service)
+        {
+            return false;
+        }
+
+        foreach (var action in pending)
+        {
+            if (presign.Value.Urls.FirstOrDefault(url => url.ID == action.ID) is not { } url ||
+                !(await service.UploadScreenshot(url.SignedUrl, Convert.FromBase64String(action.Base64Screenshot!))).IsSuccessful)
+            {
+                return false;
+            }
+
+            action.PresignedUrl = url;
+            action.Base64Screenshot = null;
+        }
+
+        return true;
     }
 
     private void WriteDiskQueue(IReadOnlyCollection<AgenticCaptureAction> actions)

@@ -95,7 +95,7 @@ namespace Scribe.Avalonia.Desktop.Services
             AgenticCaptureSettings.PausedUntil = plan.PausedUntil;
             if (plan.TurnsOff)
                 AgenticCaptureSettings.IsUserEnabled = false;
-            ScribeWebAPIService?.PauseDiscoverWorkflows(plan.ServerDurationMinutes);
+            ScribeWebAPIService?.PauseDiscoverWorkflows(plan.ServerDurationMinutes).ContinueWith(_ => SyncPreferences());
             EventAggregator.Instance.Publish(new TelemetryLogInteractionEvent(plan.TelemetryEvent, null));
         }
 
@@ -138,9 +138,9 @@ namespace Scribe.Avalonia.Desktop.Services
             AgenticCaptureSettings.PauseOption = 0;
             AgenticCaptureSettings.IsUserEnabled = true;
             if (wasPaused)
-                ScribeWebAPIService?.ResumeDiscoverWorkflows();
+                ScribeWebAPIService?.ResumeDiscoverWorkflows().ContinueWith(_ => SyncPreferences());
             else
-                ScribeWebAPIService?.UpdateDiscoverWorkflowsConsent(true);
+                ScribeWebAPIService?.UpdateDiscoverWorkflowsConsent(true).ContinueWith(_ => SyncPreferences());
             EventAggregator.Instance.Publish(new TelemetryLogInteractionEvent("clicked_agentic_capture_enabled", null));
         }
 
@@ -164,6 +164,12 @@ namespace Scribe.Avalonia.Desktop.Services
 
             return string.Format(TranslationService.Instance.GetTranslatedValue(plural), count);
         }
+
+        /// <summary>
+        /// Reads the preferences back once the server has the change, so a pause the server keeps
+        /// is not held after the user resumed.
+        /// </summary>
+        private static void SyncPreferences() => ApplicationManager.AgenticCaptureUploadService?.Refresh();
 
         private static string TelemetryEventForMinutes(int minutes)
         {
