@@ -160,6 +160,7 @@ public class Scribe : ObservableObject
         Actions = GetActionsForPosting(Actions, logTelemetry: true).ToList();
         Name = GetNameForPosting(Actions);
         TaskID = Settings.Instance.TaskID;
+        IsPreparedForPosting = true;
     }
 
     public void RemoveAction(
