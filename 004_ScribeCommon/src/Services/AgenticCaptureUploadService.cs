@@ -108,7 +108,18 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
         }
     }
 
-    public void Dispose() => timer.Dispose();
+    /// <summary>
+    /// Keeps what was not sent in the disk queue for the next start.
+    /// </summary>
+    public void Dispose()
+    {
+        timer.Dispose();
+
+        lock (syncObject)
+        {
+            WriteDiskQueue(queue);
+        }
+    }
 
     /// <summary>
     /// Sends what is queued, unless a failed upload is still backing off. True when nothing is
