@@ -25,6 +25,12 @@ public class AudioTests : TestBase
         Assert.Equal(session, audio.SessionID);
         Assert.Equal(3200, audio.Buffer.Length);
         Assert.True(service.IsCapturing);
+
+        // An unplugged microphone ends the capture.
+        device.StopRecording();
+        device.Record(Tone(48000, 2, 4800));
+        Assert.False(service.IsCapturing);
+        Assert.Single(published);
     }
 
     [Fact]

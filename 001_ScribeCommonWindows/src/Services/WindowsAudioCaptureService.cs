@@ -75,6 +75,7 @@ public class WindowsAudioCaptureService : IAudioCaptureService, IDisposable
             }
 
             device.DataAvailable -= OnDataAvailable;
+            device.RecordingStopped -= OnRecordingStopped;
 
             try
             {
@@ -102,6 +103,7 @@ public class WindowsAudioCaptureService : IAudioCaptureService, IDisposable
         resampler = new AudioResampler(device.WaveFormat);
         capture = device;
         device.DataAvailable += OnDataAvailable;
+        device.RecordingStopped += OnRecordingStopped;
         IsPaused = false;
         IsCapturing = true;
     }
@@ -118,6 +120,18 @@ public class WindowsAudioCaptureService : IAudioCaptureService, IDisposable
         if (length > 0)
         {
             EventAggregator.Instance.Publish(new AudioCaptureEvent(sessionID, buffer[..length]));
+        }
+    }
+
+    /// <summary>
+    /// A device that stops by itself, such as a microphone unplugged, ends the capture.
+    /// </summary>
+    private void OnRecordingStopped(object? sender, StoppedEventArgs e)
+    {
+        if (ReferenceEquals(sender, capture))
+        {
+            LoggingService.Instance.Warning("Microphone capture stopped by the device.", e.Exception);
+            Stop();
         }
     }
 
