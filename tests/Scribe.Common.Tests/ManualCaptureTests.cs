@@ -96,6 +96,8 @@ public class ManualCaptureTests : TestBase
     {
         var states = new List<ScribeCaptureState>();
         EventAggregator.Instance.Subscribe<ManualScribeCaptureStateChangedEvent>(e => states.Add(e.New));
+        var hook = new Hook();
+        ApplicationManager.InputHookService = hook;
         var service = Start(isTranscribingAudio: true);
 
         service.Pause();
@@ -103,11 +105,14 @@ public class ManualCaptureTests : TestBase
         await Type(service, "x");
         Assert.True(microphone.IsPaused);
         service.Resume();
-        await Click(service, 10, 10);
+        hook.Press(new MouseEvent(10, 10, MouseButton.Left, clock += 1000));
+        await WaitUntil(() => service.Scribe.ActionCount == 1);
 
-        Assert.Single(service.Scribe.Actions);
         Assert.False(microphone.IsPaused);
         Assert.Equal([ScribeCaptureState.Recording, ScribeCaptureState.Paused, ScribeCaptureState.Recording], states);
+        Assert.Equal(1, hook.Starts);
+        service.Cancel();
+        Assert.Equal(0, hook.Starts);
     }
 
     [Fact]
@@ -305,6 +310,19 @@ public class ManualCaptureTests : TestBase
 
             return method.Invoke(inner, args);
         }
+    }
+
+    private sealed class Hook : IInputHookService
+    {
+        public event Action<KeyboardEvent>? KeyPressed { add { } remove { } }
+        public event Action<MouseEvent>? MouseMoved { add { } remove { } }
+        public event Action<MouseEvent>? MousePressed;
+        public event Action<MouseEvent, int>? MouseScrolled { add { } remove { } }
+        public int Starts { get; private set; }
+        public void Dispose() { }
+        public void Press(MouseEvent mouseEvent) => MousePressed?.Invoke(mouseEvent);
+        public void Start() => Starts++;
+        public void Stop() => Starts--;
     }
 
     private sealed class Microphone : IAudioCaptureService
