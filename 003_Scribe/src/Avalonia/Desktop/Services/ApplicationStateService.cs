@@ -230,9 +230,7 @@ namespace Scribe.Avalonia.Desktop.Services
 
                             if (await viewModel.Show(false, true))
                             {
-#if RECORDING_CONTROLS
                                 ShellViewModel?.RecordingControls?.StartCapturing(default, default, scribe);
-#endif
                             }
                         });
                     }
@@ -437,13 +435,11 @@ namespace Scribe.Avalonia.Desktop.Services
 
                 if (await continueCaptureViewModel.Show(false, false))
                 {
-#if RECORDING_CONTROLS
                     ShellViewModel?.RecordingControls?.StartCapturing(
                         scribeID,
                         recordBeforeActionID != Guid.Empty ? recordBeforeActionID : default,
                         null
                     );
-#endif
                 }
 
                 continueCaptureViewModel = null;

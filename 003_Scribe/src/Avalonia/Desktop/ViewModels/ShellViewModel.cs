@@ -23,6 +23,7 @@ public class ShellViewModel : ViewModelBase, IDisposable
         // Home follows sign-in and sign-out through its setting event; a user signed in at launch
         // is set here.
         Home = new HomeViewModel(this, Warnings) { IsVisible = Settings.Instance.User != null };
+        RecordingControls = new RecordingControlsViewModel(this);
         EventAggregator.Instance.Subscribe<SettingChangedEvent>(OnSettingChangedEvent);
     }
 
@@ -43,12 +44,10 @@ public class ShellViewModel : ViewModelBase, IDisposable
 
     public LoginViewModel Login { get; }
 
-#if RECORDING_CONTROLS
     /// <summary>
-    /// The recording flow (issue 9 brings RecordingControlsViewModel and sets this).
+    /// The recording flow: capture options, mini controls, boundary and the upload's outcome.
     /// </summary>
     public RecordingControlsViewModel? RecordingControls { get; set; }
-#endif
 
     public Shell? Shell { get; set; }
 
@@ -62,6 +61,7 @@ public class ShellViewModel : ViewModelBase, IDisposable
         Login.Dispose();
         Home.Dispose();
         Warnings.Dispose();
+        RecordingControls?.Dispose();
     }
 
     public void Hide() => HideWindow();

@@ -255,25 +255,19 @@ public class SystemTrayViewModel : ViewModelBase
         {
             EventAggregator.Instance.Publish(new TelemetryLogInteractionEvent(
                 "clicked_tray_menu_stop_recording_button"));
-#if RECORDING_CONTROLS
             this.ShellViewModel?.RecordingControls?.MiniCaptureControls?.StopCapturing();
-#endif
         });
         this.DiscardCaptureCommand = ReactiveCommand.Create(() =>
         {
             EventAggregator.Instance.Publish(new TelemetryLogInteractionEvent(
                 "clicked_tray_menu_delete_recording_button"));
-#if RECORDING_CONTROLS
             this.ShellViewModel?.RecordingControls?.MiniCaptureControls?.DiscardCapture();
-#endif
         });
         this.HideLivePreviewCommand = ReactiveCommand.Create(() =>
         {
             EventAggregator.Instance.Publish(new TelemetryLogInteractionEvent(
                 "clicked_tray_menu_hide_live_preview_button"));
-#if RECORDING_CONTROLS
             this.ShellViewModel?.RecordingControls?.MiniCaptureControls?.HideLivePreview();
-#endif
         });
         this.MuteCaptureCommand = ReactiveCommand.Create(() =>
         {
@@ -297,9 +291,7 @@ public class SystemTrayViewModel : ViewModelBase
         {
             EventAggregator.Instance.Publish(new TelemetryLogInteractionEvent(
                 "clicked_tray_menu_show_live_preview_button"));
-#if RECORDING_CONTROLS
             this.ShellViewModel?.RecordingControls?.MiniCaptureControls?.ShowLivePreview(false);
-#endif
         });
         this.UnmuteCaptureCommand = ReactiveCommand.Create(() =>
         {
@@ -433,19 +425,11 @@ public class SystemTrayViewModel : ViewModelBase
 
         // Mute and unmute are only offered when audio is being transcribed. When neither applies,
         // both flags stay false.
-#if RECORDING_CONTROLS
         bool isTranscribingAudio = this.ShellViewModel?.RecordingControls?.MiniCaptureControls?.IsTranscribingAudio == true;
-#else
-        bool isTranscribingAudio = false;
-#endif
 
         bool isMuted = ApplicationManager.AudioCaptureService?.IsMuted == true;
 
-#if RECORDING_CONTROLS
         bool isShowingLivePreview = this.ShellViewModel?.RecordingControls?.MiniCaptureControls?.IsShowingLivePreview == true;
-#else
-        bool isShowingLivePreview = false;
-#endif
 
         this.IsActiveCapture = isActive;
         this.IsActiveCaptureNotShowingLivePreview = isActive && !isShowingLivePreview;

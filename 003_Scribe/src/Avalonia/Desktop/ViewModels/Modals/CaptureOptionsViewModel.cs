@@ -9,6 +9,7 @@ using Avalonia.Media.Imaging;
 using ReactiveUI;
 using Scribe.Avalonia.Desktop.Extensions;
 using Scribe.Avalonia.Desktop.Services;
+using Scribe.Avalonia.Desktop.Views.Modals;
 using Scribe.Common;
 using Scribe.Common.Events;
 using Scribe.Common.Models;
@@ -178,7 +179,7 @@ public class CaptureOptionsViewModel : ModalViewModel<CaptureOptionsView>
             {
                 foreach (IApplicationAbstraction application in applications)
                 {
-                    CaptureSourceViewModel captureSourceViewModel = new(new ApplicationCaptureSource(application), application.Name, application.Icon.ConvertFromBytes(), null)
+                    CaptureSourceViewModel captureSourceViewModel = new(new ApplicationCaptureSource(application), application.Name, application.Icon is { Length: > 0 } icon ? icon.ConvertFromBytes() : null, null)
                     {
                         SelectionCallback = OnCaptureSourceSelected
                     };
@@ -213,7 +214,7 @@ public class CaptureOptionsViewModel : ModalViewModel<CaptureOptionsView>
         // Initializers run in order, so IsSelected is set before SelectionCallback is assigned and
         // the callback does not fire for this default. This entry uses a bundled preview image
         // instead of a screenshot.
-        ScreenSources.Add(new CaptureSourceViewModel(new ScreenCaptureSource(), TranslationService.Instance.GetTranslatedValue(Screen.Screens.Length == 1 ? "Entire Screen" : "All Screens"), StreamGeometryExtensions.GetIcon("DesktopIcon"), "All-Monitors.png".LoadFromEmbeddedResource(), false)
+        ScreenSources.Add(new CaptureSourceViewModel(new ScreenCaptureSource(null), TranslationService.Instance.GetTranslatedValue(Screen.Screens.Length == 1 ? "Entire Screen" : "All Screens"), StreamGeometryExtensions.GetIcon("DesktopIcon"), "All-Monitors.png".LoadFromEmbeddedResource(), false)
         {
             IsSelected = true,
             SelectionCallback = OnCaptureSourceSelected
@@ -256,7 +257,7 @@ public class CaptureOptionsViewModel : ModalViewModel<CaptureOptionsView>
                     screenshot = ApplicationManager.ScreenCaptureService?.GetImmediateScreenshot(viewModel.Item.GetBounds().GetPoint(), viewModel.Item, timestamp, false).Item1;
                 });
 
-                viewModel.Preview = screenshot.ConvertFromBytes();
+                viewModel.Preview = screenshot is { Length: > 0 } ? screenshot.ConvertFromBytes() : null;
                 await Task.Delay(50); // Breather for the system.
             }
         });

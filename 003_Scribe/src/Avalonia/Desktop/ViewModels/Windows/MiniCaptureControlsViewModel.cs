@@ -37,12 +37,12 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Windows
         /// True only while capture has not fully stopped and the current scribe ended with a
         /// cutoff. A missing service or scribe yields false, because the second check is not true.
         /// </summary>
-        private bool IsScribeEndingWithCutOff => !(ApplicationManager.ManualScribeCaptureService?.State == ScribeCaptureState.Stopped) &&
+        private bool IsScribeEndingWithCutOff => !(ApplicationManager.ManualScribeCaptureService?.State == ScribeCaptureState.Idle) &&
             ApplicationManager.ManualScribeCaptureService?.Scribe?.EndedWithCutoff == true;
         public ICommand HideLivePreviewCommand { get; }
         public bool AreAIFeaturesEnabled => Settings.Instance.User?.ActiveOrganization?.IsOpenAIAllowed == true;
         public bool HasOpenMenus => IsLivePreviewMenuOpen;
-        public bool IsCapturing => ApplicationManager.ManualScribeCaptureService?.State == ScribeCaptureState.InProgress;
+        public bool IsCapturing => ApplicationManager.ManualScribeCaptureService?.State == ScribeCaptureState.Recording;
         public bool IsLivePreviewMenuOpen { get; set; }
         public bool IsPaused => ApplicationManager.ManualScribeCaptureService?.State == ScribeCaptureState.Paused;
         /// <summary>
@@ -50,7 +50,7 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Windows
         /// button still stays disabled then, because IsCapturing and IsPaused are false.
         /// </summary>
         public bool IsReady => !(ApplicationManager.ManualScribeCaptureService?.State == ScribeCaptureState.Stopping) &&
-            !(ApplicationManager.ManualScribeCaptureService?.State == ScribeCaptureState.Stopped);
+            !(ApplicationManager.ManualScribeCaptureService?.State == ScribeCaptureState.Idle);
         public bool IsShowingLivePreview => LivePreview?.IsVisible == true;
         public bool IsTranscribingAudio => isTranscribingAudio;
         public System.Collections.ObjectModel.ObservableCollection<IMiniCaptureControlViewModel> MiniCaptureButtons { get; }
@@ -69,8 +69,8 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Windows
                 StopCapturing();
             },
             this.WhenAnyValue(i => i.IsCapturing, i => i.IsReady, i => i.IsPaused, (isCapturing, isReady, isPaused) => (isCapturing || isPaused) && isReady),
-                                           iconType: IconDisplay.CompleteIcon,
-                                           highlight: true)
+                                           iconDisplay: IconDisplay.CompleteIcon,
+                                           isPrimary: true)
             {
                 AutomationId = "floating-stop"
             });
@@ -78,10 +78,9 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Windows
                                                                            () => ResumeCapturing(),
                                                                            IconDisplay.PauseIcon,
                                                                            IconDisplay.ResumeIcon,
-                                                                           highlight: true,
-                                                                           showToggledOnHighlight: false,
-                                                                           toggledOnActionName: "clicked_floating_menu_pause_recording_button",
-                                                                           toggledOffActionName: "clicked_floating_menu_resume_recording_button")
+                                                                           isToggledOn: true,
+                                                                           telemetryEventWhenOn: "clicked_floating_menu_pause_recording_button",
+                                                                           telemetryEventWhenOff: "clicked_floating_menu_resume_recording_button")
             {
                 AutomationId = "floating-pause-resume"
             };
@@ -108,8 +107,9 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Windows
 
                 DiscardCapture();
             },
-            iconType: IconDisplay.DeleteIcon,
-                                           highlight: false)
+            this.WhenAnyValue(i => i.IsReady),
+                                           iconDisplay: IconDisplay.DeleteIcon,
+                                           isPrimary: false)
             {
                 AutomationId = "floating-delete"
             });
@@ -204,8 +204,8 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Windows
                 // it on the next recording. Visible and expanded gives Expanded, visible otherwise
                 // gives Collapsed, and hidden gives Closed.
                 Settings.Instance.LivePreviewState = IsShowingLivePreview ?
-                    LivePreview.IsExpanded ? LivePreviewState.Expanded : LivePreviewState.Collapsed :
-                    LivePreviewState.Closed;
+                    LivePreview.IsExpanded ? LivePreviewState.AllSteps : LivePreviewState.OneStep :
+                    LivePreviewState.Hidden;
                 // The handler is detached before Close so closing does not raise IsVisible
                 // notifications back into this object.
                 LivePreview.PropertyChanged -= OnLivePreviewPropertyChanged;
@@ -438,9 +438,9 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Windows
         {
             // The preview opens by itself at most once, only while capturing, and only if it was
             // not closed last time.
-            if (LivePreview == null && IsCapturing && Settings.Instance.LivePreviewState != LivePreviewState.Closed)
+            if (LivePreview == null && IsCapturing && Settings.Instance.LivePreviewState != LivePreviewState.Hidden)
             {
-                var isExpanded = Settings.Instance.LivePreviewState == LivePreviewState.Expanded;
+                var isExpanded = Settings.Instance.LivePreviewState == LivePreviewState.AllSteps;
                 // On macOS x64 the preview is shown first and expanded 20 ms later on the UI
                 // thread, rather than being created expanded.
                 if (isExpanded && SystemService.Instance.IsMacOS && SystemService.Instance.IsX64)
@@ -512,7 +512,7 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Windows
         private bool ResumeCapturing()
         {
             ApplicationManager.ManualScribeCaptureService?.Resume();
-            return ApplicationManager.ManualScribeCaptureService?.State == ScribeCaptureState.InProgress;
+            return ApplicationManager.ManualScribeCaptureService?.State == ScribeCaptureState.Recording;
         }
         private bool PreviewAllSteps(bool? isChecked)
         {
@@ -639,6 +639,13 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Windows
             }
         }
         private void OnManualScribeCaptureStateChangedEvent(ManualScribeCaptureStateChangedEvent args)
+        {
+            // The capture service publishes from its own threads; the bar follows on the UI thread,
+            // after a button's own toggle has run.
+            Dispatcher.UIThread.Post(() => OnManualScribeCaptureStateChanged());
+        }
+
+        private void OnManualScribeCaptureStateChanged()
         {
             AutoLaunchLivePreview();
 

@@ -5,6 +5,7 @@ using Avalonia.Threading;
 using ReactiveUI;
 using Scribe.Avalonia.Desktop.Extensions;
 using Scribe.Avalonia.Desktop.Services;
+using Scribe.Avalonia.Desktop.Views.Windows;
 using Scribe.Common;
 using Scribe.Common.Events;
 using Scribe.Common.Models;
@@ -109,7 +110,7 @@ public class RecordingBoundaryViewModel : WindowViewModel<RecordingBoundaryWindo
             Caption = TranslationService.Instance.GetTranslatedValue("Paused");
             Icon = PausedIcon;
         }
-        else if (state is ScribeCaptureState.Error or ScribeCaptureState.Idle)
+        else if (state is ScribeCaptureState.Errored or ScribeCaptureState.Idle)
         {
             Close();
         }
@@ -117,13 +118,15 @@ public class RecordingBoundaryViewModel : WindowViewModel<RecordingBoundaryWindo
 
     public override bool Show()
     {
-        if (base.Show())
+        var isShown = base.Show();
+
+        if (isShown)
         {
             // The timer starts only after the base window has actually been shown.
             Timer.IsEnabled = true;
         }
 
-        return false;
+        return isShown;
     }
 
     private void OnManualScribeCaptureStateChangedEvent(ManualScribeCaptureStateChangedEvent args)
