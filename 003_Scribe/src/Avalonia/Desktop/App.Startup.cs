@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
 using Scribe.Avalonia.Desktop.Extensions;
 using Scribe.Avalonia.Desktop.Resources;
 using Scribe.Avalonia.Desktop.Services;
@@ -44,10 +45,15 @@ public partial class App
                 shellViewModel.Dispose();
             };
 
-            ApplicationStateService.RegisterShellAsMainWindow();
-            ApplicationStateService.ApplyVisibilityMode(ApplicationState.VisibilityMode);
-            ApplicationStateService.ProcessArguments(desktop.Args ?? []);
-            ApplicationStateService.HandleLaunchActivities();
+            // Once the lifetime runs: a main window set before would be shown whatever the
+            // visibility mode says.
+            Dispatcher.UIThread.Post(() =>
+            {
+                ApplicationStateService.RegisterShellAsMainWindow();
+                ApplicationStateService.ApplyVisibilityMode(ApplicationState.VisibilityMode);
+                ApplicationStateService.ProcessArguments(desktop.Args ?? []);
+                ApplicationStateService.HandleLaunchActivities();
+            });
         }
 
         base.OnFrameworkInitializationCompleted();

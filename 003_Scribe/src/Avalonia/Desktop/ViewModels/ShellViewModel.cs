@@ -130,7 +130,7 @@ public class ShellViewModel : ViewModelBase, IDisposable
 
         if (manifest?.Version == null || manifest.Version <= SystemService.Instance.ApplicationVersion)
         {
-            LoggingService.Instance.Information($"An update was requested; {SystemService.Instance.ApplicationVersion} is the latest version.");
+            LoggingService.Instance.Information($"An update was requested; no version newer than {SystemService.Instance.ApplicationVersion} was found.");
             return;
         }
 
