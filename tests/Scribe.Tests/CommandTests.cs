@@ -39,12 +39,16 @@ public class CommandTests : TestBase
             StartShell();
             var backend = $"backendurl={Uri.EscapeDataString(Backend.Url + "api/")}&frontendurl={Uri.EscapeDataString(Backend.Url)}";
 
+            using var client = new HttpClient();
+            async Task ReleaseAsync(string version) =>
+                (await client.PostAsJsonAsync(Backend.Url + "stand-in/releases", new { os = SystemService.Instance.OS.ToLowerInvariant(), version, installer = "" })).EnsureSuccessStatusCode();
+
             // Nothing newer: nothing is installed.
+            await ReleaseAsync("0.2");
             Assert.Equal(ExternalCommandOutcome.Succeeded, (await RunCommandAsync($"{DeepLinks.Scheme}update-application?silent&{backend}")).Outcome);
             Assert.Empty(updates.Installed);
 
-            using var client = new HttpClient();
-            (await client.PostAsJsonAsync(Backend.Url + "stand-in/releases", new { os = SystemService.Instance.OS.ToLowerInvariant(), version = "98.0", installer = "" })).EnsureSuccessStatusCode();
+            await ReleaseAsync("98.0");
             await RunCommandAsync($"{DeepLinks.Scheme}update-application?silent&{backend}");
 
             Assert.Equal([(new Version(98, 0), true)], updates.Installed);
