@@ -230,6 +230,8 @@ namespace Scribe
             }
             catch (CommunicationException e)
             {
+                // The channel that failed to open is dropped, so quitting does not send through it.
+                network = null;
                 MessageBox.Show("Error opening connection: " + e.ToString());
             }
             mutex.ReleaseMutex();

@@ -345,11 +345,11 @@ namespace Scribe
                     {
                         if (MessageBox.Show("Are you sure you would like to Share this document with your group?\nNote: Once a document is shared it CANNOT be unshared.", "Document Sharing", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                         {
-                            //update the toolbar buttons
-                            Mediator.UpdateToolBar();
-
                             //make the doc share
                             Document.Share();
+
+                            //update the toolbar buttons
+                            Mediator.UpdateToolBar();
 
                         }
                     }

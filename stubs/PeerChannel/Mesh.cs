@@ -206,6 +206,8 @@ namespace PeerChannel
         private Relay _Relay;
         private volatile bool _Closed;
         private bool _Online;
+        private DateTime _OpenedAt;
+        private readonly Queue<bool> _Changes = new Queue<bool>();
 
         public MeshNode(Uri address, string password)
         {
@@ -248,6 +250,7 @@ namespace PeerChannel
         public void Open(TimeSpan timeout)
         {
             Connect(DateTime.UtcNow + timeout);
+            _OpenedAt = DateTime.UtcNow;
             lock (Pending)
                 if (Pending.ContainsKey(_Mesh) && Pending[_Mesh].Count > 0)
                     _Listener = Pending[_Mesh].Dequeue();
@@ -328,12 +331,45 @@ namespace PeerChannel
 
         private void SetOnline(bool online)
         {
-            if (online == _Online)
-                return;
-            _Online = online;
-            EventHandler h = online ? Online : Offline;
-            if (h != null)
-                h(this, EventArgs.Empty);
+            lock (_Changes)
+            {
+                if (online == _Online)
+                    return;
+                _Online = online;
+                _Changes.Enqueue(online);
+                if (_Changes.Count == 1)
+                    ThreadPool.QueueUserWorkItem(RaiseChanges);
+            }
+        }
+
+        /// <summary>
+        /// Raises Online and Offline in order, on a thread of their own; the first waits a moment after
+        /// opening, so that the proxy that opened this node is open when a handler calls through it.
+        /// </summary>
+        private void RaiseChanges(object state)
+        {
+            TimeSpan wait = _OpenedAt.AddMilliseconds(200) - DateTime.UtcNow;
+            if (wait > TimeSpan.Zero)
+                Thread.Sleep(wait);
+            while (true)
+            {
+                bool online;
+                lock (_Changes)
+                {
+                    if (_Changes.Count == 0)
+                        return;
+                    online = _Changes.Peek();
+                }
+                EventHandler h = online ? Online : Offline;
+                if (h != null)
+                    h(this, EventArgs.Empty);
+                lock (_Changes)
+                {
+                    _Changes.Dequeue();
+                    if (_Changes.Count == 0)
+                        return;
+                }
+            }
         }
 
         public void Send(Message m)

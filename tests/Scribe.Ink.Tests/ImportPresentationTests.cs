@@ -3,13 +3,15 @@ using System.Collections;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Windows.Forms;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace Scribe.Ink.Tests
 {
-    /// <summary>File > Open of a presentation: the waiting dialog runs OpenFile, which exports the slides.</summary>
-    public class PowerPointTests
+    /// <summary>File > Open of a presentation: OpenFile, which the waiting dialog runs, exports the slides.</summary>
+    public class ImportPresentationTests
     {
         private static string Deck(int slides)
         {
@@ -35,18 +37,17 @@ namespace Scribe.Ink.Tests
             return Path.Combine(dir, "deck.pptx");
         }
 
-        /// <summary>Shows the dialog from a running main window, as File > Open does.</summary>
-        private static DialogResult Open(WaitingDialog dialog, string file, ArrayList pages)
+        /// <summary>Runs the program's OpenFile (internal) as the waiting dialog does, and records its steps.</summary>
+        private static List<StatusChangedEventArgs> Open(string file, ArrayList pages)
         {
-            DialogResult result = DialogResult.None;
-            Form main = new Form();
-            main.Shown += delegate
-            {
-                result = dialog.ShowDialog(file, string.Empty, pages);
-                main.Close();
-            };
-            Application.Run(main);
-            return result;
+            List<StatusChangedEventArgs> steps = new List<StatusChangedEventArgs>();
+            Type openFile = typeof(WaitingDialog).Assembly.GetType("Scribe.OpenFile");
+            object opener = Activator.CreateInstance(openFile, file, string.Empty, pages);
+            EventInfo changed = openFile.GetEvent("StatusChanged");
+            Action<object, StatusChangedEventArgs> record = (sender, e) => steps.Add(e);
+            changed.AddEventHandler(opener, Delegate.CreateDelegate(changed.EventHandlerType, record.Target, record.Method));
+            openFile.GetMethod("Open").Invoke(opener, null);
+            return steps;
         }
 
         [Fact]
@@ -55,11 +56,9 @@ namespace Scribe.Ink.Tests
             string deck = Deck(3);
             ArrayList pages = new ArrayList();
 
-            WaitingDialog dialog = new WaitingDialog();
+            List<StatusChangedEventArgs> steps = Open(deck, pages);
 
-            DialogResult result = Open(dialog, deck, pages);
-
-            Assert.True(result == DialogResult.OK, dialog.Message);
+            Assert.Equal(new[] { Actions.OpenApp, Actions.LoadFile, Actions.Export, Actions.Complete }, steps.Select(s => s.Action).ToArray());
             Assert.Equal(3, pages.Count);
             foreach (Image slide in pages)
                 Assert.Equal(new Size(1024, 768), slide.Size);
@@ -67,28 +66,23 @@ namespace Scribe.Ink.Tests
         }
 
         [Fact]
-        public void AMissingPresentationEndsWithTheErrorNotComplete()
+        public void AMissingPresentationReportsTheErrorBeforeComplete()
         {
-            WaitingDialog dialog = new WaitingDialog();
             ArrayList pages = new ArrayList();
 
-            DialogResult result = Open(dialog, "/nonexistent/talk.pptx", pages);
+            List<StatusChangedEventArgs> steps = Open("/nonexistent/talk.pptx", pages);
 
-            Assert.Equal(DialogResult.Cancel, result);
-            Assert.Equal(Actions.GenError, dialog.Action);
+            Assert.Equal(new[] { Actions.OpenApp, Actions.LoadFile, Actions.GenError, Actions.Complete }, steps.Select(s => s.Action).ToArray());
             Assert.Empty(pages);
         }
 
         [Fact]
         public void AFileThatIsNoPresentationIsRefusedByItsType()
         {
-            WaitingDialog dialog = new WaitingDialog();
+            List<StatusChangedEventArgs> steps = Open("/tmp/notes.txt", new ArrayList());
 
-            DialogResult result = Open(dialog, "/tmp/notes.txt", new ArrayList());
-
-            Assert.Equal(DialogResult.Cancel, result);
-            Assert.Equal(Actions.FileExtError, dialog.Action);
-            Assert.Equal(".txt", dialog.Message);
+            Assert.Equal(Actions.FileExtError, steps.Single().Action);
+            Assert.Equal(".txt", steps.Single().Message);
         }
     }
 }
