@@ -32,6 +32,11 @@ public class HomeViewModel : ParentViewModel, IDisposable
         set => this.RaiseAndSetIfChanged(ref isVisible, value);
     }
 
+    /// <summary>
+    /// The workflow-mapping settings page, opened from the home screen.
+    /// </summary>
+    public AgenticCaptureSettingsViewModel AgenticCaptureSettings { get; }
+
     public ErrorsViewModel Errors { get; }
     public UserActionsViewModel UserActions { get; }
     public WarningsViewModel Warnings { get; }
@@ -49,6 +54,7 @@ public class HomeViewModel : ParentViewModel, IDisposable
         Warnings = warnings;
         UserActions = new UserActionsViewModel(Parent, Warnings);
         Errors = new ErrorsViewModel(Parent, Warnings);
+        AgenticCaptureSettings = new AgenticCaptureSettingsViewModel(Parent);
 
         EventAggregator.Instance.Subscribe<SettingChangedEvent>(OnSettingChangedEvent);
 
@@ -77,6 +83,7 @@ public class HomeViewModel : ParentViewModel, IDisposable
 
         // The email toast is created with the view model, so it is disposed here whether or not it
         // was ever shown.
+        AgenticCaptureSettings.Dispose();
         EmailVerificationRequiredToast.Dispose();
         NewVersionToast?.Dispose();
     }
