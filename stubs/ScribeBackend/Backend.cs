@@ -122,6 +122,9 @@ public sealed partial class Backend : IAsyncDisposable
         app.MapPost("/api/tokens/obtain/", Open(Obtain));
         app.MapPost("/auth/v1/token/refresh/", Open(Refresh));
         app.MapPost("/api/tokens/refresh/", Open(Refresh));
+        // Dev Tools' Local environment (port 5000) has its auth service under /api/auth/.
+        app.MapPost("/api/auth/v1/token/", Open(Obtain));
+        app.MapPost("/api/auth/v1/token/refresh/", Open(Refresh));
 
         // The silent exchange takes a token of the sign-in broker stand-in (/idp/token).
         app.MapPost("/api/auth/silent/", Open(async context =>
@@ -412,6 +415,7 @@ public sealed partial class Backend : IAsyncDisposable
         });
         app.MapPut("/stand-in/users/{id}/preferences", async (HttpContext context, string id) =>
             State.Users.TryGetValue(id, out var user) ? Merge(user.Preferences, await BodyAsync(context)) : Results.NotFound());
+        app.MapGet("/stand-in/storage", () => Json(new JsonArray(State.Storage.Keys.Order().Select(i => (JsonNode)i!).ToArray())));
         app.MapPut("/stand-in/agents/refuse", async (HttpContext context) =>
             Json(new JsonObject { ["refuse"] = State.IsAgenticCaptureRefused = (bool?)(await BodyAsync(context))["refuse"] ?? true }));
         app.MapPut("/stand-in/flags/{environment}", async (HttpContext context, string environment) => Json(State.Flags[environment] = await BodyAsync(context)));

@@ -21,7 +21,6 @@ namespace Scribe.Avalonia.Desktop.DevTools.ExternalCommands;
 /// </summary>
 public class ExternalCommandSenderViewModel : ReactiveObject
 {
-  private const string LinkHost = "deeplink.example";
   private static readonly Dictionary<string, string> Descriptions = new()
   {
     ["continue-recording"] = "Sent by the web app to continue recording a Scribe. Brings the app forward and offers to continue it, recording new steps before the step recordBeforeActionId names, when given. Both are GUIDs. Shows nothing without a valid scribeId, while recording, or when the visibility mode hides launch UI.",
@@ -197,7 +196,8 @@ public class ExternalCommandSenderViewModel : ReactiveObject
         .Select(i => $"{i.param}={Uri.EscapeDataString(i.value.Trim())}")
     );
 
-    return $"scribehow://{LinkHost}/{command}{(query.Length == 0 ? string.Empty : "?" + query)}";
+    // The receiver reads the command from the link's host: selvorio://start?….
+    return $"{DeepLinks.Scheme}{command}{(query.Length == 0 ? string.Empty : "?" + query)}";
   }
 
   /// <summary>
