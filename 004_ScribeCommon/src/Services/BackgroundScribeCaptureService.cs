@@ -117,7 +117,7 @@ public class BackgroundScribeCaptureService : IBackgroundScribeCaptureService
     }
 
     /// <summary>
-    /// Holds the capture, as while a guide is being recorded; Resume lets it go on.
+    /// Holds the capture until Resume.
     /// </summary>
     public void Pause()
     {
