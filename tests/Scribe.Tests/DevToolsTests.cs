@@ -32,4 +32,30 @@ public class DevToolsTests : TestBase
             Assert.False(flags.FlagItems[1].BoolValue);
         });
     }
+
+    [Fact]
+    public void FlagOverrideShowsTheWarningAndResetReturnsToTheFlag()
+    {
+        Ui(async () =>
+        {
+            UseBackend();
+            ApplicationManager.DevToolsOverrides = new DevToolsOverrides();
+            ApplicationManager.FlagManagerService = new LaunchDarklyFlagManagerService();
+            ApplicationState.Initialize();
+            using var devTools = new DevToolsViewModel(null);
+            var flags = devTools.Flags;
+            var raised = new List<string?>();
+            flags.FlagItems[2].PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+            flags.FlagItems[2].BoolValue = true;
+            Assert.True(flags.ShowFlagsOverrideWarning);
+            Assert.True(ApplicationState.IsIgnoreWindowsFallbackEnabled);
+
+            flags.ResetFlagOverridesCommand.Execute().Subscribe();
+            await WaitUntil(() => !flags.ShowFlagsOverrideWarning);
+            Assert.False(ApplicationState.IsIgnoreWindowsFallbackEnabled);
+            Assert.False(flags.FlagItems[2].BoolValue);
+            // The switch hears both the edit and the re-read.
+            Assert.Equal(["BoolValue", "BoolValue"], raised);
+        });
+    }
 }

@@ -144,13 +144,13 @@ public class FlagItem : ReactiveObject
         switch (Kind)
         {
             case FlagKind.Bool:
-                this.RaiseAndSetIfChanged(ref _boolValue, _getBool());
+                this.RaiseAndSetIfChanged(ref _boolValue, _getBool(), nameof(BoolValue));
                 break;
             case FlagKind.Int:
-                this.RaiseAndSetIfChanged(ref _intText, _getInt().ToString());
+                this.RaiseAndSetIfChanged(ref _intText, _getInt().ToString(), nameof(IntText));
                 break;
             case FlagKind.Enum:
-                this.RaiseAndSetIfChanged(ref _enumValue, _getEnum());
+                this.RaiseAndSetIfChanged(ref _enumValue, _getEnum(), nameof(EnumValue));
                 break;
         }
         // If a getter throws, this line is skipped and the flag stays set, which silences every

@@ -282,10 +282,10 @@ public class MiscViewModel : ReactiveObject, IDisposable
         var applied = await Task.Run(() => ApplicationManager.DevToolsService?.ApplyNetworkBlock(offline) ?? false);
         if (applied)
         {
-            // The field is set directly to skip the setter, which would start another apply; a
-            // failed apply leaves the toggle unchanged.
+            // The field is set directly to skip the setter, which would start another apply.
             isAppOffline = offline;
-            Dispatcher.UIThread.Post(() => this.RaisePropertyChanged(nameof(IsAppOffline)));
         }
+        // Raised either way: a failed apply puts the switch back where it was.
+        Dispatcher.UIThread.Post(() => this.RaisePropertyChanged(nameof(IsAppOffline)));
     }
 }
