@@ -163,8 +163,8 @@ public class ExternalCommandSenderViewModel : ReactiveObject
       ["parameters"] = renderedParameters
     };
 
-    // Wrapped in an array because the flag parser reads a list of commands, even for a single one.
-    return JsonSerializer.Serialize(new[] { line }, FlagValueOptions);
+    // Wrapped as the flag's "requests" list, which the flag parser reads, even for a single one.
+    return JsonSerializer.Serialize(new { requests = new[] { line } }, FlagValueOptions);
   }
 
   internal static string BuildMessage(
