@@ -38,6 +38,7 @@ public static class Program
 			ApplicationManager.PlatformSystemService = new WindowsSystemService();
 			ApplicationManager.ScreenCaptureService = new WindowsScreenCaptureService();
 			ApplicationManager.StartupService = new WindowsStartupService();
+			ApplicationManager.InputHookService = new WindowsInputHookService();
 
 			ApplicationManager.Run(BuildApplication, args);
 		}

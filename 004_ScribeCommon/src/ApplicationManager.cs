@@ -166,38 +166,12 @@ public static class ApplicationManager
         ExternalCommandService ??= new ExternalCommandService();
         AgenticCaptureUploadService ??= new AgenticCaptureUploadService();
         ManualScribeCaptureService ??= new ManualScribeCaptureService();
-        InputHookService ??= CreatePlatformService<IInputHookService>();
         BackgroundScribeCaptureService ??= new BackgroundScribeCaptureService(InputHookService);
         TranscriptionService ??= new TranscriptionService(() => new WebSocketClient(Configuration.TranscriptionUrl));
         ApplicationState.Initialize();
         DiagnosticsLoggingService.Instance.FollowClientControl();
         FlagManagerService.Refresh();
         SessionLogReportService.Instance.InitializeAsync();
-    }
-
-    /// <summary>
-    /// A service the platform start does not set: the implementation in the loaded Scribe
-    /// assemblies (the platform's own, such as Scribe.Common.Windows), found as the authentication
-    /// providers are; null when there is none.
-    /// </summary>
-    internal static T? CreatePlatformService<T>() where T : class
-    {
-        foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(i => i.GetName().Name?.StartsWith("Scribe.Common.", StringComparison.Ordinal) == true))
-        {
-            try
-            {
-                if (assembly.GetTypes().FirstOrDefault(i => !i.IsAbstract && typeof(T).IsAssignableFrom(i) && i.GetConstructor(Type.EmptyTypes) != null) is { } type)
-                {
-                    return (T?)Activator.CreateInstance(type);
-                }
-            }
-            catch (Exception exception)
-            {
-                LoggingService.Instance.Warning($"Could not create the {typeof(T).Name} of {assembly.GetName().Name}.", exception);
-            }
-        }
-
-        return null;
     }
 
     private static void DisposeServices()
