@@ -36,6 +36,11 @@ namespace Scribe
 
             // Every handler below assumes _Root exists.
             _Root = GroupTree.Nodes.Add("Not Connected");
+            // The panel starts hidden, and Mono's InvokeRequired is false until a control has a
+            // handle: the handlers above would then build member nodes, and their menus, on the
+            // network thread, where those menus never paint. The handle is made on the UI thread
+            // as soon as the side bar has one.
+            ParentChanged += delegate { if (Parent != null) Parent.HandleCreated += delegate { if (!IsHandleCreated) CreateHandle(); }; };
 
         }
         public void Dispose()

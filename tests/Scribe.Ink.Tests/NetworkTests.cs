@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Windows.Forms;
 using Scribe.Info;
 using Xunit;
 
@@ -64,6 +65,71 @@ namespace Scribe.Ink.Tests
             finally
             {
                 a.quit();
+            }
+        }
+
+        /// <summary>The message box that Group shows on its connection thread, closed by the test.</summary>
+        private static Form OpenMessageBox()
+        {
+            for (int i = Application.OpenForms.Count - 1; i >= 0; i--)
+                if (Application.OpenForms[i].GetType().Name == "MessageBoxForm")
+                    return Application.OpenForms[i];
+            return null;
+        }
+
+        [Fact]
+        public void JoiningWithTheWrongPasswordIsRefused()
+        {
+            string name = NewGroupName();
+            Group a = new Group(), b = new Group();
+            Form box = null;
+            try
+            {
+                a.join(name, "pw");
+                Thread.Sleep(300); // a relays the mesh, with its password
+                b.join(name, "wrong");
+
+                Assert.True(WaitFor(() => (box = OpenMessageBox()) != null));
+                Assert.Contains("password is wrong", Ui.Field<string>(box, "msgbox_text"));
+                Thread.Sleep(300);
+                Assert.False(a.OnlineStatus);
+                Assert.False(b.sendChat("let me in"));
+            }
+            finally
+            {
+                if (box != null)
+                    box.Invoke((MethodInvoker)box.Close);
+                a.quit();
+                b.quit();
+            }
+        }
+
+        [Fact]
+        public void AMemberArrivingOnTheNetworkThreadGetsALayerMenuOnTheUIThread()
+        {
+            GroupControl groupTree = new GroupControl();
+            groupTree.Visible = false; // the side bar's Group panel starts hidden
+            Form form = new Form();
+            form.Controls.Add(groupTree);
+            form.Show();
+            try
+            {
+                string member = Guid.NewGuid().ToString();
+                Thread network = new Thread(() => ScribeNetwork.Group.NetSendGroup(new GroupEventArgs(member, "Bob")));
+                network.Start();
+                while (network.IsAlive)
+                    Application.DoEvents();
+
+                PeerTreeNode node = (PeerTreeNode)groupTree.Users[0];
+                Assert.Equal(new Guid(member), node.Guid);
+                Assert.False(node.ContextMenuStrip.InvokeRequired);
+                ((ToolStripMenuItem)node.ContextMenuStrip.Items[0]).PerformClick(); // Layer Enabled
+                Assert.False(node.LayerEnabled);
+            }
+            finally
+            {
+                groupTree.Dispose();
+                form.Close();
             }
         }
 
