@@ -1,10 +1,13 @@
 using System.Reactive.Linq;
 using System.Text.Json.Nodes;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Scribe.Avalonia.Desktop.DevTools;
 using Scribe.Avalonia.Desktop.DevTools.ExternalCommands;
+using Scribe.Avalonia.Desktop.DevTools.Views;
 using Scribe.Common;
 using Scribe.Common.Events;
 using Scribe.Common.Models;
@@ -191,19 +194,21 @@ public class DevToolsTests : TestBase
     }
 
     [Fact]
-    public void OfflineSwitchStaysOffWhenTheNetworkBlockFails()
+    public void OfflineSwitchGoesBackWhenTheNetworkBlockFails()
     {
         Ui(async () =>
         {
             ApplicationManager.DevToolsService = new RefusedNetworkBlock();
             using var devTools = new DevToolsViewModel(null);
-            var misc = devTools.Misc;
-            var raised = 0;
-            misc.PropertyChanged += (_, e) => raised += e.PropertyName == nameof(misc.IsAppOffline) ? 1 : 0;
+            var window = new Window { Content = new MiscView { DataContext = devTools.Misc } };
+            window.Show();
+            var offline = window.GetVisualDescendants().OfType<ToggleSwitch>().First();
 
-            misc.IsAppOffline = true;
-            await WaitUntil(() => raised == 1);
-            Assert.False(misc.IsAppOffline);
+            offline.IsChecked = true;
+            await Task.Delay(300);
+            await WaitUntil(() => offline.IsChecked == false);
+            Assert.False(devTools.Misc.IsAppOffline);
+            window.Close();
         });
     }
 

@@ -280,12 +280,19 @@ public class MiscViewModel : ReactiveObject, IDisposable
     {
         // WinHTTP calls can briefly hang, so apply off the UI thread; only commit the toggle on success.
         var applied = await Task.Run(() => ApplicationManager.DevToolsService?.ApplyNetworkBlock(offline) ?? false);
-        if (applied)
+        Dispatcher.UIThread.Post(() =>
         {
-            // The field is set directly to skip the setter, which would start another apply.
+            // The field is set directly to skip the setter, which would start another apply. A
+            // failed apply puts the switch back: the switch keeps its own value when told of the
+            // value it was bound to, so it is told of the asked one first.
             isAppOffline = offline;
-        }
-        // Raised either way: a failed apply puts the switch back where it was.
-        Dispatcher.UIThread.Post(() => this.RaisePropertyChanged(nameof(IsAppOffline)));
+            this.RaisePropertyChanged(nameof(IsAppOffline));
+
+            if (!applied)
+            {
+                isAppOffline = !offline;
+                this.RaisePropertyChanged(nameof(IsAppOffline));
+            }
+        });
     }
 }
