@@ -88,6 +88,12 @@ public class CommandTests : TestBase
     {
         using var service = new ExternalCommandService();
         var runs = new List<string>();
+        var stillPendingAtResult = new List<string>();
+        Action<ExternalCommandEvent> onResult = e =>
+        {
+            if (e.Result != null && service.GetPendingCommands().Any(i => i.Command.Id == e.Command.Id)) stillPendingAtResult.Add(e.Command.Id);
+        };
+        EventAggregator.Instance.Subscribe(onResult);
         var first = new ExternalCommand("start", DateTime.UtcNow, id: "1");
         var held = service.Enqueue(first);
 
@@ -104,6 +110,8 @@ public class CommandTests : TestBase
         Assert.Equal(ExternalCommandOutcome.Succeeded, (await held).Outcome);
         Assert.Equal(ExternalCommandOutcome.Succeeded, second.Outcome);
         Assert.Equal(["1", "2"], runs);
+        EventAggregator.Instance.Unsubscribe(onResult);
+        Assert.Empty(stillPendingAtResult);
         Assert.Equal(ExternalCommandOutcome.Cancelled, (await service.Enqueue(first)).Outcome);
 
         var history = new ExternalCommandHistory().GetEntries();

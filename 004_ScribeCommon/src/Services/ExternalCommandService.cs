@@ -439,10 +439,18 @@ public class ExternalCommandService : IExternalCommandService
             result = ExternalCommandResult.Failed(e.Message);
         }
 
-        // Set before reporting, so GetPendingCommands never shows a deferred request as Running.
+        // Set before reporting, so GetPendingCommands never shows a deferred request as Running,
+        // nor a finished one at all.
         if (result.Outcome == ExternalCommandOutcome.Deferred)
         {
             SetState(pending, ExternalCommandPendingState.Deferred);
+        }
+        else
+        {
+            lock (syncObject)
+            {
+                pendingRequests[name].Remove(pending);
+            }
         }
 
         ReportResult(pending.Command, result);

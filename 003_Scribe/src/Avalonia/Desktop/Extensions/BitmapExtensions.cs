@@ -14,9 +14,17 @@ public static class BitmapExtensions
         {
             return null;
         }
-        // The stream is disposed on return, so Bitmap must read it fully while it is constructed.
-        using var stream = new MemoryStream(buffer);
-        return new Bitmap(stream);
+        try
+        {
+            // The stream is disposed on return, so Bitmap must read it fully while it is constructed.
+            using var stream = new MemoryStream(buffer);
+            return new Bitmap(stream);
+        }
+        catch (Exception _)
+        {
+            // Undecodable data gives no bitmap, as its callers expect.
+            return null;
+        }
     }
 
     public static Bitmap? LoadFromEmbeddedResource(this string filename)
