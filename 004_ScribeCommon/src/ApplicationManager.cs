@@ -198,5 +198,10 @@ public static class ApplicationManager
         {
             LoggingService.Instance.MinimumLevel = Settings.Instance.LogLevel;
         }
+        else if (e.Name == nameof(Settings.SingleTenantUrls))
+        {
+            // Other servers are checked now rather than at the next five-minute check.
+            ScribeWebAPIService?.CheckAvailability();
+        }
     }
 }
