@@ -108,7 +108,7 @@ public sealed class LmStudioProvider : ILlmProvider
 
         var output = new System.Text.StringBuilder();
         var reasoning = new System.Text.StringBuilder();
-        double? firstToken = null, firstOutput = null;
+        double? firstToken = null;
         int? promptTokens = null, completionTokens = null;
         var scrub = new ThinkTagFilter();
         using var stream = await response.Content.ReadAsStreamAsync(ct);
@@ -132,8 +132,7 @@ public sealed class LmStudioProvider : ILlmProvider
             // The reasoning text can arrive under either field name.
             var think = delta["reasoning_content"]?.GetValue<string>() ?? delta["reasoning"]?.GetValue<string>();
             var token = delta["content"]?.GetValue<string>();
-            // Time to first token counts reasoning text too, while firstOutput waits for visible
-            // text.
+            // Time to first token counts reasoning text too.
             if (!string.IsNullOrEmpty(think) || !string.IsNullOrEmpty(token))
                 firstToken ??= clock.Elapsed.TotalSeconds;
             if (!string.IsNullOrEmpty(think))
@@ -142,7 +141,6 @@ public sealed class LmStudioProvider : ILlmProvider
             var (visible, removed) = scrub.Push(token);
             reasoning.Append(removed);
             if (visible.Length == 0) continue; // held back inside a <think> block
-            firstOutput ??= clock.Elapsed.TotalSeconds;
             output.Append(visible);
             onToken?.Invoke(visible);
         }
