@@ -35,7 +35,6 @@ public class SettingsTests
     [Fact]
     public void AnUnreadableFileFallsBackToDefaultsAndSaysSoInTheLog()
     {
-        Directory.CreateDirectory(ScribePaths.AppData);
         File.WriteAllText(ScribePaths.SettingsFile, "{ \"UserName\": ");
 
         var settings = ScribeSettings.Load();
@@ -53,7 +52,6 @@ public class SettingsTests
     [Fact]
     public void AFileHoldingNullGivesPlainDefaultsNotFirstRunOnes()
     {
-        Directory.CreateDirectory(ScribePaths.AppData);
         File.WriteAllText(ScribePaths.SettingsFile, "null");
 
         var settings = ScribeSettings.Load();
