@@ -288,6 +288,9 @@ public class ExternalCommandService : IExternalCommandService
             history.SetResult(pending.Command.Id, result);
         }
 
+        // Reported only now, so GetPendingCommands never shows a finished request.
+        ReportResult(pending.Command, result);
+
         // Releases the next request in the same queue, which awaits this task before running.
         pending.Finished.TrySetResult();
     }
@@ -403,21 +406,13 @@ public class ExternalCommandService : IExternalCommandService
             }
             catch (OperationCanceledException)
             {
-                ExternalCommandResult cancelled = Cancelled("it could run");
-
-                ReportResult(pending.Command, cancelled);
-
-                return cancelled;
+                return Cancelled("it could run");
             }
             catch (Exception e)
             {
                 LoggingService.Instance.Error($"Failed to wait for the {name} external command.", e);
 
-                ExternalCommandResult failed = ExternalCommandResult.Failed(e.Message);
-
-                ReportResult(pending.Command, failed);
-
-                return failed;
+                return ExternalCommandResult.Failed(e.Message);
             }
         }
 
@@ -439,21 +434,14 @@ public class ExternalCommandService : IExternalCommandService
             result = ExternalCommandResult.Failed(e.Message);
         }
 
-        // Set before reporting, so GetPendingCommands never shows a deferred request as Running,
-        // nor a finished one at all.
+        // A deferral is reported here, as a progress point; any other result is reported by
+        // FinishRequest. Set before reporting, so GetPendingCommands never shows a deferred
+        // request as Running.
         if (result.Outcome == ExternalCommandOutcome.Deferred)
         {
             SetState(pending, ExternalCommandPendingState.Deferred);
+            ReportResult(pending.Command, result);
         }
-        else
-        {
-            lock (syncObject)
-            {
-                pendingRequests[name].Remove(pending);
-            }
-        }
-
-        ReportResult(pending.Command, result);
 
         return result;
     }
