@@ -40,7 +40,7 @@ public sealed class OpusOggWriteStream
         _preSkip = encoder.Lookahead * _granulePerSample;
 
         WritePage([Head(encoder.NumChannels, _preSkip, encoder.SampleRate)], 0, 0x02);
-        WritePage([Tags(fileTags ?? new OpusTags())], 0, 0);
+        WritePage([Tags()], 0, 0);
     }
 
     /// <summary>Queues interleaved samples; every full 20 ms frame is encoded at once.</summary>
@@ -109,7 +109,7 @@ public sealed class OpusOggWriteStream
         return head;
     }
 
-    private static byte[] Tags(OpusTags _)
+    private static byte[] Tags()
     {
         using var tagStream = new MemoryStream();
         tagStream.Write("OpusTags"u8);
