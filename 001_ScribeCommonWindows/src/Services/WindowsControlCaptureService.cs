@@ -97,7 +97,7 @@ public class WindowsControlCaptureService : IControlCaptureService
         var bounds = context.ControlBounds;
 
         return (isApplicationCaptured == null || isApplicationCaptured(context.ApplicationBundle)) &&
-            (captureSource == null || bounds == null || captureSource.IsInBounds(new Point(bounds.Value.X + (bounds.Value.Width / 2), bounds.Value.Y + (bounds.Value.Height / 2))));
+            (captureSource == null || bounds == null || captureSource.IsInBounds(bounds.Value.GetCenter()));
     }
 
     private static ControlContext CaptureWindow(nint window) => Run(() =>

@@ -255,7 +255,7 @@ public class WindowsScreenCaptureService : IScreenCaptureService, IDisposable
     /// </summary>
     private Bitmap? CaptureWithDxgi(Rectangle bounds, Dimension size)
     {
-        var middle = new Point(bounds.X + (bounds.Width / 2), bounds.Y + (bounds.Height / 2));
+        var middle = bounds.GetCenter();
         using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
 
         for (uint adapterIndex = 0; factory.EnumAdapters1(adapterIndex, out var adapter).Success; adapterIndex++)

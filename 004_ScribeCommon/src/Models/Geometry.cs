@@ -48,6 +48,11 @@ public readonly record struct Rectangle(int X, int Y, int Width, int Height)
     public bool Contains(Point point) => point.X >= X && point.X < Right && point.Y >= Y && point.Y < Bottom;
 
     /// <summary>
+    /// The middle, rounded towards the top-left corner.
+    /// </summary>
+    public Point GetCenter() => new(X + Width / 2, Y + Height / 2);
+
+    /// <summary>
     /// The top-left corner.
     /// </summary>
     public Point GetPoint() => new(X, Y);

@@ -365,7 +365,7 @@ public class BackgroundScribeCaptureService : IBackgroundScribeCaptureService
         }
 
         FlushTyping();
-        var point = context.ControlBounds is { } bounds ? new Point(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2) : lastPoint;
+        var point = context.ControlBounds?.GetCenter() ?? lastPoint;
         KeyboardAction action = isShortcut ? new KeyboardCombinationAction() : next;
         action.KeyboardEvents.Add(e);
         Capture(action, context, point, e.Timestamp);
