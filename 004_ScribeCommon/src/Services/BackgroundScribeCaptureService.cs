@@ -371,14 +371,25 @@ public class BackgroundScribeCaptureService : IBackgroundScribeCaptureService
         Capture(action, context, point, e.Timestamp);
     });
 
-    private void OnMouseMoved(MouseEvent e) => Enqueue(() =>
+    /// <summary>
+    /// Moves arrive many times a second; while move actions are off, none is queued.
+    /// </summary>
+    private void OnMouseMoved(MouseEvent e)
     {
-        if (State == ScribeCaptureState.Recording && ApplicationState.ClientControl.IsMouseMoveActionEnabled && e.Timestamp - lastMoveAt >= ApplicationState.ClientControl.MouseMoveActionThrottle)
+        if (!ApplicationState.ClientControl.IsMouseMoveActionEnabled)
         {
-            lastMoveAt = e.Timestamp;
-            OnPointer(new MouseMoveAction(), e, false);
+            return;
         }
-    });
+
+        Enqueue(() =>
+        {
+            if (State == ScribeCaptureState.Recording && e.Timestamp - lastMoveAt >= ApplicationState.ClientControl.MouseMoveActionThrottle)
+            {
+                lastMoveAt = e.Timestamp;
+                OnPointer(new MouseMoveAction(), e, false);
+            }
+        });
+    }
 
     private void OnMousePressed(MouseEvent e) => Enqueue(() =>
     {
