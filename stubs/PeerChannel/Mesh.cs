@@ -419,9 +419,12 @@ namespace PeerChannel
         protected override IAsyncResult OnBeginOpen(TimeSpan timeout, AsyncCallback callback, object state) { return Done(callback, state); }
         protected override void OnEndOpen(IAsyncResult result) { }
 
-        internal static IAsyncResult Done(AsyncCallback callback, object state)
+        internal static IAsyncResult Done(AsyncCallback callback, object state) { return Run<object>(() => null, callback, state); }
+
+        /// <summary>Runs work on the thread pool as an IAsyncResult carrying state, calling back when done.</summary>
+        internal static Task<T> Run<T>(Func<T> work, AsyncCallback callback, object state)
         {
-            Task t = Task.Factory.StartNew(delegate(object o) { }, state);
+            Task<T> t = Task<T>.Factory.StartNew(o => work(), state);
             if (callback != null)
                 t.ContinueWith(x => callback(x));
             return t;
@@ -494,10 +497,7 @@ namespace PeerChannel
 
         protected override IAsyncResult OnBeginAcceptChannel(TimeSpan timeout, AsyncCallback callback, object state)
         {
-            Task<IInputChannel> t = Task<IInputChannel>.Factory.StartNew(o => OnAcceptChannel(timeout), state);
-            if (callback != null)
-                t.ContinueWith(x => callback(x));
-            return t;
+            return MeshChannelFactory.Run(() => OnAcceptChannel(timeout), callback, state);
         }
 
         protected override IInputChannel OnEndAcceptChannel(IAsyncResult result) { return ((Task<IInputChannel>)result).Result; }
@@ -564,10 +564,7 @@ namespace PeerChannel
 
         public IAsyncResult BeginTryReceive(TimeSpan timeout, AsyncCallback callback, object state)
         {
-            Task<Message> t = Task<Message>.Factory.StartNew(o => { Message m; TryReceive(timeout, out m); return m; }, state);
-            if (callback != null)
-                t.ContinueWith(x => callback(x));
-            return t;
+            return MeshChannelFactory.Run(() => { Message m; TryReceive(timeout, out m); return m; }, callback, state);
         }
 
         public bool EndTryReceive(IAsyncResult result, out Message message)
