@@ -251,10 +251,9 @@ namespace Microsoft.Ink
         public DrawingAttributes DefaultDrawingAttributes { get; set; }
         public Renderer Renderer { get; set; }
 
-        private Point ToInk(Point p)
+        private static Point ToInk(Graphics g, Point p)
         {
-            using (Graphics g = _Control.CreateGraphics())
-                return new Point((int)Math.Round(p.X * Renderer.HimetricPerInch / g.DpiX), (int)Math.Round(p.Y * Renderer.HimetricPerInch / g.DpiY));
+            return new Point((int)Math.Round(p.X * Renderer.HimetricPerInch / g.DpiX), (int)Math.Round(p.Y * Renderer.HimetricPerInch / g.DpiY));
         }
 
         private void Control_MouseDown(object sender, MouseEventArgs e)
@@ -262,17 +261,20 @@ namespace Microsoft.Ink
             if (!Enabled || e.Button != MouseButtons.Left)
                 return;
             _Wet = Ink.CreateStroke(DefaultDrawingAttributes);
-            _Wet.Points.Add(ToInk(e.Location));
+            using (Graphics g = _Control.CreateGraphics())
+                _Wet.Points.Add(ToInk(g, e.Location));
         }
 
         private void Control_MouseMove(object sender, MouseEventArgs e)
         {
             if (_Wet == null)
                 return;
-            _Wet.Points.Add(ToInk(e.Location));
             // The wet stroke is drawn straight onto the control until the stroke ends.
             using (Graphics g = _Control.CreateGraphics())
+            {
+                _Wet.Points.Add(ToInk(g, e.Location));
                 Renderer.Draw(g, _Wet);
+            }
         }
 
         private void Control_MouseUp(object sender, MouseEventArgs e)
