@@ -47,6 +47,9 @@ namespace Scribe.Ink.Tests
         public static void Key(Control c, Keys key)
         {
             Call(c, "OnKeyDown", new KeyEventArgs(key));
+            // Backspace and Enter type a character too, as they do from the keyboard.
+            if (key == Keys.Back || key == Keys.Enter)
+                Call(c, "OnKeyPress", new KeyPressEventArgs(key == Keys.Back ? '\b' : '\r'));
             Call(c, "OnKeyUp", new KeyEventArgs(key));
         }
 
