@@ -230,7 +230,7 @@ public static class AudioFile
             File.Delete(wavPath);
             return result;
         }
-        catch (Exception e) when (e is IOException or InvalidDataException or System.Runtime.InteropServices.COMException or ArgumentException)
+        catch (Exception e) when (e is IOException or InvalidDataException or System.Runtime.InteropServices.COMException or ArgumentException or NotSupportedException)
         {
             // Only these exception types fall back to keeping the WAV; any other exception
             // propagates to the caller.
