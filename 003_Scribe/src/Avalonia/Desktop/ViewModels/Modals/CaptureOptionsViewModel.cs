@@ -179,7 +179,7 @@ public class CaptureOptionsViewModel : ModalViewModel<CaptureOptionsView>
             {
                 foreach (IApplicationAbstraction application in applications)
                 {
-                    CaptureSourceViewModel captureSourceViewModel = new(new ApplicationCaptureSource(application), application.Name, application.Icon is { Length: > 0 } icon ? icon.ConvertFromBytes() : null, null)
+                    CaptureSourceViewModel captureSourceViewModel = new(new ApplicationCaptureSource(application), application.Name, application.Icon.ConvertFromBytes(), null)
                     {
                         SelectionCallback = OnCaptureSourceSelected
                     };
@@ -257,7 +257,7 @@ public class CaptureOptionsViewModel : ModalViewModel<CaptureOptionsView>
                     screenshot = ApplicationManager.ScreenCaptureService?.GetImmediateScreenshot(viewModel.Item.GetBounds().GetPoint(), viewModel.Item, timestamp, false).Item1;
                 });
 
-                viewModel.Preview = screenshot is { Length: > 0 } ? screenshot.ConvertFromBytes() : null;
+                viewModel.Preview = screenshot.ConvertFromBytes();
                 await Task.Delay(50); // Breather for the system.
             }
         });

@@ -183,15 +183,7 @@ public class LivePreviewViewModel : WindowViewModel<LivePreviewWindow>, IUncaptu
 
         if (!bitmaps.TryGetValue(screenshot, out var bitmap))
         {
-            try
-            {
-                bitmap = screenshot.ConvertFromBytes();
-            }
-            catch (Exception exception)
-            {
-                LoggingService.Instance.Debug("A step's screenshot could not be shown.", exception);
-            }
-
+            bitmap = screenshot.ConvertFromBytes();
             bitmaps[screenshot] = bitmap;
         }
 
