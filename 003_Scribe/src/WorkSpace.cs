@@ -361,7 +361,7 @@ namespace Scribe
             {
                   // Rebinds the restored document to this DocumentView and its ink bytes. Document
                   // must already be set, which the constructors do through Setup.
-                  DocumentView.Document.SerializedConstructor(DocumentView, inkData);
+                  DocumentView.Document.SerializedConstructor(DocumentView, inkData, MarginView);
             }
       }//end class
 }//end namespace

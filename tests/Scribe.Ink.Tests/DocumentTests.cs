@@ -96,6 +96,8 @@ namespace Scribe.Ink.Tests
             Assert.False(((TextBlock)notes[0]).IsMargin);
             Assert.Equal(new[] { "aside" }, ((TextBlock)notes[1]).Lines.Cast<string>());
             Assert.True(((TextBlock)notes[1]).IsMargin);
+            Assert.Same(View(copy), ((TextBlock)notes[0]).ParentCtrl);
+            Assert.Same(Margin(copy), ((TextBlock)notes[1]).ParentCtrl);
         }
 
         [Fact]

@@ -62,9 +62,10 @@ namespace Scribe.Data
      
   /// <summary>
   /// Runs after binary deserialization: attaches ink collection to the surface, then hands the
-  /// saved strokes to their pages, then binds text blocks that have no parent control yet.
+  /// saved strokes to their pages, then binds text blocks that have no parent control yet, margin
+  /// notes to the margin surface.
   /// </summary>
-  public void SerializedConstructor(System.Windows.Forms.Control inkSurface, byte[] inkData)
+  public void SerializedConstructor(System.Windows.Forms.Control inkSurface, byte[] inkData, System.Windows.Forms.Control marginSurface)
   {
    EnableInk(inkSurface);
    // Must follow EnableInk, since LoadInk does nothing while the overlay is null.
@@ -77,7 +78,7 @@ namespace Scribe.Data
      {
       if (tb.ParentCtrl == null)
       {
-       tb.ParentCtrl = inkSurface;
+       tb.ParentCtrl = tb.IsMargin ? marginSurface : inkSurface;
        tb.SerializedConstructor();
       }
      }
