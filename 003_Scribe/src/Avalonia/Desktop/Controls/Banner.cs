@@ -74,7 +74,7 @@ public class Banner : TemplatedControl
 
     private static Control Build(Banner banner)
     {
-        var kind = banner.UserInterfaceType == UserInterfaceType.Default ? null : banner.UserInterfaceType.ToString();
+        var keys = banner.UserInterfaceType.GetNoticeResourceKeys();
         var icon = new Path
         {
             Width = 16,
@@ -82,7 +82,7 @@ public class Banner : TemplatedControl
             Margin = new Thickness(0, 2, 10, 0),
             VerticalAlignment = VerticalAlignment.Top,
             Stretch = Stretch.Uniform,
-            Data = StreamGeometryExtensions.GetIcon(banner.UserInterfaceType == UserInterfaceType.Success ? "CheckMarkIcon" : "ExclamationMarkIcon")
+            Data = StreamGeometryExtensions.GetIcon(keys.Icon)
         };
         var title = new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap, [Grid.ColumnProperty] = 1 };
         var message = new TextBlock { Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap, [Grid.ColumnProperty] = 1, [Grid.RowProperty] = 1 };
@@ -103,10 +103,10 @@ public class Banner : TemplatedControl
             CornerRadius = new CornerRadius(8),
             Child = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), RowDefinitions = new RowDefinitions("Auto,Auto,Auto"), Children = { icon, title, message, footer, dismiss } }
         };
-        border.Bind(Border.BackgroundProperty, border.GetResourceObservable($"BackgroundSurface{kind ?? "Neutral"}Brush"));
-        border.Bind(Border.BorderBrushProperty, border.GetResourceObservable(kind == null ? "BorderDefaultBrush" : $"Border{kind}Brush"));
-        title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable(kind == null ? "TextDefaultBrush" : $"Text{kind}StrongBrush"));
-        icon.Bind(Shape.FillProperty, icon.GetResourceObservable(kind == null ? "TextDefaultBrush" : $"Text{kind}StrongBrush"));
+        border.Bind(Border.BackgroundProperty, border.GetResourceObservable(keys.Background));
+        border.Bind(Border.BorderBrushProperty, border.GetResourceObservable(keys.Border));
+        title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable(keys.Title));
+        icon.Bind(Shape.FillProperty, icon.GetResourceObservable(keys.Title));
 
         return border;
     }

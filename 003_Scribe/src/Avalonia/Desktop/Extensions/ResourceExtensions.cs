@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Scribe.Common.Models;
 
 namespace Scribe.Avalonia.Desktop.Extensions;
 
@@ -40,5 +41,19 @@ public static class ResourceExtensions
             if (value is T item5)
                 return item5;
         return null;
+    }
+
+    /// <summary>
+    /// The resources of a notice (a banner or a toast) in the colours of its user interface type,
+    /// neutral for Default: its background, border, title and icon brushes and its icon.
+    /// </summary>
+    public static (string Background, string Border, string Title, string Icon) GetNoticeResourceKeys(this UserInterfaceType type)
+    {
+        var kind = type == UserInterfaceType.Default ? null : type.ToString();
+
+        return ($"BackgroundSurface{kind ?? "Neutral"}Brush",
+            kind == null ? "BorderDefaultBrush" : $"Border{kind}Brush",
+            kind == null ? "TextDefaultBrush" : $"Text{kind}StrongBrush",
+            type == UserInterfaceType.Success ? "CheckMarkIcon" : "ExclamationMarkIcon");
     }
 }

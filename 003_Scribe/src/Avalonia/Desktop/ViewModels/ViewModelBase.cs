@@ -4,7 +4,6 @@ using System.ComponentModel;
 using Avalonia.Media;
 using ReactiveUI;
 using Scribe.Avalonia.Desktop.Extensions;
-using Scribe.Common.Models;
 
 namespace Scribe.Avalonia.Desktop.ViewModels;
 
@@ -41,15 +40,15 @@ public class ViewModelBase : ReactiveObject, INotifyDataErrorInfo
             return;
         }
 
-        var kind = toast.UserInterfaceType == UserInterfaceType.Default ? null : toast.UserInterfaceType.ToString();
+        var keys = toast.UserInterfaceType.GetNoticeResourceKeys();
 
         toast.Container = this;
-        toast.BackgroundBrush ??= FindBrush($"BackgroundSurface{kind ?? "Neutral"}Brush");
-        toast.BorderBrush ??= FindBrush(kind == null ? "BorderDefaultBrush" : $"Border{kind}Brush");
-        toast.TitleBrush ??= FindBrush(kind == null ? "TextDefaultBrush" : $"Text{kind}StrongBrush");
+        toast.BackgroundBrush ??= FindBrush(keys.Background);
+        toast.BorderBrush ??= FindBrush(keys.Border);
+        toast.TitleBrush ??= FindBrush(keys.Title);
         toast.ForegroundBrush ??= FindBrush("TextDefaultBrush");
         toast.IconBrush ??= toast.TitleBrush;
-        toast.IconData ??= StreamGeometryExtensions.GetIcon(toast.UserInterfaceType == UserInterfaceType.Success ? "CheckMarkIcon" : "ExclamationMarkIcon");
+        toast.IconData ??= StreamGeometryExtensions.GetIcon(keys.Icon);
         Toasts.Add(toast);
     }
 
