@@ -1,8 +1,6 @@
-using System.Net.Http.Json;
 using Scribe.Avalonia.Desktop.ViewModels.Modals;
 using Scribe.Common;
 using Scribe.Common.Models.ExternalCommands;
-using Scribe.Common.Services;
 
 namespace Scribe.Tests;
 
@@ -38,10 +36,6 @@ public class CommandTests : TestBase
             ApplicationManager.ApplicationUpdateService = updates;
             StartShell();
             var backend = $"backendurl={Uri.EscapeDataString(Backend.Url + "api/")}&frontendurl={Uri.EscapeDataString(Backend.Url)}";
-
-            using var client = new HttpClient();
-            async Task ReleaseAsync(string version) =>
-                (await client.PostAsJsonAsync(Backend.Url + "stand-in/releases", new { os = SystemService.Instance.OS.ToLowerInvariant(), version, installer = "" })).EnsureSuccessStatusCode();
 
             // Nothing newer: nothing is installed.
             await ReleaseAsync("0.2");

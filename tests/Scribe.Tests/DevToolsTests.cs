@@ -1,10 +1,7 @@
 using System.Reactive.Linq;
 using System.Text.Json.Nodes;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using Scribe.Avalonia.Desktop.DevTools;
 using Scribe.Avalonia.Desktop.DevTools.ExternalCommands;
 using Scribe.Avalonia.Desktop.DevTools.Views;
@@ -257,7 +254,7 @@ public class DevToolsTests : TestBase
 
             foreach (var i in Enumerable.Range(0, 21))
             {
-                EventAggregator.Instance.Publish(new AgenticScreenshotCapturedEvent(Png(), ActionKind.MouseClickAction, $"click {i}", "notepad"));
+                EventAggregator.Instance.Publish(new AgenticScreenshotCapturedEvent(Png, ActionKind.MouseClickAction, $"click {i}", "notepad"));
             }
 
             await WaitUntil(() => capture.ScreenshotItems.FirstOrDefault()?.Description == "click 20");
@@ -319,15 +316,6 @@ public class DevToolsTests : TestBase
     private sealed class RefusedNetworkBlock : IDevToolsService
     {
         public bool ApplyNetworkBlock(bool block) => false;
-    }
-
-    private static byte[] Png()
-    {
-        using var bitmap = new WriteableBitmap(new PixelSize(4, 4), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
-        using var stream = new MemoryStream();
-        bitmap.Save(stream);
-
-        return stream.ToArray();
     }
 
     /// <summary>

@@ -1,19 +1,11 @@
-using System.Net.Http.Json;
 using Scribe.Common;
 using Scribe.Common.Models;
 using Scribe.Common.Models.WebAPI.UserData;
-using Scribe.Common.Services;
 
 namespace Scribe.Tests;
 
 public class HomeTests : TestBase
 {
-    private static async Task ReleaseAsync(string version)
-    {
-        using var client = new HttpClient();
-        (await client.PostAsJsonAsync(Backend.Url + "stand-in/releases", new { os = SystemService.Instance.OS.ToLowerInvariant(), version, installer = "" })).EnsureSuccessStatusCode();
-    }
-
     [Fact]
     public void NewerReleaseGetsAnUpdateToastWhoseUpdateNowInstallsIt()
     {

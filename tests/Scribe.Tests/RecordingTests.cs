@@ -18,7 +18,6 @@ namespace Scribe.Tests;
 /// </summary>
 public class RecordingTests : TestBase
 {
-    private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
     private readonly Microphone microphone = new();
 
     public RecordingTests()
@@ -35,7 +34,7 @@ public class RecordingTests : TestBase
         Ui(async () =>
         {
             StartShell();
-            await SignInAsync();
+            await SignInAsync(AddUser());
             Settings.Instance.TaskID = "task-9";
             ViewModel.RecordingControls!.NewRecordingCommand.Execute(null);
 
@@ -146,7 +145,7 @@ public class RecordingTests : TestBase
             await WaitUntil(() => ViewModel.Toasts.Any(i => i.HasActions), 10000);
             Assert.Equal(ScribeCaptureState.Errored, service.State);
 
-            await SignInAsync();
+            await SignInAsync(AddUser());
             ViewModel.Toasts.Single(i => i.HasActions).Actions[0].Command!.Execute(null);
             await WaitUntil(() => ViewModel.Toasts.Any(i => i.Title == "Your Scribe was uploaded."), 10000);
             Assert.Contains(Backend.State.Received["scribes"], i => (string)i!["id"]! == service.Scribe.ID.ToString());
@@ -159,7 +158,7 @@ public class RecordingTests : TestBase
         Ui(async () =>
         {
             StartShell();
-            await SignInAsync();
+            await SignInAsync(AddUser());
             var scribeID = Guid.NewGuid();
             var beforeID = Guid.NewGuid();
             var command = RunCommandAsync($"selvorio://continue-recording?scribeId={scribeID}&recordBeforeActionId={beforeID}&backendurl={Uri.EscapeDataString(Backend.Url + "api/")}&frontendurl={Uri.EscapeDataString(Backend.Url)}&authurl={Uri.EscapeDataString(Backend.Url + "auth/")}");
@@ -177,14 +176,6 @@ public class RecordingTests : TestBase
 
     private static System.Windows.Input.ICommand Button(MiniCaptureControlsViewModel bar, string automationId) =>
         bar.MiniCaptureButtons.OfType<MiniCaptureButtonViewModel>().Single(i => i.AutomationId == automationId).Command!;
-
-    private static async Task SignInAsync()
-    {
-        UseBackend();
-        Settings.Instance.Refresh = Backend.State.IssueRefreshToken(AddUser());
-        Assert.True((await ApplicationManager.ScribeAuthenticationService!.RefreshAccessToken()).IsSuccessful);
-        Settings.Instance.User = (await ApplicationManager.ScribeWebAPIService!.FetchUser()).Value;
-    }
 
     /// <summary>
     /// Starts recording Notepad from the main window, with no one signed in.

@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -42,6 +43,11 @@ public abstract class TestBase : IDisposable
     private static readonly Lazy<Backend> SharedBackend = new(() => Backend.StartAsync("http://127.0.0.1:0").GetAwaiter().GetResult());
     private static readonly string Root = Path.Combine(Path.GetTempPath(), "scribe-ui-tests", Guid.NewGuid().ToString("N"));
     private static readonly HeadlessUnitTestSession Session;
+
+    /// <summary>
+    /// A one-pixel PNG, for screenshots and icons.
+    /// </summary>
+    protected static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
 
     protected readonly string DataPath = Path.Combine(Root, Guid.NewGuid().ToString("N"));
 
@@ -117,6 +123,26 @@ public abstract class TestBase : IDisposable
         var page = await client.GetStringAsync($"{Backend.Url}approve-device?email={Uri.EscapeDataString(user.Email)}");
 
         return Regex.Match(page, "href=\"([^\"]+)\"").Groups[1].Value.Replace("&amp;", "&");
+    }
+
+    /// <summary>
+    /// Publishes a release of this platform on the stand-in, as the latest one.
+    /// </summary>
+    protected static async Task ReleaseAsync(string version)
+    {
+        using var client = new HttpClient();
+        (await client.PostAsJsonAsync(Backend.Url + "stand-in/releases", new { os = SystemService.Instance.OS.ToLowerInvariant(), version, installer = "" })).EnsureSuccessStatusCode();
+    }
+
+    /// <summary>
+    /// Signs the user in against the stand-in with a refresh token, and reads the account.
+    /// </summary>
+    protected static async Task SignInAsync(UserRecord user)
+    {
+        UseBackend();
+        Settings.Instance.Refresh = Backend.State.IssueRefreshToken(user);
+        Assert.True((await ApplicationManager.ScribeAuthenticationService!.RefreshAccessToken()).IsSuccessful);
+        Settings.Instance.User = (await ApplicationManager.ScribeWebAPIService!.FetchUser()).Value;
     }
 
     /// <summary>

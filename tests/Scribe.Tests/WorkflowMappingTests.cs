@@ -97,7 +97,7 @@ public class WorkflowMappingTests : TestBase
         var user = AddUser(new JsonObject { ["background_capture_products"] = new JsonArray("workflow-mapping") });
         using (var client = new HttpClient())
         {
-            await client.PutAsync($"{Backend.Url}storage/icons/chrome.png", new ByteArrayContent(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==")));
+            await client.PutAsync($"{Backend.Url}storage/icons/chrome.png", new ByteArrayContent(Png));
         }
 
         user.Preferences = JsonNode.Parse($$$"""
@@ -105,10 +105,7 @@ public class WorkflowMappingTests : TestBase
              {"app_tag":{"id":"{{{Guid.NewGuid()}}}","name":"Google Chrome","desktop_patterns":["google llc__chrome"],"icon_url":"{{{Backend.Url}}}storage/icons/chrome.png"}},
              {"app_tag":{"id":"{{{Guid.NewGuid()}}}","name":"Microsoft Excel","desktop_patterns":["microsoft corporation__excel"],"icon_url":"{{{Backend.Url}}}storage/icons/missing.png"}}]}
             """)!.AsObject();
-        UseBackend();
-        Settings.Instance.Refresh = Backend.State.IssueRefreshToken(user);
-        Assert.True((await ApplicationManager.ScribeAuthenticationService!.RefreshAccessToken()).IsSuccessful);
-        Settings.Instance.User = (await ApplicationManager.ScribeWebAPIService!.FetchUser()).Value;
+        await SignInAsync(user);
         ApplicationManager.AgenticCaptureService = new AgenticCaptureService();
         ApplicationManager.AgenticCaptureUploadService = new AgenticCaptureUploadService();
         ApplicationManager.AgenticCaptureUploadService.Refresh();
