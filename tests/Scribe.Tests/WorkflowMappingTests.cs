@@ -57,9 +57,9 @@ public class WorkflowMappingTests : TestBase
             Assert.False(page.IsPaused);
             Assert.Null((string?)user.Preferences["paused_until"]);
 
+            // The pause controls come back once the preferences are read back from the server.
             page.ActivateAgenticCaptureCommand.Execute(null);
-            await WaitUntil(() => !page.IsAgenticCaptureBannerVisible && !(bool)user.Preferences["is_paused"]!);
-            Assert.True(page.ArePauseControlsVisible);
+            await WaitUntil(() => !page.IsAgenticCaptureBannerVisible && !(bool)user.Preferences["is_paused"]! && page.ArePauseControlsVisible);
 
             page.OpenGeneralSettingsCommand.Execute(null);
             Assert.False(page.IsOpen);
