@@ -26,7 +26,9 @@ namespace Scribe {
         static void _newSplashForm() {
             Splash = new SplashForm();
             Splash.Show();
-            Splash.Refresh();
+            // No message loop runs yet: the splash handles its show and paint messages here, as
+            // Refresh alone draws nothing before the window is up under Mono.
+            Application.DoEvents();
         }
 
     }
