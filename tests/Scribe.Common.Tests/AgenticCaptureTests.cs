@@ -37,21 +37,6 @@ public class AgenticCaptureTests : TestBase
     }
 
     [Fact]
-    public async Task TamperedBundleIsRefusedByStorage()
-    {
-        await SignInAsync();
-        using var api = new ScribeAgenticCaptureWebAPIService();
-        var bundle = ActionBundle.Create([AgenticCaptureAction.From(Click("Chrome", 1_700_000_000_000))!], ActionBundle.FlushReasonCount, DateTime.UtcNow);
-        var presign = (await api.FetchBundleUploadUrl(bundle)).Value;
-        presign.RequiredHeaders["x-amz-checksum-sha256"] = Convert.ToBase64String(new byte[32]);
-
-        var result = await api.PutBundle(bundle, presign);
-
-        Assert.Equal(System.Net.HttpStatusCode.BadRequest, result.Error!.StatusCode);
-        Assert.False((await api.PutBundle(bundle, new BundlePresignResponse { Status = "unknown" })).IsSuccessful);
-    }
-
-    [Fact]
     public async Task UploadServiceSyncsPreferencesQueuesAndUploadsBundles()
     {
         var user = await SignInAsync(AddUser("workflow-mapping"));

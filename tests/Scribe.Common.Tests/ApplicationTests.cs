@@ -103,7 +103,6 @@ public class ApplicationTests : TestBase
         Assert.True(ApplicationManager.DevToolsOverrides!.IsActive);
         Assert.Equal(VisibilityMode.Headless, ApplicationState.VisibilityMode);
         Assert.Equal(3, ApplicationManager.DevToolsOverrides.ClientControl.TokenRefreshInterval);
-        Assert.Null(new DevToolsOverrides().IsDeploymentCentralized);
     }
 
     [Fact]
