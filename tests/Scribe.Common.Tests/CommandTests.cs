@@ -121,40 +121,6 @@ public class CommandTests : TestBase
     }
 
     [Fact]
-    public async Task RefreshEntitlementsIsDeferredUntilSignInThenSucceeds()
-    {
-        using var service = new ExternalCommandService();
-        var events = new List<ExternalCommandEvent>();
-        EventAggregator.Instance.Subscribe<ExternalCommandEvent>(events.Add);
-        service.Register("refresh-entitlements", () => new RefreshEntitlementsCommandHandler(() => Task.FromResult(false), () => Settings.Instance.User != null));
-
-        var result = await service.Enqueue(new ExternalCommand("refresh-entitlements", DateTime.UtcNow, id: "r"));
-
-        Assert.Equal(ExternalCommandOutcome.Deferred, result.Outcome);
-        Assert.Equal(ExternalCommandPendingState.Deferred, Assert.Single(service.GetPendingCommands()).State);
-        Assert.Equal(ExternalCommandOutcome.Cancelled, (await service.Enqueue(new ExternalCommand("refresh-entitlements", DateTime.UtcNow))).Outcome);
-
-        Settings.Instance.User = new User { Email = "someone@example.test" };
-
-        await WaitUntil(() => service.GetPendingCommands().Count == 0);
-        Assert.Equal(ExternalCommandOutcome.Succeeded, events.Last(i => i.Command.Id == "r").Result!.Outcome);
-        Assert.Equal(ExternalCommandOutcome.Succeeded, service.GetHistory().Single(i => i.Command.Id == "r").Outcome);
-    }
-
-    [Fact]
-    public async Task RefreshEntitlementsRefreshesTheToken()
-    {
-        await SignInAsync();
-        var token = Settings.Instance.Token;
-        var handler = new RefreshEntitlementsCommandHandler(async () => (await ApplicationManager.ScribeAuthenticationService!.RefreshAccessToken()).IsSuccessful, () => Settings.Instance.User != null);
-
-        var result = await handler.ExecuteAsync(new ExternalCommand("refresh-entitlements", DateTime.UtcNow));
-
-        Assert.Equal(ExternalCommandOutcome.Succeeded, result.Outcome);
-        Assert.NotEqual(token, Settings.Instance.Token);
-    }
-
-    [Fact]
     public async Task FailedRefreshWithAUserFailsAndHeartbeatRules()
     {
         Settings.Instance.User = new User { Email = "someone@example.test" };

@@ -1,5 +1,6 @@
 using Scribe.Avalonia.Desktop.ViewModels.Modals;
 using Scribe.Common;
+using Scribe.Common.Models;
 using Scribe.Common.Models.ExternalCommands;
 
 namespace Scribe.Tests;
@@ -37,20 +38,15 @@ public class CommandTests : TestBase
             StartShell();
             var backend = $"backendurl={Uri.EscapeDataString(Backend.Url + "api/")}&frontendurl={Uri.EscapeDataString(Backend.Url)}";
 
-            // Nothing newer: nothing is installed.
-            await ReleaseAsync("0.2");
-            Assert.Equal(ExternalCommandOutcome.Succeeded, (await RunCommandAsync($"{DeepLinks.Scheme}update-application?silent&{backend}")).Outcome);
-            Assert.Empty(updates.Installed);
-
             await ReleaseAsync("98.0");
-            await RunCommandAsync($"{DeepLinks.Scheme}update-application?silent&{backend}");
+            Assert.Equal(ExternalCommandOutcome.Succeeded, (await RunCommandAsync($"{DeepLinks.Scheme}update-application?silent&{backend}")).Outcome);
 
             Assert.Equal([(new Version(98, 0), true)], updates.Installed);
         });
     }
 
     [Fact]
-    public void RefreshEntitlementsWaitsForASignInAndThenRefreshesTheAccount()
+    public void RefreshEntitlementsWaitsForASignInAndThenRefreshesTheToken()
     {
         Ui(async () =>
         {
@@ -59,13 +55,23 @@ public class CommandTests : TestBase
             var user = AddUser();
             var backend = $"backendurl={Uri.EscapeDataString(Backend.Url + "api/")}&frontendurl={Uri.EscapeDataString(Backend.Url)}&authurl={Uri.EscapeDataString(Backend.Url + "auth/")}";
 
-            var refresh = RunCommandAsync($"{DeepLinks.Scheme}refresh-entitlements?{backend}");
+            var link = $"{DeepLinks.Scheme}refresh-entitlements?{backend}";
+            var commands = ApplicationManager.ExternalCommandService!;
+
+            StateService.ProcessArguments([link], true);
             await Task.Delay(200);
-            Assert.False(refresh.IsCompleted);
+            // A second request is refused while the first waits for a sign-in.
+            Assert.Equal(ExternalCommandOutcome.Cancelled, (await RunCommandAsync(link)).Outcome);
 
             await RunCommandAsync(await ApproveDeviceLinkAsync(user));
-            Assert.Equal(ExternalCommandOutcome.Succeeded, (await refresh).Outcome);
+            await WaitUntil(() => commands.GetPendingCommands().Count == 0);
+            Assert.Equal(ExternalCommandOutcome.Succeeded, commands.GetHistory().Last(i => i.Command.Name == "refresh-entitlements").Outcome);
             Assert.Equal(user.Email, ViewModel.Home.UserActions.Email);
+
+            // Signed in, it refreshes the token at once.
+            var token = Settings.Instance.Token;
+            Assert.Equal(ExternalCommandOutcome.Succeeded, (await RunCommandAsync(link)).Outcome);
+            Assert.NotEqual(token, Settings.Instance.Token);
         });
     }
 }

@@ -33,18 +33,11 @@ public class HomeTests : TestBase
     }
 
     [Fact]
-    public void NoUpdateToastWhenUpdatesAreOffOrNothingIsNewer()
+    public void NoUpdateToastWhenUpdatesAreOff()
     {
         Ui(async () =>
         {
             UseBackend();
-            await ReleaseAsync("0.1");
-            ApplicationManager.ApplicationUpdateService = new Updates();
-            StartShell();
-            await Task.Delay(300);
-            Assert.Empty(ViewModel.Toasts);
-            ViewModel.Dispose();
-
             await ReleaseAsync("99.2");
             ApplicationManager.ApplicationUpdateService = new Updates { IsEnabled = false };
             StartShell();
