@@ -114,7 +114,7 @@ public class ApplicationTests : TestBase
         Settings.Instance.TaskID = "task";
         Settings.Instance.LivePreviewState = LivePreviewState.AllSteps;
         Settings.Instance.AgenticCaptureSettings.IsUserEnabled = false;
-        Settings.Reload();
+        ReloadSettings();
 
         Assert.Equal([nameof(Settings.TaskID), nameof(Settings.LivePreviewState)], names);
         Assert.Equal("task", Settings.Instance.TaskID);

@@ -30,7 +30,7 @@ public abstract class TestBase : IDisposable
         EventAggregator.Instance.Clear();
         SystemService.Instance.LocalApplicationDataPath = Path.Combine(DataPath, "local");
         SystemService.Instance.CommonApplicationDataPath = Path.Combine(DataPath, "common");
-        Settings.Reload();
+        ReloadSettings();
         ApplicationState.BackgroundCapture.UserPreferences = null;
         Configuration.InternetCheckUrl = Backend.Url + "ip";
         Configuration.StorageCheckUrl = Backend.Url + "storage/";
@@ -39,6 +39,11 @@ public abstract class TestBase : IDisposable
     }
 
     protected static Backend Backend => SharedBackend.Value;
+
+    /// <summary>
+    /// Drops the loaded settings, so the next use reads the file of the current folder.
+    /// </summary>
+    protected static void ReloadSettings() => typeof(Settings).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
 
     public virtual void Dispose()
     {

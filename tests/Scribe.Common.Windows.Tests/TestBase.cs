@@ -19,7 +19,7 @@ public abstract class TestBase : IDisposable
         EventAggregator.Instance.Clear();
         SetInternal(SystemService.Instance, nameof(SystemService.LocalApplicationDataPath), Path.Combine(DataPath, "local"));
         SetInternal(SystemService.Instance, nameof(SystemService.CommonApplicationDataPath), Path.Combine(DataPath, "common"));
-        typeof(Settings).GetMethod("Reload", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+        typeof(Settings).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
         SetArguments();
     }
 

@@ -70,7 +70,7 @@ public abstract class TestBase : IDisposable
         EventAggregator.Instance.Clear();
         SystemService.Instance.LocalApplicationDataPath = Directory.CreateDirectory(Path.Combine(DataPath, "local")).FullName;
         SystemService.Instance.CommonApplicationDataPath = Path.Combine(DataPath, "common");
-        Settings.Reload();
+        ReloadSettings();
         Configuration.InternetCheckUrl = Backend.Url + "ip";
         Configuration.StorageCheckUrl = Backend.Url + "storage/";
         ApplicationManager.DialogService = new DialogService();
@@ -80,6 +80,11 @@ public abstract class TestBase : IDisposable
     }
 
     protected static Backend Backend => SharedBackend.Value;
+
+    /// <summary>
+    /// Drops the loaded settings, so the next use reads the file of the current folder.
+    /// </summary>
+    protected static void ReloadSettings() => typeof(Settings).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
 
     protected ApplicationStateService StateService { get; private set; }
 

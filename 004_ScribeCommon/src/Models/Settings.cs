@@ -122,17 +122,6 @@ public class Settings
         }
     }
 
-    /// <summary>
-    /// Drops the loaded instance, so the next use reads the file again.
-    /// </summary>
-    internal static void Reload()
-    {
-        lock (SyncObject)
-        {
-            instance = null;
-        }
-    }
-
     private static Settings Load()
     {
         IsLoading = true;
