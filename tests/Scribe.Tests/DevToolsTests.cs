@@ -187,6 +187,9 @@ public class DevToolsTests : TestBase
             Assert.Equal($"Signed in against {Backend.Url}api/", local.LoginStatus);
             Assert.Equal(user.Email, Settings.Instance.User!.Email);
             Assert.Equal("http://localhost:5000/api/", Settings.Instance.SingleTenantUrls!.BackendUrl);
+
+            // The stand-in is put back for what runs after the test.
+            Settings.Instance.SingleTenantUrls = new SingleTenantUrls(Backend.Url + "api/", Backend.Url, "Local") { AuthUrl = Backend.Url + "auth/" };
         });
     }
 
