@@ -108,12 +108,22 @@ public class ModalTests : TestBase
             Assert.True(ViewModel.IsQuitting);
         });
 
-        // The next launch: the recording kept in temporary storage is offered once.
+        // The next launch: the recording kept in temporary storage is offered once, and not at all
+        // in Headless mode.
         Ui(async () =>
         {
             ViewModel.Shell!.Close();
             ApplicationManager.ManualScribeCaptureService!.Dispose();
             ApplicationManager.ManualScribeCaptureService = new ManualScribeCaptureService();
+            ApplicationManager.DevToolsOverrides = new DevToolsOverrides { VisibilityMode = VisibilityMode.Headless };
+            StartShell();
+            StateService.HandleLaunchActivities();
+            await Task.Delay(200);
+            Assert.True(ViewModel.IsIdle);
+
+            ViewModel.Dispose();
+            StateService.Dispose();
+            ApplicationManager.DevToolsOverrides = null;
             StartShell();
             ViewModel.Restore();
 

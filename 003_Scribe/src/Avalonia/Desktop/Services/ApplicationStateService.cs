@@ -213,7 +213,7 @@ namespace Scribe.Avalonia.Desktop.Services
 
             try
             {
-                if (HasUser)
+                if (HasUser && !ShouldSuppressLaunchCaptureUi(ApplicationState.VisibilityMode))
                 {
                     var scribe = ApplicationManager.ManualScribeCaptureService?.GetIncompleteScribeFromTemporaryStorage();
 
