@@ -55,6 +55,20 @@ public class AudioTests
     }
 
     [Fact]
+    public void AnOggVorbisFileIsDecodedAsSpeech()
+    {
+        var wav = TestEnv.SpeakWav("Notes from the design review.");
+        var ogg = Path.ChangeExtension(wav, ".ogg");
+        TestEnv.Run("ffmpeg", "-v", "error", "-i", wav, "-c:a", "libvorbis", ogg);
+
+        var expected = AudioFile.Read16kMono(wav);
+        var vorbis = AudioFile.Read16kMono(ogg);
+
+        Assert.InRange(vorbis.Length, expected.Length - 1_600, expected.Length + 1_600);
+        Assert.InRange(vorbis.Max(Math.Abs), expected.Max(Math.Abs) * 0.5f, 1f);
+    }
+
+    [Fact]
     public void AFileNoDecoderReadsSaysWhy()
     {
         var bad = Path.Combine(TestEnv.NewFolder("audio"), "memo.mp3");

@@ -20,12 +20,12 @@ public static class AudioFile
     private static Serilog.ILogger Log => ScribeLog.For(typeof(AudioFile));
 
     /// <summary>
-    /// Any supported file as 16 kHz mono samples: Ogg/Opus in-process, everything else through
+    /// Any supported file as 16 kHz mono samples: Ogg/Opus in-process, everything else (Ogg/Vorbis too) through
     /// Media Foundation, and through ffmpeg where Media Foundation can't read it.
     /// </summary>
     public static float[] Read16kMono(string path)
     {
-        if (Path.GetExtension(path).ToLowerInvariant() is ".ogg" or ".opus" or ".oga")
+        if (Path.GetExtension(path).ToLowerInvariant() is ".ogg" or ".opus" or ".oga" && IsOggOpus(path))
         {
             return ReadOggOpus(path).Samples;
         }
@@ -40,6 +40,21 @@ public static class AudioFile
             Log.Information("Media Foundation can't read {File} ({Error}); trying ffmpeg", path, e.Message);
             return ReadWithFfmpeg(path);
         }
+    }
+
+    /// <summary>An Ogg stream whose first packet is the Opus header; Vorbis or FLAC in Ogg is not.</summary>
+    private static bool IsOggOpus(string path)
+    {
+        var page = new byte[27 + 255 + 8];
+        int read;
+        using (var file = File.OpenRead(path))
+        {
+            read = file.ReadAtLeast(page, page.Length, throwOnEndOfStream: false);
+        }
+
+        // The first packet starts after the 27-byte page header and its lacing table.
+        var data = read > 26 ? 27 + page[26] : page.Length;
+        return read >= data + 8 && page.AsSpan(0, 4).SequenceEqual("OggS"u8) && page.AsSpan(data, 8).SequenceEqual("OpusHead"u8);
     }
 
     /// <summary>
