@@ -20,6 +20,12 @@ public class BenchTests
     }
 
     [Fact]
+    public void AThousandsSeparatorKeepsTheNumberWhole()
+    {
+        Assert.Equal(0, WordErrorRate.Compute("The fee is £1,200.", "the fee is one thousand two hundred pounds").Errors);
+    }
+
+    [Fact]
     public async Task BenchRunsJudgesAndReportsAModel()
     {
         var outDir = TestEnv.NewFolder("bench");

@@ -78,8 +78,8 @@ public static partial class WordErrorRate
 
     /// <summary>
     /// Lowercase, curly apostrophes straightened, "%" spelled as "percent", "£" amounts written
-    /// as the figure followed by "pounds", commas and hyphens split words, other punctuation
-    /// dropped, and numbers spelled out.
+    /// as the figure followed by "pounds", thousands separators dropped, other commas and hyphens
+    /// split words, other punctuation dropped, and numbers spelled out.
     /// </summary>
     public static string[] Normalise(string text)
     {
@@ -95,7 +95,9 @@ public static partial class WordErrorRate
             .Replace("all right", "alright");
         // "£20" becomes "20 pounds", so the currency is a word of its own.
         normalised = Pounds().Replace(normalised, match => match.Groups[1].Value + " pounds");
-        // Commas and hyphens separate words.
+        // A comma between a digit and three more is a thousands separator: "1,200" is one number.
+        normalised = Thousands().Replace(normalised, "");
+        // Other commas and hyphens separate words.
         normalised = normalised.Replace(",", " ").Replace("-", " ");
 
         var tokens = new List<string>();
@@ -211,6 +213,9 @@ public static partial class WordErrorRate
     /// </summary>
     [GeneratedRegex(@"£\s?(\d[\d,]*(?:\.\d+)?)")]
     private static partial Regex Pounds();
+
+    [GeneratedRegex(@"(?<=\d),(?=\d{3}(?!\d))")]
+    private static partial Regex Thousands();
 
     /// <summary>
     /// A token must start with a letter or digit, so stray apostrophes and periods never form a
