@@ -26,6 +26,21 @@ public class BenchTests
     }
 
     [Fact]
+    public async Task AnAnswerKeyWithoutTrapsIsJudged()
+    {
+        var truthFile = Path.Combine(TestEnv.NewFolder("bench"), "truth.json");
+        File.WriteAllText(truthFile, """
+            {"title": "Budget call", "facts": [{"id": "F1", "kind": "figure", "fact": "The budget is 3000 pounds"}]}
+            """);
+        var request = SummaryTests.Request();
+
+        var verdict = await LlmBench.JudgeAsync(new OllamaProvider(TestEnv.Url), "gemma3:4b", Truth.Load(truthFile),
+            request.Transcript, "- The budget is 3000 pounds.", default);
+
+        Assert.Equal((1, 0), (verdict!.FactsYes, verdict.TrapsTriggered));
+    }
+
+    [Fact]
     public async Task BenchRunsJudgesAndReportsAModel()
     {
         var outDir = TestEnv.NewFolder("bench");

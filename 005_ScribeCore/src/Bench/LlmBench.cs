@@ -64,7 +64,9 @@ public sealed class LlmBench
         ILlmProvider judge, string judgeModel, Truth truth, string transcript, string notes, CancellationToken ct)
     {
         string factList = string.Join('\n', truth.Facts.Select(static f => f.Id + ": " + f.Fact));
-        string trapList = string.Join('\n', truth.Traps.Select(static (t, i) => $"T{i + 1}: {t}"));
+        // An answer key without traps has an empty list of them.
+        IReadOnlyList<string> traps = truth.Traps ?? [];
+        string trapList = string.Join('\n', traps.Select(static (t, i) => $"T{i + 1}: {t}"));
         string prompt =
             "You are grading meeting notes written by an AI against a known answer key.\n\n" +
             "For each FACT, decide whether the NOTES state it correctly:\n" +
@@ -131,7 +133,7 @@ public sealed class LlmBench
         // Trap keys are rebuilt as T1, T2, ... from list order, matching the numbering sent in the
         // prompt. Only a JSON boolean true counts as a hit, and a missing key or a string "true"
         // counts as not hit.
-        List<string> trapsHit = truth.Traps
+        List<string> trapsHit = traps
             .Select((t, i) => (t, hit: json["traps"]?[$"T{i + 1}"] is JsonValue tv && tv.TryGetValue(out bool hit) && hit))
             .Where(static x => x.hit).Select(static x => x.t).ToList();
         // Null or empty entries are dropped, so the unsupported count reflects only non-blank
