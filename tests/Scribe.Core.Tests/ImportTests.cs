@@ -55,6 +55,25 @@ public class ImportTests
     }
 
     [Fact]
+    public async Task AWavImportsWithTheVozEngine()
+    {
+        var settings = TestEnv.Settings();
+        settings.Engine = TranscriptionEngine.Voz;
+        var speech = TestEnv.Speak("The quarterly figures are ready for review.");
+        var wav = Path.Combine(TestEnv.NewFolder("audio"), "memo.wav");
+        AudioFile.Write16kMono(wav, [.. new float[32_000], .. speech, .. new float[16_000]]);
+
+        Assert.True(TranscriberFactory.IsInstalled(TranscriptionEngine.Voz, settings));
+        await using var transcriber = TranscriberFactory.Create(settings);
+        var meeting = await AudioImport.ImportAsync(wav, transcriber, settings);
+
+        var segments = meeting.LoadTranscript();
+        Assert.StartsWith("Voz ", Meeting.Open(meeting.Folder)!.Info.Engine);
+        Assert.NotEmpty(segments);
+        Assert.All(segments, s => Assert.InRange(s.Start, 1.4, 2 + speech.Length / 16_000.0));
+    }
+
+    [Fact]
     public async Task ImportRefusesMissingAndSilentFilesBeforeMakingAMeeting()
     {
         var settings = TestEnv.Settings();
