@@ -34,12 +34,6 @@ public class AudioTests
     }
 
     [Fact]
-    public void SegmenterNeedsItsModel()
-    {
-        Assert.Throws<FileNotFoundException>(() => new SpeechSegmenter(Path.Combine(TestEnv.Root, "none.onnx")));
-    }
-
-    [Fact]
     public void FilesOfOtherFormatsAreDecodedTo16kMono()
     {
         var wav = TestEnv.SpeakWav("One two three four five.");

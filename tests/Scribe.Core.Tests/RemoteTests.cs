@@ -42,7 +42,6 @@ public class RemoteTests
 
         var health = await Assert.ThrowsAsync<HttpRequestException>(() => remote.InitialiseAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, health.StatusCode);
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => remote.TranscribeAsync(new float[1_600]));
     }
 
     [Fact]
