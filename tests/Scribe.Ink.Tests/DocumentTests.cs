@@ -158,6 +158,18 @@ namespace Scribe.Ink.Tests
         }
 
         [Fact]
+        public void ADocumentSavedInTextModeCollectsNoInkAfterReopening()
+        {
+            WorkSpace ws = NewWorkSpace(1);
+            ws.Document.Mode = DocumentMode.Text;
+
+            WorkSpace copy = Reopen(ws);
+            Ui.Drag(View(copy), new Point(20, 20), new Point(80, 40));
+
+            Assert.Equal(0, copy.Document.InkOverlay.Ink.Strokes.Count);
+        }
+
+        [Fact]
         public void TextNoteEditsWithBackspaceEnterAndTheCursorKeys()
         {
             WorkSpace ws = NewWorkSpace(1);

@@ -68,6 +68,8 @@ namespace Scribe.Data
   public void SerializedConstructor(System.Windows.Forms.Control inkSurface, byte[] inkData, System.Windows.Forms.Control marginSurface)
   {
    EnableInk(inkSurface);
+   // EnableInk turns the overlay on; the saved mode decides whether it collects ink.
+   Mode = _Mode;
    // Must follow EnableInk, since LoadInk does nothing while the overlay is null.
    LoadInk(inkData);
    foreach (Page p in _Pages)
