@@ -105,6 +105,34 @@ public class AgenticUploadTests : TestBase
         Assert.Equal("Kept", (string)Assert.Single(actions)!["action_data"]!["target_text"]!);
     }
 
+    [Fact]
+    public async Task QueuedActionsGoUpOnlyUnderTheirOwnUsersEntitledToken()
+    {
+        await StartAsync(new JsonObject());
+        var owner = Backend.State.Users.Values.Single(i => i.Email == Settings.Instance.User!.Email);
+        using var uploader = new AgenticCaptureUploadService(Timeout.InfiniteTimeSpan);
+        ApplicationManager.AgenticCaptureUploadService = uploader;
+        await uploader.RefreshAsync();
+        uploader.Add(Click(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), "Mine"));
+        var before = Backend.State.Storage.Keys.ToList();
+
+        // A token without the entitlement sends nothing.
+        owner.Products.Clear();
+        Assert.True((await ApplicationManager.ScribeAuthenticationService!.RefreshAccessToken()).IsSuccessful);
+        Assert.False(await uploader.FlushAsync());
+
+        // Nor does the next user's token carry them.
+        await SignInAsync(AddUser("workflow-mapping"));
+        Assert.True(await uploader.FlushAsync());
+        Assert.Empty(Backend.State.Storage.Keys.Except(before));
+
+        owner.Products.Add("workflow-mapping");
+        await SignInAsync(owner);
+        Assert.True(await uploader.FlushAsync());
+        var actions = JsonNode.Parse(Backend.State.Storage[Assert.Single(Backend.State.Storage.Keys.Except(before))])!["actions"]!.AsArray();
+        Assert.Equal("Mine", (string)Assert.Single(actions)!["action_data"]!["target_text"]!);
+    }
+
     private static MouseAction Click(long timestamp, string target) => new()
     {
         ApplicationBundle = "Google LLC__chrome",

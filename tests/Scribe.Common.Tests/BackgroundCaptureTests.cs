@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Scribe.Common.Events;
 using Scribe.Common.Models;
 using Scribe.Common.Models.Capture;
+using Scribe.Common.Models.WebAPI.Scribe.Actions;
 using Scribe.Common.Services;
 
 namespace Scribe.Common.Tests;
@@ -140,12 +141,25 @@ public class BackgroundCaptureTests : TestBase
         Assert.Equal(ScribeCaptureState.Idle, service.State);
     }
 
-    /// <summary>
-    /// Signs in a user with the entitlement whose preferences capture actions in Chrome.
-    /// </summary>
-    private async Task<(BackgroundScribeCaptureService Service, AgenticCaptureUploadService Uploader)> StartAsync(FakeInputHook? inputHook = null)
+    [Fact]
+    public async Task OverridesShowWorkflowMappingButWithoutTheEntitlementNothingIsCaptured()
     {
-        var user = await SignInAsync(AddUser("workflow-mapping"));
+        ApplicationManager.DevToolsOverrides = new DevToolsOverrides { IsAgenticCaptureVisible = true, IsAgenticCaptureNotAvailable = false };
+        var (service, uploader) = await StartAsync(isEntitled: false);
+
+        Assert.True(ApplicationState.BackgroundCapture.IsVisible);
+        Assert.Equal(ScribeCaptureState.Idle, service.State);
+        Assert.False(hook.IsRunning);
+        uploader.Add(new MouseAction { ApplicationBundle = "Google LLC__chrome", EndTimestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
+        Assert.Equal(0, uploader.PendingUploadActionCount);
+    }
+
+    /// <summary>
+    /// Signs in a user, with the entitlement unless told, whose preferences capture actions in Chrome.
+    /// </summary>
+    private async Task<(BackgroundScribeCaptureService Service, AgenticCaptureUploadService Uploader)> StartAsync(FakeInputHook? inputHook = null, bool isEntitled = true)
+    {
+        var user = await SignInAsync(isEntitled ? AddUser("workflow-mapping") : AddUser());
         Backend.State.Users[user.ID].Preferences = JsonNode.Parse($$$"""
             {"consent_status":10,"discovery_mode":20,"is_feature_active_for_user":true,"is_paused":false,
              "allowed_items":[{"app_tag":{"id":"{{{Guid.NewGuid()}}}","name":"Chrome","desktop_patterns":["google llc__chrome"]}}]}

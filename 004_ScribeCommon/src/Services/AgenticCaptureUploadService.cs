@@ -10,8 +10,9 @@ namespace Scribe.Common.Services;
 /// <summary>
 /// Queues workflow-mapping actions and uploads them: as bundles through presign and PUT when
 /// bundling is on, on-premise (SPS) bundles when the organization asks for it, else as action
-/// payloads. Actions that could not be sent wait in the disk queue, and failed uploads back off.
-/// Refresh syncs the user's Discover Workflows preferences.
+/// payloads. Actions that could not be sent wait in the disk queue of the user who recorded them,
+/// and failed uploads back off. Nothing is captured or sent unless the signed-in user's token carries
+/// the background-capture entitlement. Refresh syncs the user's Discover Workflows preferences.
 /// </summary>
 public class AgenticCaptureUploadService : IAgenticCaptureUploadService
 {
@@ -25,19 +26,27 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
     private bool isFlushing;
     private DateTime nextAttempt = DateTime.MinValue;
     private int readySinceHeartbeat;
+    private string? owner;
 
     public AgenticCaptureUploadService() : this(FlushInterval) { }
 
     internal AgenticCaptureUploadService(TimeSpan flushInterval)
     {
-        queue.AddRange(ReadDiskQueue());
-        PendingUploadDiskActionCount = queue.Count;
+        lock (syncObject)
+        {
+            Follow();
+        }
+
         timer = new Timer(_ => OnTimer(), null, flushInterval, flushInterval);
     }
 
     public int DiscardedActions { get; private set; }
 
-    public bool IsActive => Settings.Instance.User != null && ApplicationState.BackgroundCapture.IsVisible;
+    /// <summary>
+    /// Workflow mapping shows and the signed-in user's token carries the entitlement; Dev Tools'
+    /// overrides change what shows, never the entitlement.
+    /// </summary>
+    public bool IsActive => Settings.Instance.User != null && IsEntitled && ApplicationState.BackgroundCapture.IsVisible;
 
     public bool IsCapturingActions => IsCapturing && ApplicationState.BackgroundCapture.UserPreferences?.IsActionCaptureEnabled == true;
 
@@ -66,7 +75,9 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
 
     public TimeSpan UserPreferenceFrequencyCheck => ApplicationState.ClientControl.AgenticCaptureUploadUserPreferencesFrequency;
 
-    internal static string DiskQueuePath => Path.Combine(SystemService.Instance.LocalApplicationDataPath, IAgenticCaptureUploadService.AgenticCaptureFolder, "disk-queue", "actions.json");
+    private static bool IsEntitled => ApplicationManager.ScribeAuthenticationService?.HasBackgroundCaptureEntitlement == true;
+
+    private string DiskQueuePath => Path.Combine(SystemService.Instance.LocalApplicationDataPath, IAgenticCaptureUploadService.AgenticCaptureFolder, "disk-queue", owner!, "actions.json");
 
     private bool IsCapturing => IsActive && !ApplicationState.BackgroundCapture.IsPausedOrDisabled;
 
@@ -81,7 +92,9 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
 
         lock (syncObject)
         {
-            if (converted == null)
+            Follow();
+
+            if (converted == null || owner != Settings.Instance.User?.ID)
             {
                 Discard(1);
                 return;
@@ -117,7 +130,7 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
 
         lock (syncObject)
         {
-            WriteDiskQueue(queue);
+            WriteDiskQueue();
         }
     }
 
@@ -131,7 +144,10 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
 
         lock (syncObject)
         {
-            if (isFlushing || DateTime.UtcNow < nextAttempt)
+            Follow();
+
+            // Nothing goes up without a signed-in user whose token carries the entitlement.
+            if (isFlushing || DateTime.UtcNow < nextAttempt || owner == null || !IsEntitled)
             {
                 return queue.Count == 0;
             }
@@ -140,13 +156,13 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
             Discard(queue.RemoveAll(action => DateTime.UtcNow - action.Timestamp > ApplicationState.ClientControl.AgenticCaptureUploadMaxQueueAge));
             actions = [.. queue];
             isFlushing = actions.Count > 0;
-        }
 
-        if (actions.Count == 0)
-        {
-            WriteDiskQueue([]);
+            if (actions.Count == 0)
+            {
+                WriteDiskQueue();
 
-            return true;
+                return true;
+            }
         }
 
         var sent = 0;
@@ -167,7 +183,7 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
                     ? TimeSpan.Zero
                     : TimeSpan.FromTicks(Math.Clamp(backoff.Ticks * 2, ApplicationState.ClientControl.AgenticCaptureUploadBackoffInitialDelay.Ticks, ApplicationState.ClientControl.AgenticCaptureUploadBackoffMaxDelay.Ticks));
                 nextAttempt = DateTime.UtcNow + backoff;
-                WriteDiskQueue(queue);
+                WriteDiskQueue();
             }
         }
 
@@ -201,7 +217,7 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
             TotalDiscardedActions = 0;
             discardedSinceHeartbeat = 0;
             readySinceHeartbeat = 0;
-            WriteDiskQueue(queue);
+            WriteDiskQueue();
         }
     }
 
@@ -225,7 +241,7 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
         ApplicationState.Refresh();
     }
 
-    private static List<AgenticCaptureAction> ReadDiskQueue()
+    private List<AgenticCaptureAction> ReadDiskQueue()
     {
         try
         {
@@ -258,6 +274,31 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
         };
 
         return type == null ? null : (AgenticCaptureAction?)JsonSerializer.Deserialize(json, type, JsonExtensions.Options);
+    }
+
+    /// <summary>
+    /// Keeps the queue of the signed-in user: when another user signs in or nobody is, the queue
+    /// goes to its user's disk queue and the signed-in user's own is read. Not during an upload.
+    /// </summary>
+    private void Follow()
+    {
+        var user = Settings.Instance.User?.ID;
+
+        if (user == owner || isFlushing)
+        {
+            return;
+        }
+
+        WriteDiskQueue();
+        queue.Clear();
+        owner = user;
+
+        if (owner != null)
+        {
+            queue.AddRange(ReadDiskQueue());
+        }
+
+        PendingUploadDiskActionCount = queue.Count;
     }
 
     private void Discard(int count)
@@ -366,20 +407,28 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
         return true;
     }
 
-    private void WriteDiskQueue(IReadOnlyCollection<AgenticCaptureAction> actions)
+    /// <summary>
+    /// Writes the queue to its user's disk queue.
+    /// </summary>
+    private void WriteDiskQueue()
     {
+        if (owner == null)
+        {
+            return;
+        }
+
         try
         {
-            PendingUploadDiskActionCount = actions.Count;
+            PendingUploadDiskActionCount = queue.Count;
 
-            if (actions.Count == 0)
+            if (queue.Count == 0)
             {
                 SystemService.Instance.DeleteFile(DiskQueuePath);
 
                 return;
             }
 
-            SystemService.Instance.SaveFile(DiskQueuePath, actions.Select(action => action.Serialize(false)).ToList().Serialize(false));
+            SystemService.Instance.SaveFile(DiskQueuePath, queue.Select(action => action.Serialize(false)).ToList().Serialize(false));
         }
         catch (Exception exception)
         {
