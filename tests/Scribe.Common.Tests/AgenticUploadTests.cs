@@ -133,6 +133,37 @@ public class AgenticUploadTests : TestBase
         Assert.Equal("Mine", (string)Assert.Single(actions)!["action_data"]!["target_text"]!);
     }
 
+    [Fact]
+    public async Task ActionsWaitingOnDiskAreKeptForTheRetainmentPeriodUpToTheDiskQueueSize()
+    {
+        await StartAsync(new JsonObject());
+        ApplicationManager.DevToolsOverrides!.ClientControl = new ClientControlOverrideConfig { AgenticCaptureUploadMaxDiskQueueSize = 2, ActionRetainmentPeriod = 60_000 };
+        var uploader = new AgenticCaptureUploadService(Timeout.InfiniteTimeSpan);
+        ApplicationManager.AgenticCaptureUploadService = uploader;
+        await uploader.RefreshAsync();
+        // Two minutes old: within the queue's age limit, past the retainment period.
+        var then = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 120_000;
+        uploader.Add(Click(then, "First"));
+        uploader.Add(Click(then + 5, "Second"));
+        uploader.Add(Click(then + 10, "Third"));
+        Backend.State.IsAgenticCaptureRefused = true;
+
+        Assert.False(await uploader.FlushAsync());
+        Assert.Equal(2, uploader.PendingUploadDiskActionCount);
+        Assert.Equal(1, uploader.TotalDiscardedActions);
+        uploader.Dispose();
+
+        Backend.State.IsAgenticCaptureRefused = false;
+        using var restarted = new AgenticCaptureUploadService(Timeout.InfiniteTimeSpan);
+        ApplicationManager.AgenticCaptureUploadService = restarted;
+        restarted.Add(Click(then + 15, "Fresh"));
+        var before = Backend.State.Storage.Keys.ToList();
+        Assert.True(await restarted.FlushAsync());
+        var actions = JsonNode.Parse(Backend.State.Storage[Assert.Single(Backend.State.Storage.Keys.Except(before))])!["actions"]!.AsArray();
+        Assert.Equal("Fresh", (string)Assert.Single(actions)!["action_data"]!["target_text"]!);
+        Assert.Equal(2, restarted.TotalDiscardedActions);
+    }
+
     private static MouseAction Click(long timestamp, string target) => new()
     {
         ApplicationBundle = "Google LLC__chrome",

@@ -19,6 +19,7 @@ namespace Scribe.Common.Windows.Services;
 /// the monitor under the point. DXGI desktop duplication takes them when its flag is on (GDI
 /// otherwise, and whenever DXGI fails). In an application's screenshot, other programs' windows in
 /// front of it are replaced by the window's own picture, or blacked out when it can't be drawn.
+/// Downscaled screenshots are JPEG.
 /// </summary>
 public class WindowsScreenCaptureService : IScreenCaptureService, IDisposable
 {
@@ -74,7 +75,7 @@ public class WindowsScreenCaptureService : IScreenCaptureService, IDisposable
 
             using (bitmap)
             {
-                return (Encode(bitmap), bounds);
+                return (Encode(bitmap, isDownscaled), bounds);
             }
         }
         catch (Exception exception)
@@ -122,10 +123,24 @@ public class WindowsScreenCaptureService : IScreenCaptureService, IDisposable
         return size == bounds.Dimension ? bitmap : Scale(bitmap, size);
     }
 
-    private static byte[] Encode(Bitmap bitmap)
+    /// <summary>
+    /// PNG; a downscaled screenshot, which workflow mapping uploads, is a JPEG of the client-control
+    /// quality.
+    /// </summary>
+    private static byte[] Encode(Bitmap bitmap, bool isDownscaled)
     {
         using var stream = new PooledWriteStream();
-        bitmap.Save(stream, ImageFormat.Png);
+
+        if (isDownscaled)
+        {
+            using var parameters = new EncoderParameters(1);
+            parameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)ApplicationState.ClientControl.ScreenshotQuality);
+            bitmap.Save(stream, ImageCodecInfo.GetImageEncoders().First(i => i.FormatID == ImageFormat.Jpeg.Guid), parameters);
+        }
+        else
+        {
+            bitmap.Save(stream, ImageFormat.Png);
+        }
 
         return stream.ToByteArray();
     }

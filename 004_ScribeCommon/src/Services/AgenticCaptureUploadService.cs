@@ -82,8 +82,8 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
     private bool IsCapturing => IsActive && !ApplicationState.BackgroundCapture.IsPausedOrDisabled;
 
     /// <summary>
-    /// Queues the action while actions are captured; otherwise, or when the queue is full, an
-    /// action is discarded (the oldest, for a full queue). A full bundle is sent at once.
+    /// Queues the action while actions are captured; otherwise, or when the queue in memory is
+    /// full, an action is discarded (the oldest, for a full queue). A full bundle is sent at once.
     /// </summary>
     public void Add(ScribeAction action)
     {
@@ -104,11 +104,12 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
             queue.Add(converted);
             readySinceHeartbeat++;
 
-            var overflow = queue.Count - ApplicationState.ClientControl.AgenticCaptureUploadMaxQueueSize;
+            // What waits on disk comes first; the rest is the queue in memory.
+            var overflow = queue.Count - PendingUploadDiskActionCount - ApplicationState.ClientControl.AgenticCaptureUploadMaxQueueSize;
 
             if (overflow > 0)
             {
-                queue.RemoveRange(0, overflow);
+                queue.RemoveRange(PendingUploadDiskActionCount, overflow);
                 Discard(overflow);
             }
 
@@ -152,9 +153,14 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
                 return queue.Count == 0;
             }
 
-            // Actions older than the queue's age limit are no longer worth sending.
-            Discard(queue.RemoveAll(action => DateTime.UtcNow - action.Timestamp > ApplicationState.ClientControl.AgenticCaptureUploadMaxQueueAge));
-            actions = [.. queue];
+            // Actions past their age are no longer worth sending: those waiting on disk after the
+            // retainment period, the others after the queue's age limit.
+            var onDisk = PendingUploadDiskActionCount;
+            var retainment = TimeSpan.FromMilliseconds(ApplicationState.ClientControl.ActionRetainmentPeriod);
+            actions = queue.Where((action, index) => DateTime.UtcNow - action.Timestamp <= (index < onDisk ? retainment : ApplicationState.ClientControl.AgenticCaptureUploadMaxQueueAge)).ToList();
+            Discard(queue.Count - actions.Count);
+            queue.Clear();
+            queue.AddRange(actions);
             isFlushing = actions.Count > 0;
 
             if (actions.Count == 0)
@@ -408,13 +414,21 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
     }
 
     /// <summary>
-    /// Writes the queue to its user's disk queue.
+    /// Writes the queue to its user's disk queue, which keeps the newest actions up to its size.
     /// </summary>
     private void WriteDiskQueue()
     {
         if (owner == null)
         {
             return;
+        }
+
+        var overflow = queue.Count - ApplicationState.ClientControl.AgenticCaptureUploadMaxDiskQueueSize;
+
+        if (overflow > 0)
+        {
+            queue.RemoveRange(0, overflow);
+            Discard(overflow);
         }
 
         try

@@ -268,7 +268,7 @@ public class BackgroundScribeCaptureService : IBackgroundScribeCaptureService
         action.Position = point;
         action.RawScreenshot = screenshot.Length > 0 ? screenshot : null;
         action.ScreenshotBounds = screenshot.Length > 0 ? bounds : null;
-        action.ScreenshotFormat = "png";
+        action.ScreenshotFormat = "jpeg";
         action.StartTimestamp = timestamp;
         action.EndTimestamp = timestamp;
         action.WindowName = context.WindowName;
