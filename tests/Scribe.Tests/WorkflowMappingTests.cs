@@ -35,7 +35,8 @@ public class WorkflowMappingTests : TestBase
             {
                 item.Command.Execute(item.CommandParameter);
                 await WaitUntil(() => page.IsPaused && (bool)user.Preferences["is_paused"]!);
-                Assert.StartsWith("Paused until", page.PausedMessage);
+                // The day (past today) and the time.
+                Assert.Matches(@"^Paused until (\w+ )?\d{1,2}:\d{2}", page.PausedMessage);
                 Assert.InRange(DateTimeOffset.Parse((string)user.Preferences["paused_until"]!) - DateTimeOffset.UtcNow, TimeSpan.FromMinutes(minutes - 1), TimeSpan.FromMinutes(minutes));
                 Assert.False(page.ArePauseControlsVisible);
 

@@ -89,7 +89,7 @@ public class AgenticCaptureSettingsViewModel : ParentViewModel, IDisposable
     public ICommand OpenGeneralSettingsCommand { get; }
 
     public string PausedMessage => Settings.Instance.AgenticCaptureSettings.PausedUntil is { } until && until > DateTime.Now
-        ? string.Format(TranslationService.Instance.GetTranslatedValue("Paused until {0}")!, until.ToString(until.Date == DateTime.Today ? "t" : "ddd t"))
+        ? string.Format(TranslationService.Instance.GetTranslatedValue("Paused until {0}")!, until.Date == DateTime.Today ? $"{until:t}" : $"{until:ddd} {until:t}")
         : TranslationService.Instance.GetTranslatedValue("Paused")!;
 
     public ICommand PauseCommand { get; }
