@@ -67,7 +67,7 @@ public class WindowsControlCaptureService : IControlCaptureService
 
     /// <summary>
     /// Follows UI Automation's focus events: a focus in a captured application, inside the source,
-    /// becomes the focused control context.
+    /// becomes the focused control context; a focus elsewhere drops it, so it is read again.
     /// </summary>
     public Task StartFocusTracking(CaptureSource captureSource, Func<string, bool> isApplicationCaptured = null) => Task.Run(() =>
     {
@@ -194,9 +194,9 @@ public class WindowsControlCaptureService : IControlCaptureService
             var context = service.Capture(sender, true);
 
             // A click that began while this was read moves the focus again.
-            if (service.focusHandler == this && clickTimestamp == service.lastClickTimestamp && IsFocusCaptured(context, captureSource, isApplicationCaptured))
+            if (service.focusHandler == this && clickTimestamp == service.lastClickTimestamp)
             {
-                service.focusedControlContext = context;
+                service.focusedControlContext = IsFocusCaptured(context, captureSource, isApplicationCaptured) ? context : null;
             }
 
             return 0;

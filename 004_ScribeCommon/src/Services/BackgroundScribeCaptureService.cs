@@ -210,6 +210,10 @@ public class BackgroundScribeCaptureService : IBackgroundScribeCaptureService
                 {
                     (inputHook ?? throw new PlatformNotSupportedException("This platform gives no input hook.")).Start();
                     StartTimestamp = SystemService.Instance.CurrentTimestamp;
+
+                    // Keys count for the application that has the focus, which is followed among
+                    // the approved ones.
+                    _ = ApplicationManager.ControlCaptureService?.StartFocusTracking(CaptureSource, bundle => FindAppTag(bundle) != null);
                 }
                 catch (Exception exception)
                 {
@@ -220,6 +224,13 @@ public class BackgroundScribeCaptureService : IBackgroundScribeCaptureService
             else if (State == ScribeCaptureState.Recording)
             {
                 inputHook?.Stop();
+
+                // A manual recording goes on with the focus tracking.
+                if (ApplicationManager.ManualScribeCaptureService?.IsRunning != true)
+                {
+                    ApplicationManager.ControlCaptureService?.StopFocusTracking();
+                }
+
                 Enqueue(FlushTyping);
             }
 
