@@ -39,6 +39,8 @@ public static class Program
 			ApplicationManager.ScreenCaptureService = new WindowsScreenCaptureService();
 			ApplicationManager.StartupService = new WindowsStartupService();
 			ApplicationManager.InputHookService = new WindowsInputHookService();
+			// Loads the sign-in broker's stand-in, so provider discovery finds it among the loaded assemblies.
+			_ = typeof(SignInBroker.StandInAuthenticationProvider).Assembly;
 
 			ApplicationManager.Run(BuildApplication, args);
 		}
