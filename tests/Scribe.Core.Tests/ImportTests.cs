@@ -74,6 +74,22 @@ public class ImportTests
     }
 
     [Fact]
+    public async Task AnImportedSegmentBeginsBeforeItsSpeech()
+    {
+        var settings = TestEnv.Settings();
+        var speech = TestEnv.Speak("Send the minutes to everyone.");
+        var wav = Path.Combine(TestEnv.NewFolder("audio"), "memo.wav");
+        // The speech begins just after the first second: fed a second at a time, the VAD would date it from two.
+        float[] samples = [.. new float[17_000 - Array.FindIndex(speech, v => Math.Abs(v) > 0.02f)], .. speech, .. new float[16_000]];
+        AudioFile.Write16kMono(wav, samples);
+
+        await using var transcriber = Server();
+        var meeting = await AudioImport.ImportAsync(wav, transcriber, settings);
+
+        Assert.InRange(meeting.LoadTranscript()[0].Start, 0, 17_000 / 16_000.0);
+    }
+
+    [Fact]
     public async Task ImportRefusesMissingAndSilentFilesBeforeMakingAMeeting()
     {
         var settings = TestEnv.Settings();

@@ -27,9 +27,10 @@ public static class FileTranscription
     {
         using var segmenter = new SpeechSegmenter(ScribePaths.SileroVad, 12f, 0.5f);
         var chunks = new List<SpeechChunk>();
-        // Feeding fixed one-second blocks assumes samples are 16 kHz mono, matching the divisor
-        // used for AudioSeconds.
-        const int block = 16000;   // 1s of 16 kHz per VAD accept
+        // Short blocks, as the live capture delivers: the VAD dates a segment's start from the end
+        // of the block it was fed, so a long block would push the start past the pre-roll and clip
+        // the first word. Samples are 16 kHz mono, matching the divisor used for AudioSeconds.
+        const int block = 1600;   // 100 ms of 16 kHz per VAD accept
         for (var i = 0; i < samples.Length; i += block)
             chunks.AddRange(segmenter.Accept(samples[i..Math.Min(samples.Length, i + block)]));
         // Flush emits speech still buffered at the end of the stream.
