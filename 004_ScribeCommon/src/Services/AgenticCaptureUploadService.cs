@@ -155,12 +155,13 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
 
             // Actions past their age are no longer worth sending: those waiting on disk after the
             // retainment period, the others after the queue's age limit.
-            var onDisk = PendingUploadDiskActionCount;
             var retainment = TimeSpan.FromMilliseconds(ApplicationState.ClientControl.ActionRetainmentPeriod);
-            actions = queue.Where((action, index) => DateTime.UtcNow - action.Timestamp <= (index < onDisk ? retainment : ApplicationState.ClientControl.AgenticCaptureUploadMaxQueueAge)).ToList();
+            var onDisk = queue.Take(PendingUploadDiskActionCount).Where(action => DateTime.UtcNow - action.Timestamp <= retainment).ToList();
+            actions = [.. onDisk, .. queue.Skip(PendingUploadDiskActionCount).Where(action => DateTime.UtcNow - action.Timestamp <= ApplicationState.ClientControl.AgenticCaptureUploadMaxQueueAge)];
             Discard(queue.Count - actions.Count);
             queue.Clear();
             queue.AddRange(actions);
+            PendingUploadDiskActionCount = onDisk.Count;
             isFlushing = actions.Count > 0;
 
             if (actions.Count == 0)
