@@ -9,7 +9,7 @@ public static class ProcessExtensions {
             // Reading MainModule can throw for processes of another bitness or higher privilege.
             var fileVersionInfo = process?.MainModule?.FileVersionInfo;
             if(fileVersionInfo != null) {
-                return (fileVersionInfo.FileDescription, process.GetApplicationBundle());
+                return (fileVersionInfo.FileDescription, ProcessExtensions.GetApplicationBundle(process));
             }
         }
         catch(Exception exception) {
