@@ -149,7 +149,7 @@ namespace Scribe.Common.Windows.Utilities
             {
                 // Wait throws AggregateException when the draw faulted. A false return means the
                 // timeout ran out first.
-                if (capture.Wait(timeout))
+                if (capture.Wait(GetTimeLeft(timeout, attemptStarted.Elapsed)))
                 {
                     // The result carries either a bitmap with no outcome, or an outcome with no
                     // bitmap.
