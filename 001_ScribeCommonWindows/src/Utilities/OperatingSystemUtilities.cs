@@ -42,7 +42,7 @@ internal static class OperatingSystemUtilities
     private static extern int RtlGetVersion(ref OSVERSIONINFOEX versionInfo);
 
     // https://docs.microsoft.com/en-us/windows/win32/api/winnt/ns-winnt-osversioninfoexa
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct OSVERSIONINFOEX
     {
         public int dwOSVersionInfoSize;
