@@ -132,6 +132,7 @@ public partial class MainWindow : Window
                     : app is not null ? (MeetingDetector.GuessWindowTitle(app) is { Length: > 0 } w ? w : $"{app.Name} meeting") : "Meeting";
                 // Notes typed into an empty new note carry over; notes of an already recorded
                 // meeting stay with that meeting and do not leak into the new one.
+                if (_meeting is not null) SaveNotes();
                 var notes = _meeting is null ? NotesBox.Text : "";
                 _meeting = Meeting.Create(_settings.MeetingsRoot, title, app?.Name);
                 _meeting.Notes = notes;
