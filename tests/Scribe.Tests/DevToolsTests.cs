@@ -262,7 +262,7 @@ public class DevToolsTests : TestBase
 
             await WaitUntil(() => capture.ScreenshotItems.FirstOrDefault()?.Description == "click 20");
             Assert.Equal(20, capture.ScreenshotItems.Count);
-            Assert.Equal("click 0", capture.SelectedScreenshot!.Description);
+            Assert.Equal("click 20", capture.SelectedScreenshot!.Description);
 
             await capture.ClearScreenshotsCommand.Execute();
             Assert.Empty(capture.ScreenshotItems);
