@@ -170,7 +170,9 @@ public class DevToolsTests : TestBase
             Assert.Null(Settings.Instance.User);
             Assert.Equal("https://api.stage.example/api/", Settings.Instance.SingleTenantUrls!.BackendUrl);
 
-            // The Local environment signs in against the auth service of the backend in use.
+            // The Local environment signs in against its own auth service, the stand-in on port 5000.
+            await using var localBackend = await ScribeBackend.Backend.StartAsync("http://localhost:5000");
+            localBackend.State.AddUser(new JsonObject { ["email"] = user.Email, ["password"] = "secret" });
             Settings.Instance.SingleTenantUrls = new SingleTenantUrls(Backend.Url + "api/", Backend.Url, "Local") { AuthUrl = Backend.Url + "auth/" };
             var local = misc.LocalEnvironment;
             Assert.True(misc.SelectedBackendEnvironment.SupportsPasswordLogin);
@@ -184,7 +186,7 @@ public class DevToolsTests : TestBase
             Settings.Instance.SingleTenantUrls = new SingleTenantUrls(Backend.Url + "api/", Backend.Url, "Local") { AuthUrl = Backend.Url + "auth/" };
             local.LoginPassword = "secret";
             await local.LoginCommand.Execute();
-            Assert.Equal($"Signed in against {Backend.Url}api/", local.LoginStatus);
+            Assert.Equal("Signed in against http://localhost:5000/api/", local.LoginStatus);
             Assert.Equal(user.Email, Settings.Instance.User!.Email);
             Assert.Equal("http://localhost:5000/api/", Settings.Instance.SingleTenantUrls!.BackendUrl);
 

@@ -220,8 +220,9 @@ public class MiscViewModel : ReactiveObject, IDisposable
             ApplicationManager.AgenticCaptureUploadService.SuppressPreferencesSync = false;
         }
 
-        // Fetch a token from the selected backend's auth endpoint, write it to the token store,
+        // Fetch a token from the login environment's auth endpoint, write it to the token store,
         // then let the authentication service refresh against that store to populate Settings.
+        Settings.Instance.SingleTenantUrls = environment.ToSingleTenantUrls();
         var authEndpoint = ScribeAuthenticationService.ResolveAuthEndpoint(Settings.Instance.SingleTenantUrls, "v1/token/", "tokens/obtain/");
         var context = new { username = environment.LoginEmail, password = environment.LoginPassword };
 
