@@ -14,7 +14,7 @@ public static class ResourceExtensions
     public static T? FindResource<T>(string key) where T : class
     {
         // This requires a running application and throws if there is none.
-        var value = Application.Current!.Resources[key];
+        Application.Current!.Resources.TryGetValue(key, out var value);
         if (value != null)
             if (value is T item)
                 return item;
@@ -22,7 +22,7 @@ public static class ResourceExtensions
         var shell = (Application.Current as App)?.Shell;
         if (shell != null)
         {
-            value = shell.Resources[key];
+            shell.Resources.TryGetValue(key, out value);
             if (value != null)
                 if (value is T item1)
                     return item1;
