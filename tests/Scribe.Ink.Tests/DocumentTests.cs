@@ -184,6 +184,8 @@ namespace Scribe.Ink.Tests
             Ui.Key(View(ws), Keys.Enter);
 
             Assert.Equal(new[] { "xa", "b" }, tb.Lines.Cast<string>());
+            Ui.Key(View(ws), Keys.Home);
+            Assert.True(tb.IsChanged);
         }
 
         [Fact]

@@ -251,22 +251,18 @@ namespace Scribe.Data
 						PerformLeft();
 						_IsHandled = true;
 						// changing the cursor pos doesn't constitute a data change
-						_IsChanged = false;
 						break;
 					case(Keys.Right):
 						PerformRight();
 						_IsHandled = true;
-						_IsChanged = false;
 						break;
 					case(Keys.End):
 						PerformEnd();
 						_IsHandled = true;
-						_IsChanged = false;
 						break;
 					case(Keys.Home):
 						PerformHome();
 						_IsHandled = true;
-						_IsChanged = false;
 						break;
 
 						// default performs all other ops
@@ -963,6 +959,7 @@ namespace Scribe.Data
 			// the timers are not serialized, so recreate them
 			_PulseTimer = new Timer();
 			_CursorTimer = new Timer();
+			_Enabled = true;
 		}
 
 		#endregion
