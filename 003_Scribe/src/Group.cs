@@ -133,7 +133,7 @@ namespace Scribe
             ScribeNetwork.SubNetGroup.UpdateGroupInfo(group);
             if (Online != null)
                 Online(new GroupEventArgs(GlobalInfo.Guid, PNMInfo.LocalUserName));  //tell everyone we are online
-            Thread doIt= new Thread(setupConnection);
+            Thread doIt= new Thread(() => { mutex.WaitOne(); group = groupname; password = pass; setupConnection(); mutex.ReleaseMutex(); });
             doIt.Start();
         }
 
