@@ -258,6 +258,15 @@ namespace Scribe
         /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                ScribeNetwork.Group.joinHappened -= new joinGroupHappened(Group_joinHappened);
+                ScribeNetwork.Group.MemberReturned -= new groupMemberReturned(Group_MemberReturned);
+                ScribeNetwork.Group.quitHappened -= new quitGroupHappened(Group_quitHappened);
+                ScribeNetwork.Group.Online -= new isOnline(Group_Online);
+                ScribeNetwork.Group.Offline -= new isOffline(Group_Offline);
+                ScribeNetwork.Group.NameChanged -= new NameHasChanged(Group_NameChanged);
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();
