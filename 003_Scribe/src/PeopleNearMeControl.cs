@@ -331,6 +331,7 @@ namespace Scribe
                         PNMTree.Nodes.Add(_NotInGroup);
                         PNMTree.Nodes.Add(_NotUsingScribe);
                         this.addPeopleNearMe();
+                        PNMTree.Enabled = true;
                     }
                 }
             }
@@ -350,6 +351,7 @@ namespace Scribe
                 else
                 {
                     GuidtoNode.Clear();
+                    GroupNametoNode.Clear();
                     foreach (System.Windows.Forms.TreeNode node in PNMTree.Nodes)
                     {
                         node.Nodes.Clear();
@@ -378,7 +380,7 @@ namespace Scribe
         {
             // Group nodes are recognised by Text, so a person whose name equals a group name is
             // also excluded here.
-            if (PNMTree.SelectedNode != null && !this.GroupNametoNode.ContainsKey(PNMTree.SelectedNode.Text) && PNMTree.SelectedNode != _NotInGroup && PNMTree.SelectedNode != _NotUsingScribe)
+            if (PNMTree.SelectedNode != null && !this.GroupNametoNode.ContainsKey(PNMTree.SelectedNode.Text) && PNMTree.SelectedNode != _NotInGroup && PNMTree.SelectedNode != _NotUsingScribe && PNMTree.SelectedNode.Tag is System.Net.PeerToPeer.Collaboration.PeerNearMe)
             {
                 if (System.Windows.Forms.DialogResult.OK == System.Windows.Forms.MessageBox.Show("Are you sure you want to add this person to your contact list?", "Confirm Contact Addition", System.Windows.Forms.MessageBoxButtons.OKCancel ))
                 {
@@ -446,7 +448,7 @@ namespace Scribe
             // such match is removed and returned.
             foreach (System.Windows.Forms.TreeNode t in _NotUsingScribe.Nodes.Find(n, false))
             {
-                if (((System.Net.PeerToPeer.Collaboration.PeerNearMe)t.Tag).GetObjects(Scribe.Info.PNMInfo.PeerObject.Id).Count != 0)
+                if (t.Tag is System.Net.PeerToPeer.Collaboration.PeerNearMe && ((System.Net.PeerToPeer.Collaboration.PeerNearMe)t.Tag).GetObjects(Scribe.Info.PNMInfo.PeerObject.Id).Count != 0)
                 {
                     _NotUsingScribe.Nodes.Remove(t);
                     return ((System.Net.PeerToPeer.Collaboration.PeerNearMe)t.Tag);
@@ -488,7 +490,7 @@ namespace Scribe
         private void PNMTree_DoubleClick(object sender, EventArgs e)
         {
             // Our own node is excluded so no chat is opened with ourselves.
-            if (PNMTree.SelectedNode != null && PNMTree.SelectedNode != _NotInGroup && PNMTree.SelectedNode != _NotUsingScribe && !(GroupNametoNode.Contains(PNMTree.SelectedNode.Text)) && !((PeerTreeNode)PNMTree.SelectedNode).isMe)
+            if (PNMTree.SelectedNode != null && PNMTree.SelectedNode != _NotInGroup && PNMTree.SelectedNode != _NotUsingScribe && !(GroupNametoNode.Contains(PNMTree.SelectedNode.Text)) && PNMTree.SelectedNode is PeerTreeNode && !((PeerTreeNode)PNMTree.SelectedNode).isMe)
             {
                 Mediator.PrivateChatWith(((PeerTreeNode)PNMTree.SelectedNode).Text, ((PeerTreeNode)PNMTree.SelectedNode).Guid, "Subnet");
             }
@@ -497,6 +499,10 @@ namespace Scribe
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing && !DesignMode)
+            {
+                this.Dispose();
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();
