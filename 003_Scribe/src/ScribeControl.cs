@@ -36,6 +36,10 @@ namespace Scribe
             /**Dispose the form*/
             protected override void Dispose(bool disposing)
             {
+                  if (disposing)
+                  {
+                        PeerNearMe.PeerNearMeChanged -= new EventHandler<PeerNearMeChangedEventArgs>(PeerNearMe_PeerNearMeChanged);
+                  }
                   if (disposing && (components != null))
                   {
                         components.Dispose();
