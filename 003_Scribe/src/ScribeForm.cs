@@ -39,6 +39,10 @@ namespace Scribe
             /**Use this dispose method for the forms*/
             protected override void Dispose(bool disposing)
             {
+                  if (disposing)
+                  {
+                        PeerNearMe.PeerNearMeChanged -= new EventHandler<PeerNearMeChangedEventArgs>(PeerNearMe_PeerNearMeChanged);
+                  }
                   if (disposing && (components != null))
                   {
                         components.Dispose();
