@@ -229,7 +229,7 @@ namespace Scribe
                   //if we don't have a doc, create one
                   if (doc == null)
                   {
-                        if (docName != "")
+                        if (!string.IsNullOrEmpty(docName))
                         {
 
                               PagedDocument newDocument = new PagedDocument(docName, DocumentView);
@@ -254,7 +254,10 @@ namespace Scribe
                   Mediator = mediator;
                   // Runs after the document is assigned, so the Text setter stores the name on the
                   // document rather than in the window caption.
-                  Text = docName;
+                  if (docName != null)
+                  {
+                        Text = docName;
+                  }
                   DocumentView.Mediator = mediator;
                   MarginView.Mediator = mediator;
             }
