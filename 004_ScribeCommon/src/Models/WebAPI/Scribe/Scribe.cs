@@ -74,6 +74,11 @@ public class Scribe : ObservableObject
     private IReadOnlyList<ScribeAction> actions = new List<ScribeAction>();
 
     /// <summary>
+    /// Indicates whether the caller supplied a name, which posting keeps as given.
+    /// </summary>
+    private bool isNameProvided;
+
+    /// <summary>
     /// Indicates whether the scribe should be created with the specified ID.
     /// </summary>
     [JsonInclude]
@@ -104,6 +109,7 @@ public class Scribe : ObservableObject
         // A null name becomes "Workflow"; PrepareForPosting later replaces it with the most-used
         // application name.
         Name = name ?? "Workflow";
+        isNameProvided = name != null;
         ID = externallyProvidedId ?? Guid.NewGuid();
         InsertBeforeActionID = beforeActionID;
         // The service is asked to create with the ID only when this object generated it; a
@@ -158,7 +164,7 @@ public class Scribe : ObservableObject
         // resend telemetry.
         if (IsPreparedForPosting) return;
         Actions = GetActionsForPosting(Actions, logTelemetry: true).ToList();
-        Name = GetNameForPosting(Actions);
+        if (!isNameProvided) Name = GetNameForPosting(Actions);
         TaskID = Settings.Instance.TaskID;
         IsPreparedForPosting = true;
     }
