@@ -85,6 +85,11 @@ public class AuthenticationTests : TestBase
         Assert.Equal("Signed out by the user.", (await service.RefreshAccessToken()).Error!.Details);
         Settings.Instance.SingleTenantUrls = new(Backend.Url + "api/", Backend.Url, null);
         Assert.True((await service.SignIn()).IsSuccessful);
+
+        var signingIn = service.SignIn();
+        await service.SignOut();
+        await signingIn;
+        Assert.Equal("Signed out by the user.", (await service.RefreshAccessToken()).Error!.Details);
     }
 
     [Fact]

@@ -165,6 +165,7 @@ namespace Scribe.Common.Services
             // the token-refresh loop / startup authentication are allowed to
             // resume acquiring tokens for it.
             var wasSignedOutByUser = IsSignedOutByUser;
+            var signOutCount = Volatile.Read(in SignOutCount);
             // Cleared before fetching so FetchToken does not reject this sign-in as signed out.
             IsSignedOutByUser = false;
 
@@ -178,7 +179,7 @@ namespace Scribe.Common.Services
 
             // A failed sign-in hasn't signed the user in, so background
             // authentication stays disabled instead of silently re-signing in.
-            if (!result.IsSuccessful)
+            if (!result.IsSuccessful && !IsSignedOutSince(signOutCount))
                 IsSignedOutByUser = wasSignedOutByUser;
 
             return result;
