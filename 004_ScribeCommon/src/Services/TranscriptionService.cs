@@ -617,6 +617,23 @@ public class TranscriptionService : ITranscriptionService, IDisposable
             // the session.
             if (webSocket?.State != WebSocketState.Open) { return; }
 
+            // A WebSocket allows only one send at a time, so any audio send in flight is awaited
+            // first; marking the session as sending keeps later capture events from starting
+            // another send after the completion message.
+            while (true) {
+                Task? pendingSend;
+                lock (SyncObject) {
+                    if (!IsActiveSession(session)) { return; }
+                    if (!session.IsSending) {
+                        session.IsSending = true;
+                        break;
+                    }
+                    pendingSend = session.AudioSendCompletion?.Task;
+                }
+                if (pendingSend != null && !pendingSend.IsCompleted) { await pendingSend; }
+                else { await Task.Yield(); }
+            }
+
             // Closure
             await webSocket.SendAsync(EncodeJSON(new TranscriptionCompleted().Serialize(false)), WebSocketMessageType.Text, true);
             // The completion message goes first, so the server is told the stream has ended; its
