@@ -114,7 +114,7 @@ public sealed class LlmBench
             // A fact the judge left out, or gave a non-string value for, falls through to "no" and
             // is listed as missed. Matching uses StartsWith, so a reply such as "yes, stated"
             // still counts as yes.
-            string? n = json["facts"]?[f.Id]?.GetValue<string>()?.ToLowerInvariant();
+            string? n = json["facts"]?[f.Id] is JsonValue fv && fv.TryGetValue(out string? fs) ? fs.ToLowerInvariant() : null;
             switch (n)
             {
                 case { } when n.StartsWith("yes"):
