@@ -49,6 +49,8 @@ public class MeetingTests
     {
         var root = TestEnv.NewFolder("store");
         Directory.CreateDirectory(Path.Combine(root, "not a meeting"));
+        Directory.CreateDirectory(Path.Combine(root, "cut short"));
+        File.WriteAllText(Path.Combine(root, "cut short", "meeting.json"), "{\"title\": \"Bud");
 
         Assert.Null(Meeting.Open(Path.Combine(root, "not a meeting")));
         Assert.Empty(Meeting.List(root));

@@ -102,9 +102,10 @@ public sealed class Meeting
     {
         var header = Path.Combine(folder, "meeting.json");
         if (!File.Exists(header)) return null;
-        // A corrupt meeting.json throws here instead of returning null, so a single bad folder
-        // makes List throw as well.
-        var info = JsonSerializer.Deserialize<MeetingInfo>(File.ReadAllText(header), Json);
+        // A corrupt meeting.json returns null here, so List skips a single bad folder.
+        MeetingInfo? info;
+        try { info = JsonSerializer.Deserialize<MeetingInfo>(File.ReadAllText(header), Json); }
+        catch (JsonException) { return null; }
         return info is null ? null : new Meeting(folder, info);
     }
 
