@@ -56,9 +56,9 @@ public sealed partial class MeetingDetector : IDisposable
         // missing reads before a meeting is ended.
         _endGrace = endGrace ?? TimeSpan.FromSeconds(15);
         var period = pollInterval ?? TimeSpan.FromSeconds(2);
-        // A due time of zero makes the first poll run at once, on a thread-pool thread, so the
-        // events may be raised before the constructor's caller has subscribed.
-        _timer = new Timer(_ => Poll(), null, TimeSpan.Zero, period);
+        // The first poll waits one full period, so the constructor's caller can subscribe before
+        // any events are raised.
+        _timer = new Timer(_ => Poll(), null, period, period);
     }
 
     /// <summary>Snapshot of what is listening right now.</summary>
