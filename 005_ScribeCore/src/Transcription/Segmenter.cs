@@ -108,6 +108,7 @@ public sealed class SpeechSegmenter : IDisposable
         {
             _inProgress.Clear();
             _inProgress.AddRange(samples);
+            InProgressStart = Position - samples.Length;
         }
 
         // This must run last. The look-back then holds only audio from before the next call, and
