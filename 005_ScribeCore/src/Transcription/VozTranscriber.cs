@@ -58,7 +58,8 @@ public sealed class VozTranscriber : ITranscriber
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
-            _node = Process.Start(psi) ?? throw new InvalidOperationException("Could not start node.");
+            try { _node = Process.Start(psi) ?? throw new InvalidOperationException("Could not start node."); }
+            catch (Exception ex) { _ready.TrySetException(ex); throw; }
             // Flushing by hand lets SendAsync push each whole line in one awaited step while
             // holding the write gate.
             _node.StandardInput.AutoFlush = false;  // we flush each command explicitly, awaited
