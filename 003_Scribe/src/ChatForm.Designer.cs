@@ -17,6 +17,11 @@ namespace Scribe
         /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                ScribeNetwork.Group.chatHappened -= new chatRecieved(Group_chatHappened);
+                ScribeNetwork.Group.NameChanged -= new NameHasChanged(Group_NameChanged);
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();

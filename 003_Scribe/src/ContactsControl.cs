@@ -30,6 +30,15 @@ namespace Scribe
             base.Dispose();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                PeerCollaboration.ContactManager.CreateContactCompleted -= new EventHandler<CreateContactCompletedEventArgs>(ContactManager_CreateContactCompleted);
+            }
+            base.Dispose(disposing);
+        }
+
         private void FillContacts()
         {
             ContactTree.Nodes.Clear();

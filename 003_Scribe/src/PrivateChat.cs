@@ -222,6 +222,13 @@ namespace Scribe
 
     protected override void Dispose(bool disposing)
     {
+      if (disposing)
+      {
+        ScribeNetwork.Group.privateHappened -= new chatPrivateReceived(Group_privateHappened);
+        ScribeNetwork.Group.NameChanged -= new NameHasChanged(Group_NameChanged);
+        ScribeNetwork.SubNetGroup.PrivateHappened -= new chatPrivateReceived(SubNetGroup_PrivateHappened);
+        ScribeNetwork.SubNetGroup.NameUpdate -= new NameHasChanged(SubNetGroup_NameUpdate);
+      }
       if (disposing && (components != null))
       {
         components.Dispose();
