@@ -438,7 +438,7 @@ namespace Scribe
                             "Scribe Document (*.scribe)|*.scribe|" +
                             "All files (*.*)|*.*";
             openFileDialog.Filter = filter;
-            openFileDialog.FilterIndex = 1;
+            openFileDialog.FilterIndex = PowerPointFilter;
             openFileDialog.RestoreDirectory = true;
 
             try
