@@ -109,10 +109,10 @@ internal static class ScheduledTaskUtilities
         process.WaitForExit();
 
         // Error text is preferred when present; otherwise the normal output is returned.
-        string command = string.IsNullOrWhiteSpace(standardError)
+        string output = string.IsNullOrWhiteSpace(standardError)
             ? standardOutput
             : standardError;
-        return (process.ExitCode, command?.Trim() ?? string.Empty);
+        return (process.ExitCode, output?.Trim() ?? string.Empty);
     }
 
     private static string BuildTemporaryTriggerUntilQuietWindow(DateTime? startBoundary)
