@@ -287,9 +287,9 @@ namespace Scribe
         {
             if (this.InvokeRequired)
             {
-                DocumentSharedEvent texteventcallback = new DocumentSharedEvent(Group_DocumentShared);
+                DocumentSharedEvent documentCallback = new DocumentSharedEvent(Group_DocumentShared);
                 object[] args = { file, e };
-                Invoke(texteventcallback, args);
+                Invoke(documentCallback, args);
                 return;
             }
             if (GlobalInfo.Guid != e.Guid)
