@@ -222,13 +222,13 @@ namespace Scribe
         /// </summary>
         private void CreatePeerNode(Guid guid, bool layerEnabled, string nodeText, MainForm mediator, TreeNode parent)
         {
-            PeerTreeNode root = new PeerTreeNode(guid, true);
-            root.Text = nodeText;
-            root.Mediator = Mediator;
-            parent.Nodes.Add(root);
+            PeerTreeNode peerNode = new PeerTreeNode(guid, true);
+            peerNode.Text = nodeText;
+            peerNode.Mediator = Mediator;
+            parent.Nodes.Add(peerNode);
 
-            root.ImageIndex = 2;
-            root.SelectedImageIndex = 3;
+            peerNode.ImageIndex = 2;
+            peerNode.SelectedImageIndex = 3;
         }
         #endregion
 
