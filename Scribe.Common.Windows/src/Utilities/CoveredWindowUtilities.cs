@@ -357,8 +357,8 @@ namespace Scribe.Common.Windows.Utilities
         /// </summary>
         internal static bool IsSeeThroughOverlay(string className, string processName)
         {
-            return SeeThroughOverlays.TryGetValue(className, out var supplier)
-                && string.Equals(processName, supplier, StringComparison.OrdinalIgnoreCase);
+            return SeeThroughOverlays.TryGetValue(className, out var owner)
+                && string.Equals(processName, owner, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -439,10 +439,10 @@ namespace Scribe.Common.Windows.Utilities
             var ratio = GetDrawnScale(window);
 
             // The picture is never made smaller than the window's own size.
-            var closestPixelSize = Math.Max(ratio, 1);
+            var pictureScale = Math.Max(ratio, 1);
             // Rounded up so the picture never loses a partial pixel. Example: 801 px at 1.25 gives
             // 1001.25, so 1002.
-            var bitmap = new Bitmap((int)Math.Ceiling(bounds.Width * closestPixelSize), (int)Math.Ceiling(bounds.Height * closestPixelSize), PixelFormat.Format32bppRgb);
+            var bitmap = new Bitmap((int)Math.Ceiling(bounds.Width * pictureScale), (int)Math.Ceiling(bounds.Height * pictureScale), PixelFormat.Format32bppRgb);
             bool drawn;
             using (var graphics = Graphics.FromImage(bitmap))
             {
@@ -678,10 +678,10 @@ namespace Scribe.Common.Windows.Utilities
                         StillWaitingWindows.Remove(window);
 
                         // Finished captures are dropped, since no caller is waiting on them anymore.
-                        foreach(var by in PendingCaptures.Where(entry => entry.Value.Draw.IsCompleted).Select(entry => entry.Key).ToList())
+                        foreach(var finishedWindow in PendingCaptures.Where(entry => entry.Value.Draw.IsCompleted).Select(entry => entry.Key).ToList())
                         {
-                            _ = PendingCaptures.Remove(by);
-                            _ = StillWaitingWindows.Remove(by);
+                            _ = PendingCaptures.Remove(finishedWindow);
+                            _ = StillWaitingWindows.Remove(finishedWindow);
                         }
 
                         return draw;
@@ -691,9 +691,9 @@ namespace Scribe.Common.Windows.Utilities
                 // The wait is bounded by both the time left for the running capture and the time left in
                 // the caller's timeout. If the running capture finishes in time, a new one is started on
                 // the next pass.
-                var shownLeft = GetTimeLeft(timeout, pending.Age.Elapsed);
+                var pendingLeft = GetTimeLeft(timeout, pending.Age.Elapsed);
                 var wait = GetTimeLeft(timeout, stopwatch.Elapsed);
-                var budgetLeft = shownLeft < wait ? shownLeft : wait;
+                var budgetLeft = pendingLeft < wait ? pendingLeft : wait;
                 // With no budget left, nothing is waited on at all, and the window is marked as
                 // still waiting.
                 if (budgetLeft == TimeSpan.Zero || !HasFinished(pending.Draw, budgetLeft))
