@@ -197,7 +197,7 @@ public class AgenticCaptureUploadService : IAgenticCaptureUploadService
         return sent == actions.Count;
     }
 
-    public (int SinceHeartbeatDiscarded, int SinceReady) GetAndResetHeartbeatCounters()
+    public (int DiscardedSinceHeartbeat, int ReadySinceHeartbeat) GetAndResetHeartbeatCounters()
     {
         lock (syncObject)
         {

@@ -44,7 +44,7 @@ public interface IAgenticCaptureUploadService : IDisposable
     TimeSpan UserPreferenceFrequencyCheck { get; }
 
     void Add(ScribeAction action);
-    (int SinceHeartbeatDiscarded, int SinceReady) GetAndResetHeartbeatCounters();
+    (int DiscardedSinceHeartbeat, int ReadySinceHeartbeat) GetAndResetHeartbeatCounters();
     void Refresh();
     void Reset();
 }
