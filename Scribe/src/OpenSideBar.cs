@@ -31,9 +31,9 @@ namespace Scribe
             //Take care of disposing things within the Open Sidebar:
             Control controltemp;
             // Disposes the panel controls that Setup created before the base control is disposed.
-            foreach (ButtonCtrlPair myControl in ButtonCtrlTable.Values)
+            foreach (ButtonCtrlPair ctrlPair in ButtonCtrlTable.Values)
             {
-                controltemp = myControl.Control;
+                controltemp = ctrlPair.Control;
 
                 if (controltemp is PeopleNearMeControl)
                 {
@@ -66,9 +66,9 @@ namespace Scribe
                 Control control;
                 //Take care of setting the mediators of the contained controls:
                                 
-                foreach (ButtonCtrlPair myControl in ButtonCtrlTable.Values)
+                foreach (ButtonCtrlPair ctrlPair in ButtonCtrlTable.Values)
                 {
-                    control = myControl.Control;
+                    control = ctrlPair.Control;
 
                     if (control is ScribeControl)
                     {
