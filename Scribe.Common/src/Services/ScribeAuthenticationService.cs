@@ -187,14 +187,14 @@ namespace Scribe.Common.Services
 
         public async Task SignOut()
         {
-            var scribeParameters = ApplicationManager.EnterpriseSettingsService.Settings.AuthenticationProviderParameters;
+            var providerParameters = ApplicationManager.EnterpriseSettingsService.Settings.AuthenticationProviderParameters;
             var provider = IsSilentAuthenticationConfigured
                 ? ConfiguredAuthenticationProvider
                 : null;
 
             try
             {
-                if (provider != null && provider.IsSignOutSupported(scribeParameters))
+                if (provider != null && provider.IsSignOutSupported(providerParameters))
                 {
                     // The flag is set only when the provider supports sign-out. Otherwise only the
                     // stored settings are cleared, and FetchToken is not blocked by this flag.
@@ -203,7 +203,7 @@ namespace Scribe.Common.Services
                     // sign-ins already in flight therefore see the sign-out even while the
                     // provider call is still running.
                     Interlocked.Increment(ref SignOutCount);
-                    await provider.SignOut(scribeParameters);
+                    await provider.SignOut(providerParameters);
                 }
             }
             finally
@@ -328,8 +328,8 @@ namespace Scribe.Common.Services
                     }
                     else
                     {
-                        var exception = $"Error fetching Scribe API token with Status Code: {response.StatusCode}";
-                        LoggingService.Instance.Error(exception);
+                        var message = $"Error fetching Scribe API token with Status Code: {response.StatusCode}";
+                        LoggingService.Instance.Error(message);
                         EventAggregator.Instance.Publish<TelemetryLogEvent>(new TelemetryLogEvent("authentication_failed", new Dictionary<String, Object>
                         {
                             ["mode"] = "normal",
@@ -417,8 +417,8 @@ namespace Scribe.Common.Services
                     }
                     else
                     {
-                        var exception = $"Error exchanging silent authentication token with Status Code: {response.StatusCode}";
-                        LoggingService.Instance.Error(exception);
+                        var message = $"Error exchanging silent authentication token with Status Code: {response.StatusCode}";
+                        LoggingService.Instance.Error(message);
                         EventAggregator.Instance.Publish<TelemetryLogEvent>(new TelemetryLogEvent("authentication_failed", new Dictionary<String, Object>
                         {
                             ["mode"] = "silent",
