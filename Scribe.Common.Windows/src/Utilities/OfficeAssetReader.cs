@@ -92,18 +92,18 @@ internal class OfficeAssetReader
     private Dictionary<string, string>? CacheRead(nint documentWindow, string title, string processName, string type, (string FullName, string Name, (string Key, string Value)? Position) document)
     {
         var inTitle = OfficeUtilities.IsDocumentInTitle(document.Name, title, processName);
-        var relations = inTitle ? AssetInformation.Create(OfficeUtilities.GetDocumentID(document.FullName), document.Name, type) : AssetInformation.Create(null, OfficeUtilities.GetDocumentName(title, processName), type);
+        var asset = inTitle ? AssetInformation.Create(OfficeUtilities.GetDocumentID(document.FullName), document.Name, type) : AssetInformation.Create(null, OfficeUtilities.GetDocumentName(title, processName), type);
         // The position is kept only when the read document matches the title, so a stale page,
         // sheet or slide is never attached to another document.
-        if (inTitle && document.Position is var (key, value) && !string.IsNullOrEmpty(value)) relations[key] = value;
+        if (inTitle && document.Position is var (key, value) && !string.IsNullOrEmpty(value)) asset[key] = value;
         lock (syncObject)
         {
-            cache.Add(documentWindow, title, relations);
+            cache.Add(documentWindow, title, asset);
         }
         // Null means the title no longer names the document that was read, so the document changed
         // during the read. The cache still gets the title-based entry, so the window isn't read
         // again for the same title.
-        return inTitle ? relations : null;
+        return inTitle ? asset : null;
     }
 
     private static nint FindChildWindow(nint parent, string className)
