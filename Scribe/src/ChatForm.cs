@@ -19,12 +19,12 @@ namespace Scribe
         private void ChatSendButton_Click(object sender, EventArgs e)
         {
             // Empty input sends nothing, but whitespace is still sent.
-            if (ChatInputBox.Text.ToString() == "")
+            if (ChatInputBox.Text == "")
             {
                 return;
             }
 
-            ScribeNetwork.Group.sendChat(ChatInputBox.Text.ToString());
+            ScribeNetwork.Group.sendChat(ChatInputBox.Text);
 
             ChatInputBox.Clear();
 
