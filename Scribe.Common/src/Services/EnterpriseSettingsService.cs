@@ -114,7 +114,7 @@ public class EnterpriseSettingsService : IEnterpriseSettingsService, System.IDis
     private void ReloadAndPublish(int reloadVersion)
     {
         // Don't throttle if settings are missing or invalid
-        var settingsLoaded = true;
+        var settingsUnavailable = true;
 
         // Retries cover a file still being written: a read that fails is tried again after 500 ms,
         // up to 5 times, so about 2 seconds at most.
@@ -138,7 +138,7 @@ public class EnterpriseSettingsService : IEnterpriseSettingsService, System.IDis
                 // Only KeepAlive can be reloaded
                 if (TryReloadKeepAlive())
                 {
-                    settingsLoaded = false;
+                    settingsUnavailable = false;
                     break;
                 }
             }
@@ -159,7 +159,7 @@ public class EnterpriseSettingsService : IEnterpriseSettingsService, System.IDis
 
             // Stays true when the file is missing or still unreadable after every attempt, so
             // keep-alive is switched off in those cases.
-            if (settingsLoaded)
+            if (settingsUnavailable)
             {
                 Settings.IsKeepAliveEnabled = false;
             }
