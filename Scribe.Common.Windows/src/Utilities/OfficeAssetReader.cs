@@ -221,8 +221,8 @@ internal class OfficeAssetReader
             // directly.
             dynamic document = OfficeUtilities.Normalize(processName) switch
             {
-                "EXCEL" => window.Parent,
-                "POWERPNT" => window.Presentation,
+                OfficeUtilities.Excel => window.Parent,
+                OfficeUtilities.PowerPoint => window.Presentation,
                 _ => window.Document
             };
             objects.Add(document);
@@ -253,14 +253,14 @@ internal class OfficeAssetReader
         {
             switch (OfficeUtilities.Normalize(processName))
             {
-                case "EXCEL":
+                case OfficeUtilities.Excel:
                     {
                         // The active worksheet's name.
                         dynamic sheet = window.ActiveSheet;
                         objects.Add(sheet);
-                        return ("sheet", (string)sheet.Name);
+                        return (AssetInformation.SheetKey, (string)sheet.Name);
                     }
-                case "POWERPNT":
+                case OfficeUtilities.PowerPoint:
                     {
                         // The slide shown in the window's view.
                         dynamic view = window.View;
@@ -269,7 +269,7 @@ internal class OfficeAssetReader
                         objects.Add(slide);
                         // Invariant culture keeps the slide number in plain digits whatever the
                         // user's locale.
-                        return ("slide", Convert.ToString((object)slide.SlideIndex, CultureInfo.InvariantCulture)!);
+                        return (AssetInformation.SlideKey, Convert.ToString((object)slide.SlideIndex, CultureInfo.InvariantCulture)!);
                     }
                 default:
                     {
@@ -278,7 +278,7 @@ internal class OfficeAssetReader
                         objects.Add(selection);
                         // WordActiveEndPageNumber is passed to Selection.Information to ask for
                         // the page the selection ends on.
-                        return ("page", Convert.ToString((object)selection.Information(WordActiveEndPageNumber), CultureInfo.InvariantCulture)!);
+                        return (AssetInformation.PageKey, Convert.ToString((object)selection.Information(WordActiveEndPageNumber), CultureInfo.InvariantCulture)!);
                     }
             }
         }
