@@ -269,10 +269,10 @@ public class TranscriptionService : ITranscriptionService, IDisposable
     {
         try {
             var buffer = new byte[MaximumBufferSize];
-            var message = new List<byte>();
+            var messageBytes = new List<byte>();
             WebSocketReceiveResult receiveResult;
             IWebSocketClient webSocket;
-            string message_;
+            string message;
 
             // Receive complete message in segments.
             do {
@@ -303,16 +303,16 @@ public class TranscriptionService : ITranscriptionService, IDisposable
 
                 // The buffer is reused for every segment, so only the first Count bytes of each
                 // read are copied.
-                if (receiveResult.Count > 0) { message.AddRange(buffer.Take(receiveResult.Count)); }
+                if (receiveResult.Count > 0) { messageBytes.AddRange(buffer.Take(receiveResult.Count)); }
             } while (!receiveResult.EndOfMessage);
 
             // Convert the message
-            message_ = Encoding.UTF8.GetString(message.ToArray());
-            if (!string.IsNullOrEmpty(message_)) {
-                LoggingService.Instance.Debug("Received message: " + message_);
+            message = Encoding.UTF8.GetString(messageBytes.ToArray());
+            if (!string.IsNullOrEmpty(message)) {
+                LoggingService.Instance.Debug("Received message: " + message);
             }
 
-            return message_;
+            return message;
         }
         catch (Exception ex) {
             // A retired session's receive failure is logged at debug level only and does not mark
