@@ -92,7 +92,6 @@ public class TranscriptionService : ITranscriptionService, IDisposable
         private set {
             if (state == value) { return; }
 
-            var priorState = state;
             state = value;
         }
     }
@@ -604,8 +603,7 @@ public class TranscriptionService : ITranscriptionService, IDisposable
                 if (State == TranscriptionAPIState.Idle || State == TranscriptionAPIState.Stopping || State == TranscriptionAPIState.Finalizing) { return; }
             }
 
-            var logMessage = "Closing Web Socket for Transcription.";
-            LoggingService.Instance.Debug(logMessage);
+            LoggingService.Instance.Debug("Closing Web Socket for Transcription.");
             IWebSocketClient? webSocket;
             lock (SyncObject) {
                 session = ActiveSession;
@@ -641,8 +639,7 @@ public class TranscriptionService : ITranscriptionService, IDisposable
             // socket is closed.
             await Task.WhenAny(session.TerminationReceived.Task, Task.Delay(discardCleanupTimeout));
             await webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "");
-            logMessage = "Closed Web socket for Transcription.";
-            LoggingService.Instance.Debug(logMessage);
+            LoggingService.Instance.Debug("Closed Web socket for Transcription.");
         }
         catch (Exception ex) {
             if (IsRetired(session)) {
