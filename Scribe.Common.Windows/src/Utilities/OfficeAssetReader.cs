@@ -131,10 +131,9 @@ internal class OfficeAssetReader
         // The cast to uint lets the negative HResult be compared against hex literals such as
         // 0x80010001.
         uint code = (uint)ex.HResult;
-        bool r = code is 0x80010001 // RPC_E_CALL_REJECTED
+        return code is 0x80010001 // RPC_E_CALL_REJECTED
                            or 0x8001010A // RPC_E_SERVERCALL_RETRYLATER
                            or 0x800AC472; // VBA_E_IGNORE
-        return r;
     }
 
     /// <summary>
