@@ -12,7 +12,7 @@ public static class StreamGeometryExtensions
     /// </summary>
     public static StreamGeometry? GetIcon(string key)
     {
-        var result = null as object;
+        object? result = null;
         try
         {
             if (Application.Current?.TryGetResource(key, null, out result) ?? false)

@@ -34,7 +34,7 @@ namespace Scribe.Avalonia.Desktop.Services
         private bool isWindowRequestedAfterSignIn;
 
         public Shell Shell => shell;
-        public ShellViewModel ShellViewModel => ((StyledElement)Shell)?.DataContext as ShellViewModel;
+        public ShellViewModel ShellViewModel => Shell?.DataContext as ShellViewModel;
 
         internal virtual bool HasUser => Common.Models.Settings.Instance.User != null;
 

@@ -279,13 +279,13 @@ public class SystemTrayViewModel : ViewModelBase
         {
             EventAggregator.Instance.Publish(new TelemetryLogInteractionEvent(
                 "clicked_tray_menu_pause_recording_button"));
-            (ApplicationManager.ManualScribeCaptureService as IScribeCaptureService)?.Pause();
+            ApplicationManager.ManualScribeCaptureService?.Pause();
         });
         this.ResumeCaptureCommand = ReactiveCommand.Create(() =>
         {
             EventAggregator.Instance.Publish(new TelemetryLogInteractionEvent(
                 "clicked_tray_menu_resume_recording_button"));
-            (ApplicationManager.ManualScribeCaptureService as IScribeCaptureService)?.Resume();
+            ApplicationManager.ManualScribeCaptureService?.Resume();
         });
         this.ShowLivePreviewCommand = ReactiveCommand.Create(() =>
         {
@@ -369,7 +369,7 @@ public class SystemTrayViewModel : ViewModelBase
     {
         // A missing capture service counts as Idle, which gives the idle icon and hides every
         // capture menu item.
-        ScribeCaptureState status = (ApplicationManager.ManualScribeCaptureService as IScribeCaptureService)?.State ?? ScribeCaptureState.Idle;
+        ScribeCaptureState status = ApplicationManager.ManualScribeCaptureService?.State ?? ScribeCaptureState.Idle;
         
         // Recording always re-enters this block, even when unchanged, so the icon toggles each tick.
         // Other states only re-enter when the state actually changes.
