@@ -282,10 +282,10 @@ public class Scribe : ObservableObject
         return actionsForPosting.Where(x => x is not KeyboardSequenceAction sequence || !sequence.IsEmpty).ToList();
     }
 
-    private static string GetNameForPosting(IReadOnlyList<ScribeAction> Actions)
+    private static string GetNameForPosting(IReadOnlyList<ScribeAction> actions)
     {
         var applications = new Dictionary<string, uint>();
-        foreach (var action in Actions)
+        foreach (var action in actions)
         {
             if (!action.IsMouseAction)
             {
