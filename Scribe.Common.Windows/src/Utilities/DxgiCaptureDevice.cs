@@ -350,7 +350,7 @@ internal sealed class DxgiCaptureDevice : IDisposable
 					for (int row = 0; row < size.Height; row++)
 					{
 						Buffer.MemoryCopy(
-							(byte*)((nint)mapping.DataPointer + (row * (long)mapping.RowPitch)),
+							(byte*)(mapping.DataPointer + (row * (long)mapping.RowPitch)),
 							(byte*)data.Scan0 + (row * (long)data.Stride),
 							data.Stride, size.Width * 4);
 					}
