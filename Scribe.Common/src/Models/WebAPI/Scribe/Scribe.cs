@@ -206,7 +206,7 @@ public class Scribe : ObservableObject
         }
         // Otherwise it is dropped only if lastActive came less than the configured delay after it
         // ended, e.g. 300 ms against a 500 ms limit.
-        var sinceLastAction = (double?)(lastActive - lastAction.EndTimestamp);
+        var sinceLastAction = lastActive - lastAction.EndTimestamp;
         if (sinceLastAction < SystemService.Instance.MaximumDelayForRemovingLastAction.TotalMilliseconds)
         {
             Actions = new List<ScribeAction>(Actions.Except(new[] { lastAction }));
