@@ -24,22 +24,22 @@ public static class ResourceExtensions
         {
             shell.Resources.TryGetValue(key, out value);
             if (value != null)
-                if (value is T item1)
-                    return item1;
-            if (shell.Resources.ThemeDictionaries.TryGetValue(shell.ActualThemeVariant, out var dictionary))
-                if (dictionary.TryGetResource(key, shell.ActualThemeVariant, out value) && value != null)
-                    if (value is T item2)
-                        return item2;
+                if (value is T item)
+                    return item;
+            if (shell.Resources.ThemeDictionaries.TryGetValue(shell.ActualThemeVariant, out var shellThemeDictionary))
+                if (shellThemeDictionary.TryGetResource(key, shell.ActualThemeVariant, out value) && value != null)
+                    if (value is T item)
+                        return item;
         }
 
-        if (Application.Current.Resources.ThemeDictionaries.TryGetValue(Application.Current.ActualThemeVariant, out var dictionary1))
-            if (dictionary1.TryGetResource(key, Application.Current.ActualThemeVariant, out value) && value != null)
+        if (Application.Current.Resources.ThemeDictionaries.TryGetValue(Application.Current.ActualThemeVariant, out var applicationThemeDictionary))
+            if (applicationThemeDictionary.TryGetResource(key, Application.Current.ActualThemeVariant, out value) && value != null)
                 if (value is T item)
                     return item;
 
         if (Application.Current.Resources.TryGetResource(key, Application.Current.ActualThemeVariant, out value) && value != null)
-            if (value is T item5)
-                return item5;
+            if (value is T item)
+                return item;
         return null;
     }
 
