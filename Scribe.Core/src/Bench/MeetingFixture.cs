@@ -88,21 +88,21 @@ public static partial class MeetingFixture
     {
         // Voices tagged en-GB are sorted first, so they are preferred before other English
         // variants.
-        var enUs = SpeechSynthesizer.AllVoices.Where(v => v.Language.StartsWith("en", StringComparison.OrdinalIgnoreCase))
+        var english = SpeechSynthesizer.AllVoices.Where(v => v.Language.StartsWith("en", StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(v => v.Language.Equals("en-GB", StringComparison.OrdinalIgnoreCase)).ToList();
-        var male = enUs.Where(v => v.Gender == VoiceGender.Male).ToList();
-        var female = enUs.Where(v => v.Gender == VoiceGender.Female).ToList();
-        var pool = new Dictionary<string, VoiceInformation>();
+        var male = english.Where(v => v.Gender == VoiceGender.Male).ToList();
+        var female = english.Where(v => v.Gender == VoiceGender.Female).ToList();
+        var voices = new Dictionary<string, VoiceInformation>();
         for (var s = 0; s < speakers.Count; s++)
         {
             var from = s % 2 == 0 ? male : female;
             // With no English voices installed at all, the modulo below divides by zero.
-            if (from.Count == 0) from = enUs;
+            if (from.Count == 0) from = english;
             // Speaker s takes the (s / 2)-th voice of its gender pool, so speakers 0 and 2 get the
             // first and second male voices, wrapping when the pool runs out.
-            pool[speakers[s]] = from[(s / 2) % from.Count];
+            voices[speakers[s]] = from[(s / 2) % from.Count];
         }
-        return pool;
+        return voices;
     }
 
     private static async Task<float[]> Synthesize(SpeechSynthesizer synth, string text)
