@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json.Nodes;
+using Scribe.Core.Remote;
 
 namespace Scribe.Core.Summaries;
 
@@ -19,7 +20,7 @@ public sealed class OllamaProvider : ILlmProvider
         // Infinite timeout because a long generation streams for minutes; cancellation comes only
         // from ct.
         _http = new HttpClient { BaseAddress = new Uri(baseUrl), Timeout = Timeout.InfiniteTimeSpan };
-        if (scribeKey != null) _http.DefaultRequestHeaders.Add("X-Scribe-Key", scribeKey);
+        if (scribeKey != null) _http.DefaultRequestHeaders.Add(RemoteProtocol.KeyHeader, scribeKey);
         Name = name;
     }
     public string Name { get; }
