@@ -221,7 +221,7 @@ public partial class MainWindow : Window
                 // once.
                 _ = Task.Run(_meeting.CompressAudio);   // compress the audio in the background
             }
-            // Only the WhisperNet engine is released here; other engines stay cached for the next
+            // Only the Whisper engine is released here; other engines stay cached for the next
             // recording.
             if (_transcriberEngine == TranscriptionEngine.Whisper)
                 await ReleaseTranscriberAsync();        // free the model while we summarise
