@@ -166,21 +166,21 @@ public class RecordingBoundaryViewModel : WindowViewModel<RecordingBoundaryWindo
                         // Bounds are in physical pixels but Width and Height are in
                         // device-independent units. For example, 1920 px at scaling 1.5 becomes
                         // 1280. Position is a PixelPoint and stays unscaled.
-                        float primaryScreenScaling = screen.Scaling;
+                        float screenScaling = screen.Scaling;
 
                         if (applicationCaptureSource != null)
                         {
                             if (applicationCaptureSource.IsMaximized())
                             {
                                 Window.Position = new global::Avalonia.PixelPoint(screen.Bounds.X, screen.Bounds.Y);
-                                Window.Height = screen.Bounds.Height / primaryScreenScaling;
-                                Window.Width = screen.Bounds.Width / primaryScreenScaling;
+                                Window.Height = screen.Bounds.Height / screenScaling;
+                                Window.Width = screen.Bounds.Width / screenScaling;
                             }
                             else
                             {
                                 Window.Position = new global::Avalonia.PixelPoint(rectangle.X, rectangle.Y);
-                                Window.Height = rectangle.Height / primaryScreenScaling;
-                                Window.Width = rectangle.Width / primaryScreenScaling;
+                                Window.Height = rectangle.Height / screenScaling;
+                                Window.Width = rectangle.Width / screenScaling;
                             }
                         }
                         else
@@ -188,8 +188,8 @@ public class RecordingBoundaryViewModel : WindowViewModel<RecordingBoundaryWindo
                             // Screen sources are anchored at the monitor origin and sized from the
                             // source rectangle.
                             Window.Position = new global::Avalonia.PixelPoint(screen.Bounds.X, screen.Bounds.Y);
-                            Window.Height = rectangle.Height / primaryScreenScaling;
-                            Window.Width = rectangle.Width / primaryScreenScaling;
+                            Window.Height = rectangle.Height / screenScaling;
+                            Window.Width = rectangle.Width / screenScaling;
                         }
                     }
                     else
