@@ -40,16 +40,16 @@ namespace Scribe.Avalonia.Desktop.DevTools.Diagnostics
 			
 			// Without an exact match, the text after the last dash is treated as a tie-break
 			// number, e.g. "session-20240102-030405-006-2" splits into the timestamp and 2.
-			var collision = name.LastIndexOf('-');
+			var lastDash = name.LastIndexOf('-');
 			// No dash, or a leading one, means nothing to split, so the default (unparsed) value
 			// is returned.
-			if (collision <= 0)
+			if (lastDash <= 0)
 				return default;
 			
 			// The suffix is parsed with NumberStyles.None, so a sign, spaces or non-digits fail
 			// and the raw name is shown; a suffix of 0 parses but displays no tie number.
-			if (int.TryParse(name.AsSpan(collision + 1), NumberStyles.None, CultureInfo.InvariantCulture, out var version)
-				&& DateTime.TryParseExact(name[..collision], NameFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
+			if (int.TryParse(name.AsSpan(lastDash + 1), NumberStyles.None, CultureInfo.InvariantCulture, out var version)
+				&& DateTime.TryParseExact(name[..lastDash], NameFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
 				return (dt, version);
 			
 			return default;
