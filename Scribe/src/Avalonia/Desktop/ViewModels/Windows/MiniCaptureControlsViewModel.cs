@@ -235,15 +235,15 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Windows
         }
         public override bool Show()
         {
-            var rtn = base.Show();
+            var isShown = base.Show();
 
             // Only application sources have a window to follow, so other sources never start the
             // timer.
-            if (rtn && CaptureSource is ApplicationCaptureSource)
+            if (isShown && CaptureSource is ApplicationCaptureSource)
             {
                 Timer.IsEnabled = true;
             }
-            return rtn;
+            return isShown;
         }
         public async void DiscardCapture()
         {
