@@ -25,13 +25,13 @@ public static class ProcessExtensions {
     /// process name when empty or unreadable, so a process named "app" gives "app__app".
     /// </summary>
     public static string GetApplicationBundle(this Process process) {
-        var applicationName = process.ProcessName;
+        var vendor = process.ProcessName;
         var originalFilename = process.ProcessName;
         try {
             var fileVersionInfo = process?.MainModule?.FileVersionInfo;
             if(fileVersionInfo != null) {
                 if(!string.IsNullOrEmpty(fileVersionInfo.CompanyName)) {
-                    applicationName = fileVersionInfo.CompanyName;
+                    vendor = fileVersionInfo.CompanyName;
                 }
                 if(!string.IsNullOrEmpty(fileVersionInfo.OriginalFilename)) {
                     originalFilename = fileVersionInfo.OriginalFilename;
@@ -41,6 +41,6 @@ public static class ProcessExtensions {
         catch(Exception exception) {
             LoggingService.Instance.Warning($"Could not determine application bundle.", exception: exception);
         }
-        return $"{applicationName}__{originalFilename}";
+        return $"{vendor}__{originalFilename}";
     }
 }
