@@ -174,8 +174,7 @@ public class MiscViewModel : ReactiveObject, IDisposable
                 ApplicationManager.DevToolsOverrides.VisibilityMode = v;
                 _onOverride();
             });
-        const string visibilityModeProp = nameof(IApplicationState.VisibilityMode);
-        _flagItemsByProperty[visibilityModeProp] = visibilityModeItem;
+        _flagItemsByProperty[nameof(IApplicationState.VisibilityMode)] = visibilityModeItem;
         AppVisibilityItems.Add(visibilityModeItem);
     }
 
@@ -195,8 +194,7 @@ public class MiscViewModel : ReactiveObject, IDisposable
                 ApplicationManager.DevToolsOverrides.IsDeploymentCentralized = v;
                 _onOverride();
             });
-        const string prop = nameof(IApplicationState.IsDeploymentCentralized);
-        _flagItemsByProperty[prop] = item;
+        _flagItemsByProperty[nameof(IApplicationState.IsDeploymentCentralized)] = item;
         EnterpriseItems.Add(item);
     }
 
