@@ -24,12 +24,6 @@ namespace Scribe
             FillContacts();
         }
 
-        public new void Dispose()
-        {
-            PeerCollaboration.ContactManager.CreateContactCompleted -= new EventHandler<CreateContactCompletedEventArgs>(ContactManager_CreateContactCompleted);
-            base.Dispose();
-        }
-
         protected override void Dispose(bool disposing)
         {
             if (disposing)

@@ -43,18 +43,6 @@ namespace Scribe
             ParentChanged += delegate { if (Parent != null) Parent.HandleCreated += delegate { if (!IsHandleCreated) CreateHandle(); }; };
 
         }
-        public void Dispose()
-        {
-            
-            ScribeNetwork.Group.joinHappened -= new joinGroupHappened(Group_joinHappened);
-            ScribeNetwork.Group.MemberReturned -= new groupMemberReturned(Group_MemberReturned);
-            ScribeNetwork.Group.quitHappened -= new quitGroupHappened(Group_quitHappened);
-            ScribeNetwork.Group.Online -= new isOnline(Group_Online);
-            ScribeNetwork.Group.Offline -= new isOffline(Group_Offline);
-            ScribeNetwork.Group.NameChanged -= new NameHasChanged(Group_NameChanged);
-            base.Dispose();
-
-        }
 
         private void Group_NameChanged(string newname, GroupEventArgs oldinfo)
         {

@@ -38,6 +38,8 @@ namespace Scribe
             {
                   if (disposing)
                   {
+                        // Removing a new delegate works because delegate removal matches on target and
+                        // method, not on the delegate instance.
                         PeerNearMe.PeerNearMeChanged -= new EventHandler<PeerNearMeChangedEventArgs>(PeerNearMe_PeerNearMeChanged);
                   }
                   if (disposing && (components != null))
@@ -75,17 +77,6 @@ namespace Scribe
 
 
 
-
-            /**Removes the event listener*/
-            public void Dispose()
-            {
-                  // Removing a new delegate works because delegate removal matches on target and
-                  // method, not on the delegate instance.
-                  PeerNearMe.PeerNearMeChanged -= new EventHandler<PeerNearMeChangedEventArgs>(PeerNearMe_PeerNearMeChanged);
-
-                  // Runs the usual Dispose(true) path after the handler is gone.
-                  base.Dispose();
-            }
 
             //=======================================================
             //===Properties==========================================
