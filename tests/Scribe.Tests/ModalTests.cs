@@ -1,4 +1,7 @@
+using Avalonia;
+using Scribe.Avalonia.Desktop.ViewModels;
 using Scribe.Avalonia.Desktop.ViewModels.Modals;
+using Scribe.Avalonia.Desktop.ViewModels.Modals.MacOS;
 using Scribe.Common;
 using Scribe.Common.Models;
 using Scribe.Common.Models.WebAPI;
@@ -43,6 +46,32 @@ public class ModalTests : TestBase
             question.NoCommand.Execute(null);
             await WaitUntil(() => !ApplicationManager.DialogService.Windows.Any(i => i.DataContext is YesNoCancelViewModel));
             Assert.Equal(LogLevel.Debug, Settings.Instance.LogLevel);
+        });
+    }
+
+    [Fact]
+    public void ResetPermissionsShowsItsDialogAgainOnceTheLastOneClosed()
+    {
+        Ui(async () =>
+        {
+            StartShell();
+            var application = (ApplicationViewModel)Application.Current!.DataContext!;
+
+            application.ResetPermissionsCommand.Execute(null);
+            var permissions = await ModalAsync<PermissionsViewModel>();
+            permissions.Close();
+            await WaitUntil(() => !ApplicationManager.DialogService!.Windows.Any(i => i.DataContext is PermissionsViewModel));
+            await Task.Delay(200);
+
+            // Closed by the user this time.
+            application.ResetPermissionsCommand.Execute(null);
+            var again = await ModalAsync<PermissionsViewModel>();
+            Assert.NotSame(permissions, again);
+            ApplicationManager.DialogService.Windows.Single(i => i.DataContext == again).Close();
+            await Task.Delay(200);
+
+            application.ResetPermissionsCommand.Execute(null);
+            Assert.NotSame(again, await ModalAsync<PermissionsViewModel>());
         });
     }
 

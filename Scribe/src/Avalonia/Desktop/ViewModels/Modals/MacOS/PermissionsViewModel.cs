@@ -30,7 +30,7 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Modals.MacOS
         }
 
         /// <summary>
-        /// Clears the singleton so the next ShowSingleton can open a new dialog.
+        /// Clears the singleton so the next ShowSingleton can open a new dialog, and closes this one.
         /// </summary>
         public void Close()
         {
@@ -38,6 +38,8 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Modals.MacOS
             {
                 Instance = null;
             }
+
+            base.Close();
         }
 
         /// <summary>
@@ -50,10 +52,18 @@ namespace Scribe.Avalonia.Desktop.ViewModels.Modals.MacOS
             {
                 if (Instance == null)
                 {
+                    // The show finishes when the dialog closes, however it was closed; the singleton
+                    // is cleared then.
                     new PermissionsViewModel(parent)
                     {
                         OpenAccessibilityPermissionsCallback = openAccessibilityPermissionsCallback
-                    }.Show();
+                    }.Show().ContinueWith(_ =>
+                    {
+                        lock (SyncObject)
+                        {
+                            Instance = null;
+                        }
+                    });
                 }
             }
         }
