@@ -109,6 +109,7 @@ public class RecordingTests : TestBase
             bar.DiscardCapture();
             (await ModalAsync<DiscardCaptureViewModel>()).ConfirmCommand.Execute(null);
             await WaitUntil(() => service.State == ScribeCaptureState.Idle && ViewModel.RecordingControls.MiniCaptureControls == null && ViewModel.RecordingControls.RecordingBoundary == null);
+            Assert.True(bar.IsWindowClosed && boundary.IsWindowClosed);
             Assert.Null(service.GetIncompleteScribeFromTemporaryStorage());
             Assert.True(ViewModel.Shell!.IsVisible);
         });

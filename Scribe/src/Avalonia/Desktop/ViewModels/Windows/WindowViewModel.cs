@@ -59,8 +59,9 @@ public abstract class WindowViewModel : ViewModelBase, IWindow, IDisposable
             }
 
             window = value;
-            // A newly assigned window, or null, counts as not yet closed.
-            IsWindowClosed = false;
+            // A newly assigned window counts as not yet closed; clearing it (as Dispose does after
+            // the close) keeps the flag.
+            IsWindowClosed = value == null && IsWindowClosed;
 
             if (window != null)
             {
