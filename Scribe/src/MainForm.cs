@@ -260,6 +260,7 @@ namespace Scribe
             {
                 MemoryStream ms = new MemoryStream(textBlock);
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bin = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                bin.Binder = new Scribe.Data.DocumentBinder();
                 Scribe.Data.TextBlock tb = bin.Deserialize(ms) as Scribe.Data.TextBlock;
 
                 Data.PagedDocument doc = FindSharedDocument(nProps.DocumentGuid);

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 
@@ -186,7 +187,7 @@ namespace Microsoft.Ink
                 throw new ArgumentNullException("data");
             if (_Strokes.Count != 0)
                 throw new InvalidOperationException("Load needs an empty Ink.");
-            foreach (object[] rec in (object[][])new BinaryFormatter().Deserialize(new MemoryStream(data)))
+            foreach (object[] rec in (object[][])new BinaryFormatter { Binder = new InkBinder() }.Deserialize(new MemoryStream(data)))
             {
                 DrawingAttributes da = new DrawingAttributes { Color = Color.FromArgb((int)rec[1]), Width = (float)rec[2] };
                 Stroke s = CreateStroke(da);
@@ -194,6 +195,17 @@ namespace Microsoft.Ink
                 foreach (object[] p in (object[][])rec[3])
                     s.ExtendedProperties.Add((Guid)p[0], p[1]);
             }
+        }
+    }
+
+    /// <summary>Saved ink comes from files and from the group, so Load binds only the types it holds.</summary>
+    internal class InkBinder : SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            if (typeName == typeof(Point).FullName) return typeof(Point);
+            if (typeName == typeof(Guid).FullName) return typeof(Guid);
+            throw new SerializationException("Ink holds no " + typeName + ".");
         }
     }
 

@@ -1,8 +1,11 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 using Scribe.Data;
 using Scribe.Info;
@@ -98,6 +101,12 @@ namespace Scribe.Ink.Tests
             Assert.True(((TextBlock)notes[1]).IsMargin);
             Assert.Same(View(copy), ((TextBlock)notes[0]).ParentCtrl);
             Assert.Same(Margin(copy), ((TextBlock)notes[1]).ParentCtrl);
+
+            // A file whose document or ink bytes hold another type is refused before that type is made.
+            MemoryStream other = new MemoryStream();
+            new BinaryFormatter().Serialize(other, new List<string> { "not a document" });
+            Assert.Throws<SerializationException>(() => new ScribeFile(other.ToArray(), null).CreateWorkSpace(null, true, false));
+            Assert.Throws<SerializationException>(() => new ScribeFile(new ScribeFile(ws.Document).DocumentData, other.ToArray()).CreateWorkSpace(null, true, false));
         }
 
         [Fact]

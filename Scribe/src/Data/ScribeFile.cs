@@ -51,6 +51,7 @@ namespace Scribe.Data
         {
             MemoryStream memStream = new MemoryStream(_DocumentData);
             BinaryFormatter formatter = new BinaryFormatter();
+            formatter.Binder = new DocumentBinder();
 
             PagedDocument doc = formatter.Deserialize(memStream) as PagedDocument;
             doc.RenderAllLayers = renderAllDocLayers;
