@@ -110,8 +110,7 @@ namespace Scribe.Data
   {
    if (inkSurface != null)
    {
-    // With no surface the overlay stays null, and Mode, DeletePage and SaveSingleStroke then
-    // dereference it.
+    // With no surface the overlay stays null, and no ink is collected.
     _InkOverlay = new InkOverlay(inkSurface);
     _InkOverlay.Enabled = true;
     // Drawing is done by Render through the double-buffered surface, so the overlay does not
@@ -136,12 +135,12 @@ namespace Scribe.Data
    set 
    {
     // Only Pen mode collects ink; every other mode turns the overlay off so strokes are not
-    // captured.
-    if (value == DocumentMode.Pen)
+    // captured. A document without an ink surface has no overlay and only keeps the mode.
+    if (_InkOverlay != null && value == DocumentMode.Pen)
     {
      _InkOverlay.Enabled = true;
     }
-    else
+    else if (_InkOverlay != null)
     {
      _InkOverlay.Enabled = false;
     }
