@@ -481,7 +481,7 @@ namespace Scribe
         {
             // Applies the same exclusions as addContact. It sends our current group's name and
             // password together with the selected person's Guid and name.
-            if (PNMTree.SelectedNode != _NotInGroup && PNMTree.SelectedNode != _NotUsingScribe && !GroupNametoNode.Contains(PNMTree.SelectedNode.Text))
+            if (PNMTree.SelectedNode != null && PNMTree.SelectedNode != _NotInGroup && PNMTree.SelectedNode != _NotUsingScribe && !GroupNametoNode.Contains(PNMTree.SelectedNode.Text))
             {
                 Scribe.ScribeNetwork.SubNetGroup.Invite(Scribe.ScribeNetwork.Group.GroupName, Scribe.ScribeNetwork.Group.Password, new Scribe.GroupEventArgs(((PeerTreeNode)PNMTree.SelectedNode).Guid.ToString(), PNMTree.SelectedNode.Text));
             }
